@@ -93,8 +93,8 @@ public sealed class ConnectorEngine : IDisposable
             Http.DefaultRequestHeaders.ExpectContinue = false;
             Api.EnsureUserAgent(Http);
         }
-        Licence = licence ?? new LicenceService(null, null, "https://licencas.orbisoft.example/api/check", null);
-        Reports = new ReportService(Http, "https://licencas.orbisoft.example/api/report");
+        Licence = licence ?? new LicenceService(null, null, LicenceService.ServerUrl("check", "https://licencas.orbisoft.example/api/check"), null);
+        Reports = new ReportService(Http, LicenceService.ServerUrl("report", "https://licencas.orbisoft.example/api/report"));
         LicenceNow = Licence.Evaluate();
         // The admin token is created only on the first run and kept afterwards. Its file is
         // protected before being read, and Trim drops any trailing newline from manual edits.
@@ -110,15 +110,16 @@ public sealed class ConnectorEngine : IDisposable
 
     /// <summary>
     /// When no profile is chosen, GenericFileProfile stands in. DeliverOne and TestAsync stop
-    /// before that happens, so the fallback only serves other callers.
+    /// before that happens, so the fallback only serves other callers. A demo context (previews of
+    /// sample documents) is a dry run too.
     /// </summary>
-    public ProfileContext Context(bool dryRun = false) => new ProfileContext
+    public ProfileContext Context(bool dryRun = false, bool demo = false) => new ProfileContext
     {
         Config = Config,
         Secrets = Secrets,
         Http = Http,
         Profile = Profile ?? new GenericFileProfile(),
-        DryRun = dryRun
+        DryRun = dryRun || demo
     };
 
     /// <summary>

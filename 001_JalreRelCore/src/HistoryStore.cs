@@ -98,20 +98,20 @@ public sealed class HistoryStore
         k.ExecuteNonQuery();
     }
 
-    public void Update(string id, string state, string erpNumber = "", string message = "", string fix = "", bool incAttempt = false)
+    public void Update(string id, string state, string erpNumber = "", string message = "", string fix = "", bool countAsAttempt = false)
     {
         using var c = Open();
         using var k = c.CreateCommand();
         // An empty erpNumber keeps the stored number, so a later error can't wipe one already
         // obtained. message and fix are always overwritten, and empty values clear them. attempts
-        // rises by 1 only when incAttempt is set.
+        // rises by 1 only when countAsAttempt is set.
         k.CommandText = @"UPDATE deliveries SET state=$s, erp_number=CASE WHEN $e='' THEN erp_number ELSE $e END, message=$m, fix=$f, updated_at=$u, attempts=attempts+$a WHERE doc_id=$id";
         k.Parameters.AddWithValue("$s", state);
         k.Parameters.AddWithValue("$e", erpNumber);
         k.Parameters.AddWithValue("$m", message);
         k.Parameters.AddWithValue("$f", fix);
         k.Parameters.AddWithValue("$u", DateTime.Now.ToString("o"));
-        k.Parameters.AddWithValue("$a", incAttempt ? 1 : 0);
+        k.Parameters.AddWithValue("$a", countAsAttempt ? 1 : 0);
         k.Parameters.AddWithValue("$id", id);
         k.ExecuteNonQuery();
     }

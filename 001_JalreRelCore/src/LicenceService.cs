@@ -53,15 +53,24 @@ public sealed class LicenceService
 
     /// <summary>
     /// Each argument can be replaced, to point at another file, endpoint or a fixed machine ID;
-    /// without a client, one is built with a 10-second timeout.
+    /// without a client, one is built with a 10-second timeout. Without an endpoint, the check
+    /// goes to <see cref="ServerUrl"/>("check", the fixed address).
     /// </summary>
-    public LicenceService(HttpClient? http = null, string? path = null, string endpoint = "https://licencas.fenveto.example/api/check", string? machineId = null)
+    public LicenceService(HttpClient? http = null, string? path = null, string? endpoint = null, string? machineId = null)
     {
         this.path = path ?? Paths.Licence;
         this.http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-        this.endpoint = endpoint;
+        this.endpoint = endpoint ?? ServerUrl("check", "https://licencas.fenveto.example/api/check");
         MachineId = machineId ?? ComputeMachineId();
     }
+
+    /// <summary>
+    /// Endereço no servidor de licenças (verificação e reports). Uma variável de ambiente
+    /// DC2C_LICENCE_BASE não vazia substitui o endereço fixo pela base indicada (terminada em "/",
+    /// p.ex. https://127.0.0.1:9443/licencas/api/) seguida de path.
+    /// </summary>
+    public static string ServerUrl(string path, string fixedUrl) =>
+        Environment.GetEnvironmentVariable("DC2C_LICENCE_BASE") is { Length: > 0 } ovr ? ovr + path : fixedUrl;
 
     /// <summary>
     /// Identificador estável desta máquina: "PC-" seguido de 16 carateres hexadecimais do

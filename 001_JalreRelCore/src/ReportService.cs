@@ -30,10 +30,14 @@ public sealed class ReportService
     private readonly string endpoint;
     public string QueueDir { get; }
 
-    public ReportService(HttpClient http, string endpoint = Endpoint, string? queueDir = null)
+    /// <summary>
+    /// Without an endpoint, reports go to <see cref="Endpoint"/>, or to "report" under
+    /// DC2C_LICENCE_BASE when that is set (<see cref="LicenceService.ServerUrl"/>).
+    /// </summary>
+    public ReportService(HttpClient http, string? endpoint = null, string? queueDir = null)
     {
         this.http = http;
-        this.endpoint = endpoint;
+        this.endpoint = endpoint ?? LicenceService.ServerUrl("report", Endpoint);
         // Each queued report becomes one subfolder here, named after its LocalId; QueuedCount and
         // FlushAsync both rely on that layout.
         QueueDir = queueDir ?? System.IO.Path.Combine(Paths.DataDir, "reports");

@@ -25,8 +25,14 @@ public static class Ver
 
 public static class UpdateChecker
 {
-    public const string ManifestUrl = "https://norvale.example/apk/norvale-jalrerel.json";
-    public const string AppManifestUrl = "https://norvale.example/apk/norvale-dc2inventory.json";
+    /// <summary>
+    /// Pasta do servidor de atualizações. Uma variável de ambiente DC2C_UPDATE_BASE não vazia
+    /// (terminada em "/", p.ex. https://127.0.0.1:9443/norvale/apk/) substitui a fixa.
+    /// </summary>
+    public static string Base => Environment.GetEnvironmentVariable("DC2C_UPDATE_BASE") is { Length: > 0 } ovr
+        ? ovr : "https://norvale.example/apk/";
+    public static string ManifestUrl => Base + "norvale-jalrerel.json";
+    public static string AppManifestUrl => Base + "norvale-dc2inventory.json";
 
     public static readonly TimeSpan Interval = TimeSpan.FromDays(1);
 
@@ -130,7 +136,7 @@ public static class AppUpdateCache
     {
         try
         {
-            using var resp = await http.GetAsync("https://norvale.example/apk/norvale-dc2inventory.json", ct);
+            using var resp = await http.GetAsync(UpdateChecker.AppManifestUrl, ct);
             if (!resp.IsSuccessStatusCode) return;
             var body = await resp.Content.ReadAsStringAsync(ct);
             var info = UpdateChecker.ParseApp(body);

@@ -101,7 +101,7 @@ public sealed class MainForm : Form
                 (upd is null || Ver.Cmp(directUpdate.Version, upd.Version) > 0)) upd = directUpdate;
             // The winner is returned only if it is newer than the running version, so an equal or
             // older offer yields null and hides every notice.
-            return upd is not null && upd.IsNewerThan(Version.Current) ? upd : null;
+            return upd is not null && upd.IsNewerThan(ConnectorEngine.Version) ? upd : null;
         }
     }
 
@@ -317,7 +317,7 @@ public sealed class MainForm : Form
         // Reads PendingUpdate when clicked, and uses a warning icon when the update is a fix or
         // mandatory.
         row.Controls.Add(Ui.Btn("Ver o que muda", false,
-            (_, _) => { var upd = PendingUpdate; if (upd != null) MessageBox.Show(UpdateNotice.Banner(upd, Version.Current), $"RalnoTor · {UpdateNotice.Title(upd)}",
+            (_, _) => { var upd = PendingUpdate; if (upd != null) MessageBox.Show(UpdateNotice.Banner(upd, ConnectorEngine.Version), $"RalnoTor · {UpdateNotice.Title(upd)}",
                 MessageBoxButtons.OK, upd.Fix || upd.Mandatory ? MessageBoxIcon.Warning : MessageBoxIcon.Information); }));
         // Stores the current pending version as hidden. A later, different version no longer
         // matches, so its banner shows again.
@@ -361,7 +361,7 @@ public sealed class MainForm : Form
             try { Profiles.Api.EnsureUserAgent(http); } catch { }
             // The result replaces the earlier one, null included, so a check that finds nothing
             // drops an older direct offer.
-            directUpdate = await UpdateChecker.CheckAsync(http, Version.Current);
+            directUpdate = await UpdateChecker.CheckAsync(http, ConnectorEngine.Version);
         }
         catch (Exception ex) { Log.Ui("Verificação de atualizações (interface): " + ex.Message); }
     }
@@ -382,7 +382,7 @@ public sealed class MainForm : Form
             bool urgent = upd.Fix || upd.Mandatory;
             updBanner.BackColor = urgent ? Ui.RiseBg : Ui.InfoBg;
             updText.ForeColor = urgent ? Ui.Rise : Ui.Navy;
-            updText.Text = (urgent ? "⚠  " : "ℹ  ") + UpdateNotice.Banner(upd, Version.Current);
+            updText.Text = (urgent ? "⚠  " : "ℹ  ") + UpdateNotice.Banner(upd, ConnectorEngine.Version);
             // A version hidden through "Lembrar mais tarde" keeps the banner collapsed while the
             // tray item stays available.
             bool hidden = hiddenUntilNextReminder == upd.Version;
@@ -395,7 +395,7 @@ public sealed class MainForm : Form
             var rs = UpdateReminderState.Load();
             // The decision uses this session's flag, the persisted last version and time, and the
             // current time, so the reminder repeats moderately across restarts.
-            if (UpdateNotice.ShouldRemind(upd, Version.Current, !remindedThisSession, rs.LastVersion, rs.LastShownUtc, DateTime.UtcNow))
+            if (UpdateNotice.ShouldRemind(upd, ConnectorEngine.Version, !remindedThisSession, rs.LastVersion, rs.LastShownUtc, DateTime.UtcNow))
             {
                 // The session flag blocks a second reminder in this run; clearing the hidden
                 // version and setting the height force the banner open even if it was hidden.
@@ -515,7 +515,7 @@ public sealed class MainForm : Form
         sideRepairBtn.Width = 198;
         sideRepairBtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
         side.Controls.Add(sideRepairBtn);      // escondido salvo quando o serviço não responde
-        var foot = Ui.L($"Versão {Version.Current}\nAjuda: ajuda@suporte.example", Ui.FS, Color.FromArgb(184, 199, 218));
+        var foot = Ui.L($"Versão {ConnectorEngine.Version}\nAjuda: ajuda@suporte.example", Ui.FS, Color.FromArgb(184, 199, 218));
         foot.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;                                             // sempre visível colado ao fundo,
         side.Resize += (_, _) => LayoutFoot();                                                             // nunca por baixo do limite da janela
         LayoutFoot();

@@ -10,7 +10,9 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using JalreRel.Core;
+#if !NETFRAMEWORK
 using Microsoft.Extensions.Hosting;
+#endif
 
 namespace JalreRel.App;
 
@@ -24,7 +26,11 @@ static class Program
         // Flags must match exactly and are case-sensitive. The service flags are tested first, so
         // they win over any maintenance flag given with them.
         if (args.Contains("--service") || args.Contains("--console"))
+#if NETFRAMEWORK
+            { Console.Error.WriteLine("O serviço corre na compilação net10.0 do RalnoTor."); return 2; }
+#else
             return RunService(args).GetAwaiter().GetResult();
+#endif
 
         // Only the update flag is matched by prefix and ignoring case, so a value can follow it,
         // as in "--apply-update=…".
@@ -41,6 +47,10 @@ static class Program
             return 0;
         }
 
+#if !NETFRAMEWORK
+        Console.Error.WriteLine("A janela corre na compilação net48 do RalnoTor (Mono). Aqui: --console, --service ou as opções do ajudante.");
+        return 2;
+#else
         // The guards are attached before any window setup, so failures during initialisation are
         // logged too.
         AttachUiGuards();
@@ -70,7 +80,7 @@ static class Program
             // Lembra o utilizador da sessão e concede acesso à pasta de dados. Best-effort.
             try { Paths.RememberCurrentUser(); Paths.GrantDataDirAccess(); } catch { }
 
-            Log.Ui("Interface iniciada · versão " + VersionInfo.Current);
+            Log.Ui("Interface iniciada · versão " + ConnectorEngine.Version);
             // The form receives the --wizard switch and the full argument list. The mutex stays
             // held until Run returns.
             Application.Run(new MainForm(args.Contains("--wizard"), args));
@@ -84,6 +94,7 @@ static class Program
         {
             mutex.Dispose();
         }
+#endif
     }
 
     /// <summary>
@@ -115,12 +126,13 @@ static class Program
         catch { /* o registo nunca pode ser o motivo da queda */ }
     }
 
+#if !NETFRAMEWORK
     static async Task<int> RunService(string[] args)
     {
         // O arranque é registado: um serviço que morre sem deixar uma linha no log é difícil de diagnosticar.
         try
         {
-            Log.Startup("Serviço a arrancar · versão " + VersionInfo.Current);
+            Log.Startup("Serviço a arrancar · versão " + ConnectorEngine.Version);
             Paths.RememberCurrentUser();
             var engine = new ConnectorEngine();
             // The port is settled before the host is built and before it is written to the log
@@ -128,9 +140,9 @@ static class Program
             engine.EnsureBindPort();
             var app = ConnectorServer.Build(engine, builder => builder.Host.UseWindowsService(o => o.ServiceName = ServiceName));
             engine.Start();
-            Log.Write("info", $"Serviço iniciado · versão {VersionInfo.Current} · porta {engine.Config.Port}");
+            Log.Write("info", $"Serviço iniciado · versão {ConnectorEngine.Version} · porta {engine.Config.Port}");
             await app.StartAsync();
-            Log.Startup($"Serviço iniciado · versão {VersionInfo.Current} · porta {engine.Config.Port} · HTTPS");
+            Log.Startup($"Serviço iniciado · versão {ConnectorEngine.Version} · porta {engine.Config.Port} · HTTPS");
             // Autocura do certificado TLS num processo NÃO interativo também (depois de o HTTPS subir),
             // sem depender da interface gráfica.
             try { await TlsSelfHeal.RunAsync(engine); }
@@ -149,6 +161,7 @@ static class Program
             throw; // o SCM regista a falha e a política de recuperação do serviço actua
         }
     }
+#endif
 }
 
 static class Firewall

@@ -95,7 +95,7 @@ public sealed class As400Profile : FileProfile
         // A failure to open is reported with only the first line of the driver message.
         try
         {
-            await using var cn = new OdbcConnection($"DSN={c.S("dsn")};UID={c.S("odbc_user")};PWD={c.Secret("odbc_password")}");
+            using var cn = new OdbcConnection($"DSN={c.S("dsn")};UID={c.S("odbc_user")};PWD={c.Secret("odbc_password")}");
             await cn.OpenAsync(ct);
             r.Step(true, "Ligação ODBC ao DSN " + c.S("dsn") + " OK");
         }
@@ -108,16 +108,16 @@ public sealed class As400Profile : FileProfile
         if (c.S("mode") != "ODBC") return await base.DeliverAsync(d, c, ct);
         Require(d, this);
         if (!OperatingSystem.IsWindows()) throw new FriendlyException("ODBC só disponível no Windows.", "");
-        await using var cn = new OdbcConnection($"DSN={c.S("dsn")};UID={c.S("odbc_user")};PWD={c.Secret("odbc_password")}");
+        using var cn = new OdbcConnection($"DSN={c.S("dsn")};UID={c.S("odbc_user")};PWD={c.Secret("odbc_password")}");
         await cn.OpenAsync(ct);
-        await using var tx = cn.BeginTransaction();
+        using var tx = cn.BeginTransaction();
         var map = c.Map(d.Type);
         int n = 0;
         // Every line becomes a row, zero quantities included, and n numbers the rows from 1.
         foreach (var l in d.Lines)
         {
             n++;
-            await using var cmd = new OdbcCommand(InsertSql(c, d.Type), cn, tx);
+            using var cmd = new OdbcCommand(InsertSql(c, d.Type), cn, tx);
             // ODBC binds ? markers by position, so values are added in the same map order that
             // InsertSql used for the column list.
             foreach (var m in map) cmd.Parameters.AddWithValue(m.Target, Mapper.Text(m, d, l, n));

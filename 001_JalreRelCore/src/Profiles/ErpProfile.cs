@@ -27,7 +27,9 @@ public sealed record SettingDef(
     string Default = "",
     string Help = "",
     string[]? Options = null,
-    bool Required = false)
+    bool Required = false,
+    bool optional = true,
+    bool Folder = false)
 {
     public string? LegacyDefault { get; init; }
 }

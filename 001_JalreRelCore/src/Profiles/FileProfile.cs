@@ -96,9 +96,9 @@ public abstract class FileProfile : ErpProfile {
         var delim = Delim(c);
         var dec = Dec(c);
         var sb = new StringBuilder();
-        // The header row is controlled by the saved setting, not by the Header property, and it is
-        // left out for any value other than 1.
-        if (c.S("header") == "1") {
+        // The header row is controlled by the saved setting, and it is left out for any value
+        // other than 1. Sem a definição no perfil (FileShim, Sage Retail), vale a propriedade Header.
+        if ((c.S("header") is { Length: > 0 } h ? h : Header ? "1" : "0") == "1") {
             // Column names go through the same escaping as the values, so both rows split into the
             // same columns. Every row ends in CRLF on any host platform.
             sb.Append(string.Join(delim, map.Select(m => Csv.Escape(m.Target, delim)))).Append("\r\n");
@@ -118,13 +118,13 @@ public abstract class FileProfile : ErpProfile {
         // so the number A/7 gives A_7 and cannot add a folder to the path. The type is inserted
         // unchanged.
         var safe = new string(d.Number.Select(ch => char.IsLetterOrDigit(ch) || ch == '-' ? ch : '_').ToArray());
-        // The date part uses yyyyMMdd_HHmmss and the extension comes from the extension setting,
-        // not from the Extension property. The same document always gets the same name, so a
-        // second delivery overwrites the first.
+        // The date part uses yyyyMMdd_HHmmss and the extension comes from the extension setting
+        // (sem ela no perfil, como no FileShim e no Sage Retail, vale a propriedade Extension).
+        // The same document always gets the same name, so a second delivery overwrites the first.
         return FilePattern.Replace("{type}", d.Type)
                  .Replace("{number}", safe)
                  .Replace("{date}", d.Date.ToString("yyyyMMdd_HHmmss"))
-               + "." + c.S("extension");
+               + "." + (c.S("extension") is { Length: > 0 } x ? x : Extension);
     }
 
     /// <summary>
@@ -161,8 +161,11 @@ public abstract class FileProfile : ErpProfile {
                                         : "Ficheiro de artigos não encontrado: " + artFile);
         }
         // The preview always uses a sample inventory, so it works before any real document exists.
-        r.Preview = Preview(Samples.Inventory(), c);
-        r.Step(true, "Formato do ficheiro válido (modo de prova: nada foi gravado no programa)");
+        // Um layout inválido (posições sobrepostas, campo que não cabe) fica como passo falhado.
+        try {
+            r.Preview = Preview(Samples.Inventory(), c);
+            r.Step(true, "Formato do ficheiro válido (modo de prova: nada foi gravado no programa)");
+        } catch (FriendlyException ex) { r.Step(false, ex.Message); r.Fix = ex.Fix; }
         // The fix text is filled only when the result isn't Ok and no fix was set yet. In this
         // method, the articles step is the only one left after the write probe that can report
         // false.

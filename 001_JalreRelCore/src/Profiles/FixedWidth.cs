@@ -9,7 +9,6 @@ namespace JalreRel.Core.Profiles;
 
 using System.Globalization;
 using System.Text;
-using JalreRel.Core.Validation;
 
 /// <summary>
 /// Campo de um layout de largura fixa: posição inicial (<b>indexada a 1</b>, como as tabelas dos manuais), comprimento,
@@ -52,7 +51,7 @@ public static class FixedWidth
                 // A FieldMap is built from the field's own name and source so that layout fields
                 // resolve through the same mapping code as mapped files.
                 var raw = Mapper.Raw(new FieldMap(f.Name, f.Source, ""), d, line, n, "");
-                if (f.Kind == FwKind.Alfa)
+                if (f.Kind == FwKind.Text)
                 {
                     // Numbers in text fields use the invariant culture with at most three
                     // decimals, e.g. 3.49 stays "3.49" and 24.0 becomes "24". Dates become
@@ -161,12 +160,12 @@ public static class FixedWidth
         var fields = defaults.ToList();
         // Entries are applied in order over the same list, so a field named twice ends with the
         // later entry's positions.
-        foreach (var part in spec.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in spec.Split(';').Select(x => x.Trim()).Where(x => x.Length > 0))
         {
             var eq = part.IndexOf('=');
             if (eq <= 0) throw Bad(part);
             var name = part[..eq].Trim();
-            var nums = part[(eq + 1)..].Split(',', StringSplitOptions.TrimEntries);
+            var nums = part[(eq + 1)..].Split(',').Select(x => x.Trim()).ToArray();
             // A missing number reads as 0, and anything that is not a non-negative integer is
             // rejected. A missing start or length then fails the check below.
             int num(int i)

@@ -27,6 +27,15 @@ public sealed class JasminProfile : ErpProfile
     public override string VerificationNote =>
         "Documentação oficial jasminsoftware.github.io: token client_credentials em identity.primaverabss.com, POST /billing/invoices e POST /materialsManagement/itemAdjustments. Implementado; validar com subscrição do cliente. Nota: Jasmin deixou de ser vendido a novos clientes (2025).";
     public override string[] SourcesUrls => new[] { "https://jasminsoftware.github.io/" };
+
+    /// <summary>
+    /// Hosts of the token service and of the API; the non-empty environment variables
+    /// DC2C_JASMIN_IDENTITY_BASE and DC2C_JASMIN_API_BASE override them.
+    /// </summary>
+    public string IdentityBase { get; init; } =
+        Environment.GetEnvironmentVariable("DC2C_JASMIN_IDENTITY_BASE") is { Length: > 0 } ovr ? ovr : "https://identity.primaverabss.com";
+    public string ApiBase { get; init; } =
+        Environment.GetEnvironmentVariable("DC2C_JASMIN_API_BASE") is { Length: > 0 } ovr ? ovr : "https://my.jasminsoftware.com/api";
     /// <summary>
     /// Only these two types are declared, and DeliverAsync treats every type other than "fatura" as
     /// a stock adjustment.
@@ -68,7 +77,7 @@ public sealed class JasminProfile : ErpProfile
     /// </summary>
     private async Task<string> Token(ProfileContext c, CancellationToken ct)
     {
-        var req = new HttpRequestMessage(HttpMethod.Post, "https://identity.primaverabss.com/connect/token")
+        var req = new HttpRequestMessage(HttpMethod.Post, IdentityBase + "/connect/token")
         {
             Content = Api.Form(new Dictionary<string, string>
             {
@@ -102,7 +111,7 @@ public sealed class JasminProfile : ErpProfile
         // request.
         Require(d, this);
         var token = await Token(c, ct);
-        var baseUrl = $"https://my.jasminsoftware.com/api/{c.S("tenant")}/{c.S("org")}";
+        var baseUrl = $"{ApiBase}/{c.S("tenant")}/{c.S("org")}";
         JsonObject body;
         string path;
         if (d.Type == "fatura")
@@ -168,7 +177,7 @@ public sealed class JasminProfile : ErpProfile
         {
             var token = await Token(c, ct);
             var req = new HttpRequestMessage(HttpMethod.Get,
-                $"https://my.jasminsoftware.com/api/{c.S("tenant")}/{c.S("org")}/{path}");
+                $"{ApiBase}/{c.S("tenant")}/{c.S("org")}/{path}");
             req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             var r = await Api.SendAsync(c.Http, req, "Jasmin", ct);
             // Accepts a bare array or an object that wraps it under data or items. Any other shape
@@ -206,7 +215,7 @@ public sealed class JasminProfile : ErpProfile
         {
             var token = await Token(c, ct);
             var req = new HttpRequestMessage(HttpMethod.Get,
-                $"https://my.jasminsoftware.com/api/{c.S("tenant")}/{c.S("org")}/materialsmanagement/warehouses");
+                $"{ApiBase}/{c.S("tenant")}/{c.S("org")}/materialsmanagement/warehouses");
             req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             var r = await Api.SendAsync(c.Http, req, "Jasmin", ct);
             var arr = r as JsonArray ?? (r as JsonObject)?["data"] as JsonArray ?? new JsonArray();

@@ -9,7 +9,6 @@
  */
 using System.Net.Http;
 using System.Text.Json.Nodes;
-using JalreRel.Core.Dc2;
 
 namespace JalreRel.Core.Profiles;
 
@@ -23,9 +22,11 @@ public sealed class MoloniProfile : ErpProfile
 {
     /// <summary>
     /// Root of every endpoint URL built by Token and Call; it is init-only, so it can only be
-    /// changed when the profile is constructed.
+    /// changed when the profile is constructed. A non-empty DC2C_MOLONI_BASE environment variable
+    /// overrides it.
     /// </summary>
-    public string Base { get; init; } = "https://api.moloni.pt/v1";
+    public string Base { get; init; } =
+        Environment.GetEnvironmentVariable("DC2C_MOLONI_BASE") is { Length: > 0 } ovr ? ovr : "https://api.moloni.pt/v1";
 
     public override string Id => "moloni";
     public override string Name => "Moloni";

@@ -52,8 +52,10 @@ public sealed class NetboProfile : ErpProfile
 
     public override string[] SourcesUrls => new[] { "netbo_pos_app/android/README.md (API NET-BO, app X64 Guias)" };
 
-    /// <summary>URL base do serviço de empresas NET-BO (descobre o servidor da empresa).</summary>
-    public string CompaniesBase { get; init; } = "https://companies.api.net-bo.com";
+    /// <summary>URL base do serviço de empresas NET-BO (descobre o servidor da empresa). A variável
+    /// de ambiente DC2C_NETBO_BASE, se preenchida, sobrepõe-se.</summary>
+    public string CompaniesBase { get; init; } =
+        Environment.GetEnvironmentVariable("DC2C_NETBO_BASE") is { Length: > 0 } ovr ? ovr : "https://companies.api.net-bo.com";
 
     /// <summary>
     /// These keys are the ones read back from the context: db, user and password are checked by

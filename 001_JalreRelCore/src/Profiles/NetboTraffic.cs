@@ -26,7 +26,7 @@ public static class NetboTraffic
     /// The pause sits in finally, so it follows failed and cancelled calls too. It ignores ct and
     /// its own errors, so Release always runs. A zero or negative pause is skipped.
     /// </summary>
-    public static async Task<T> RunAsync<T>(Func<Task<T>> op, bool write, CancellationToken ct)
+    public static async Task<T> RunAsync<T>(Func<Task<T>> op, bool highVolume, CancellationToken ct)
     {
         if (!PacingEnabled) return await op();
         await Gate.WaitAsync(ct);
@@ -36,7 +36,7 @@ public static class NetboTraffic
         }
         finally
         {
-            var pause = write ? AfterWrite : AfterRead;
+            var pause = highVolume ? AfterWrite : AfterRead;
             if (pause > TimeSpan.Zero)
             {
                 try { await Sleep(pause, CancellationToken.None); }

@@ -7,6 +7,7 @@
  * synchronized file catalog when the service throws a FriendlyException or returns no usable rows.
  */
 using System.Net.Http;
+using System.Net.Security;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -43,6 +44,14 @@ public sealed class SapB1Profile : ErpProfile
         new("password",     "Palavra-passe",                SettingKind.Secret, "", "Fica no Gestor de Credenciais do Windows."),
         new("warehouse",    "Armazém (WarehouseCode)",        SettingKind.Text,   "01", "",optional:false),
         new("accept_self_signed", "Aceitar certificado próprio do servidor SAP", SettingKind.Check, "1", "",optional:false),
+        // Ficheiros exportados: artigos e encomendas para os terminais, e a alternativa quando o Service Layer não lista.
+        new("articles_file",    "Ficheiro de artigos (CSV, opcional)",          SettingKind.File),
+        new("customers_file",   "Ficheiro de clientes (CSV, opcional)",         SettingKind.File),
+        new("suppliers_file",   "Ficheiro de fornecedores (CSV, opcional)",     SettingKind.File),
+        new("warehouses_file",  "Ficheiro de armazéns (CSV, opcional)",         SettingKind.File),
+        new("inventories_file", "Ficheiro de inventários abertos (CSV, opcional)", SettingKind.File),
+        new("orders_purchase_dir", "Pasta de encomendas a fornecedor (opcional)", SettingKind.Folder),
+        new("orders_sale_dir",  "Pasta de encomendas de cliente (opcional)",    SettingKind.Folder),
     };
 
     public override string Describe(string t) => t switch
@@ -144,6 +153,19 @@ public sealed class SapB1Profile : ErpProfile
     };
 
     /// <summary>
+    /// Com «Aceitar certificado próprio» ligado, os pedidos usam um cliente que aceita o
+    /// certificado autoassinado do servidor SAP (só esse erro de cadeia; o nome tem de bater certo).
+    /// </summary>
+    private static readonly HttpClient SelfSigned = new(new SocketsHttpHandler
+    {
+        UseCookies = false, // a sessão vai no cabeçalho Cookie de cada pedido
+        SslOptions = { RemoteCertificateValidationCallback = (_, cert, _, errors) => errors == SslPolicyErrors.None
+            || (errors == SslPolicyErrors.RemoteCertificateChainErrors && cert != null && cert.Subject == cert.Issuer) },
+    }) { Timeout = TimeSpan.FromSeconds(45) };
+
+    private static HttpClient Http(ProfileContext c) => c.Http;
+
+    /// <summary>
     /// Posts the company database, the user and the secret password to Login and returns the
     /// SessionId. A trailing slash on url is trimmed so the path is not doubled. A response without
     /// a SessionId raises a FriendlyException that tells the user to check the credentials.
@@ -159,7 +181,7 @@ public sealed class SapB1Profile : ErpProfile
                 ["Password"] = c.Secret("password"),
             }.ToJsonString(), Encoding.UTF8, "application/json"),
         };
-        var r = await Api.SendAsync(c.Http, req, "SAP Business One", ct);
+        var r = await Api.SendAsync(Http(c), req, "SAP Business One", ct);
         return r?["SessionId"]?.ToString() ?? throw new FriendlyException("O SAP não devolveu sessão.", "Confirme CompanyDB, utilizador e palavra-passe.");
     }
 
@@ -187,7 +209,7 @@ public sealed class SapB1Profile : ErpProfile
             Content = new StringContent(Body(d, c).ToJsonString(), Encoding.UTF8, "application/json"),
         };
         req.Headers.Add("Cookie", "B1SESSION=" + session);
-        var j = await Api.SendAsync(c.Http, req, "SAP Business One", ct);
+        var j = await Api.SendAsync(Http(c), req, "SAP Business One", ct);
         // The document number comes from DocNum, else from DocumentEntry, else stays empty, so a
         // post that returns neither still reports success.
         return new DeliveryResult { ErpNumber = j?["DocNum"]?.ToString() ?? j?["DocumentEntry"]?.ToString() ?? "", Message = "Criado no SAP Business One." };
@@ -213,7 +235,7 @@ public sealed class SapB1Profile : ErpProfile
             var session = await Login(c, ct);
             var req = new HttpRequestMessage(HttpMethod.Get, c.S("url").TrimEnd('/') + "/b1s/v1/BusinessPartners?$select=CardCode,CardName,FederalTaxID,CardType,Address&$filter=CardType eq '" + cardType + "'&$top=500");
             req.Headers.TryAddWithoutValidation("Cookie", "B1SESSION=" + session);
-            var page = await Api.SendAsync(c.Http, req, Name, ct);
+            var page = await Api.SendAsync(Http(c), req, Name, ct);
             // The response is read either as an object carrying a value array or as a bare array;
             // any other shape counts as empty.
             var arr = page is JsonObject o ? o["value"] as JsonArray : page as JsonArray;
@@ -240,7 +262,7 @@ public sealed class SapB1Profile : ErpProfile
             // Requests up to 200 warehouses, and the code doubles as the Id.
             var req = new HttpRequestMessage(HttpMethod.Get, c.S("url").TrimEnd('/') + "/b1s/v1/Warehouses?$select=WarehouseCode,WarehouseName&$top=200");
             req.Headers.TryAddWithoutValidation("Cookie", "B1SESSION=" + session);
-            var page = await Api.SendAsync(c.Http, req, Name, ct);
+            var page = await Api.SendAsync(Http(c), req, Name, ct);
             var arr = page is JsonObject o ? o["value"] as JsonArray : page as JsonArray;
             var list = (arr ?? new JsonArray()).Select(p => new WarehouseDto
             {
@@ -261,7 +283,7 @@ public sealed class SapB1Profile : ErpProfile
             // row is kept if it has either an entry id or a number.
             var req = new HttpRequestMessage(HttpMethod.Get, c.S("url").TrimEnd('/') + "/b1s/v1/InventoryCountings?$filter=DocumentStatus eq 'O'&$top=50");
             req.Headers.TryAddWithoutValidation("Cookie", "B1SESSION=" + session);
-            var page = await Api.SendAsync(c.Http, req, Name, ct);
+            var page = await Api.SendAsync(Http(c), req, Name, ct);
             var arr = page is JsonObject o ? o["value"] as JsonArray : page as JsonArray;
             var list = (arr ?? new JsonArray()).Select(p => new InventoryDto
             {

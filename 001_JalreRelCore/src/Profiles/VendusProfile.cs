@@ -8,8 +8,6 @@
  */
 using System.Text;
 using System.Text.Json.Nodes;
-using JalreRel.Core.Host;
-using JalreRel.Core.Models;
 
 namespace JalreRel.Core.Profiles;
 
@@ -20,9 +18,11 @@ public sealed class VendusProfile : ErpProfile
 {
     /// <summary>
     /// Request paths such as "/products/" are appended directly, so each path begins with a slash
-    /// and the base has none at its end.
+    /// and the base has none at its end. A non-empty DC2C_VENDUS_BASE environment variable overrides
+    /// it.
     /// </summary>
-    public string Base { get; init; } = "https://www.vendus.pt/ws/v1.1";
+    public string Base { get; init; } =
+        Environment.GetEnvironmentVariable("DC2C_VENDUS_BASE") is { Length: > 0 } ovr ? ovr : "https://www.vendus.pt/ws/v1.1";
     public override string Id => "vendus";
     public override string Name => "Vendus";
     public override string Subtitle => "Cloud · Cegid Vendus";

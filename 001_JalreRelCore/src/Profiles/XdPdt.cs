@@ -79,7 +79,7 @@ public static class XdPdt
     /// Ficheiro PDT por documento: cabeçalho opcional e uma linha por artigo,
     /// com as colunas do mapeamento.
     /// </summary>
-    public static string Render(Dc2Document d, ProfileContext c, XdLogicalProfile? lp)
+    public static string Render(Dc2Document d, ProfileContext c, XdLogicalProfile? lp = null)
     {
         var map = Map(c, d.Type);
         var del = Delim(c);
@@ -114,7 +114,7 @@ public static class XdPdt
     }
 
     /// <summary>Pasta do PERFIL XD; sem perfil, o «Pasta PDT» único do ecrã.</summary>
-    public static string ExportDir(ProfileContext c, XdLogicalProfile? lp)
+    public static string ExportDir(ProfileContext c, XdLogicalProfile? lp = null)
     {
         // The fallback order is the profile folder (trimmed), then the export_dir setting
         // (returned untrimmed), then a subfolder named after the profile id under the default
@@ -140,7 +140,7 @@ public static class XdPdt
         return st.Length == 0 ? "doc" : st;
     }
 
-    public static string BaseFileName(Dc2Document d, ProfileContext c, XdLogicalProfile? lp)
+    public static string BaseFileName(Dc2Document d, ProfileContext c, XdLogicalProfile? lp = null)
     {
         var ext = c.S("extension") == "csv" ? "csv" : "txt";
         // The profile id prefix is cut to 24 characters and the type to 12. The document number

@@ -5,7 +5,6 @@
  * the document against them with XdProfiles.Match, so a matched profile shapes both the file name
  * and its content. The settings list is the base file settings, reshaped for this import.
  */
-using JalreRel.Core.Validation;
 
 namespace JalreRel.Core.Profiles;
 
@@ -52,7 +51,7 @@ public sealed class XdPosProfile : FileProfile
             if (i >= 0)
                 list[i] = new SettingDef("export_dir", "Pasta onde o XD vai buscar os ficheiros PDT", SettingKind.Folder,
                     Path.Combine(Paths.DefaultExportDir, DefaultFolderName),
-                    "A mesma pasta indicada no XD em «Definir Documento PDT › Localização». Pode ser uma pasta partilhada na rede.", trusted: true);
+                    "A mesma pasta indicada no XD em «Definir Documento PDT › Localização». Pode ser uma pasta partilhada na rede.", Folder: true);
             // The shared settings are inserted right after the export folder. If export_dir was
             // not found, i is -1 and they go to the head of the list instead.
             list.InsertRange(i + 1, XdSettings.Common);

@@ -55,6 +55,14 @@ public sealed class XdSobaProfile : ErpProfile
             defs.Add(new SettingDef("export_dir", "Pasta para ficheiros PDT (fallback e modo ficheiro)", SettingKind.Folder,
                 System.IO.Path.Combine(Paths.DefaultExportDir, "xdsoba"),
                 "A mesma pasta indicada no XD em «Definir Documento PDT › Localização»."));
+            // Os catálogos deste perfil vêm dos ficheiros exportados pelo programa.
+            defs.Add(new SettingDef("articles_file", "Ficheiro de artigos (CSV, opcional)", SettingKind.File));
+            defs.Add(new SettingDef("customers_file", "Ficheiro de clientes (CSV, opcional)", SettingKind.File));
+            defs.Add(new SettingDef("suppliers_file", "Ficheiro de fornecedores (CSV, opcional)", SettingKind.File));
+            defs.Add(new SettingDef("warehouses_file", "Ficheiro de armazéns (CSV, opcional)", SettingKind.File));
+            defs.Add(new SettingDef("inventories_file", "Ficheiro de inventários abertos (CSV, opcional)", SettingKind.File));
+            defs.Add(new SettingDef("orders_purchase_dir", "Pasta de encomendas a fornecedor (opcional)", SettingKind.Folder));
+            defs.Add(new SettingDef("orders_sale_dir", "Pasta de encomendas de cliente (opcional)", SettingKind.Folder));
             defs.Add(new SettingDef("delimiter", "Separador", SettingKind.Select, ";", "", new[] { ";", ",", "TAB", "|" }));
             defs.Add(new SettingDef("decimal", "Separador decimal", SettingKind.Select, ",", "", new[] { ",", "." }));
             defs.Add(new SettingDef("encoding", "Codificação", SettingKind.Select, "Windows-1252", "", new[] { "UTF-8", "Windows-1252" }));
@@ -218,6 +226,8 @@ public static class XdSettings
             new[] { Count, Inventory }),
         new("soba_document_type", "XD Soba: tipo de documento (keyId ou descrição, opcional)", SettingKind.Text, "",
             "Vazio = procura pelo stockFlow (Count/Inventory) em GET /gateway/document-type."),
+        new("soba_document_type_id", "XD Soba: tipo de documento (id numérico, opcional)", SettingKind.Text, "",
+            "Se indicado (sem perfis XD), usa este id sem procurar em GET /gateway/document-type."),
         new("soba_serie_id", "XD Soba: série (serieId)", SettingKind.Text, "", "Número da série de documentos de stock no XD Soba."),
         new("soba_tax_id", "XD Soba: imposto das linhas (taxId)", SettingKind.Text, "", "Número do imposto exigido em cada linha pela API de stock."),
         new("soba_warehouse_id", "XD Soba: armazém (id), se o código não for numérico", SettingKind.Text, "", "Usado quando o armazém do documento não é um número de armazém do XD Soba."),
