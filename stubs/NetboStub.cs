@@ -23,7 +23,7 @@ public static class NetboStub
         app.Services.GetRequiredService<IOptions<KestrelServerOptions>>().Value.Listen(IPAddress.Loopback, httpPort);
         var server = $"http://127.0.0.1:{httpPort}/netbo";
         var st = new ApiStandIn("netbo", Demo);
-        var tokens = new Dictionary<string, (string Db, long User)>();
+        var tokens = new Dictionary<string, (string Db, string User)>();
         var g = st.Group(app);
 
         g.MapGet("/companies/detailed", (string company) => ApiStandIn.Json(new JsonObject
@@ -40,8 +40,8 @@ public static class NetboStub
                 : null);
             if (u is null) return ApiStandIn.Error(401, "Utilizador ou palavra-passe errados.");
             var token = Guid.NewGuid().ToString("N");
-            lock (tokens) tokens[token] = (db, (long)u["id"]!);
-            return ApiStandIn.Json(new JsonObject { ["api_token"] = token, ["user"] = new JsonObject { ["id"] = (long)u["id"]!, ["name"] = u["login"]?.ToString() } });
+            lock (tokens) tokens[token] = (db, u["id"]!.ToString());
+            return ApiStandIn.Json(new JsonObject { ["api_token"] = token, ["user"] = new JsonObject { ["id"] = u["id"]!.DeepClone(), ["name"] = u["login"]?.ToString() } });
         });
 
         // Os pedidos ao servidor da empresa levam o token (Bearer) e a empresa (db) da sessão.
@@ -57,23 +57,23 @@ public static class NetboStub
 
         api.MapGet("/products/list", () => st.Read(r => ApiStandIn.Json(ApiStandIn.List(r, "products"))));
         api.MapGet("/products/stocks", (long product_id) => st.Read(r => ApiStandIn.Json(new JsonArray(ApiStandIn.List(r, "stocks")
-            .Where(x => (long?)x?["product_id"] == product_id)
+            .Where(x => x?["product_id"]?.ToString() == product_id.ToString())
             .Select(x => (JsonNode)new JsonObject
             {
                 ["store_id"] = x!["store_id"]?.DeepClone(),
-                ["store_fo_id"] = Store(r, (long)x["store_id"]!)?["fo_id"]?.DeepClone(),
+                ["store_fo_id"] = Store(r, x["store_id"]?.ToString())?["fo_id"]?.DeepClone(),
                 ["curr_qtty"] = x["curr_qtty"]?.DeepClone()
             }).ToArray()))));
         api.MapGet("/stores/list", (HttpRequest req, string? bypass_auth) =>
         {
-            long user;
+            string user;
             lock (tokens) user = tokens[req.Headers.Authorization.ToString()[7..]].User;
             // Sem bypass_auth, só as lojas a que o utilizador tem acesso (todas, se não tiver lista).
             return st.Read(r =>
             {
-                var mine = (ApiStandIn.List(r, "users").FirstOrDefault(x => (long?)x?["id"] == user)?["stores"] as JsonArray)?.Select(x => (long)x!).ToList();
+                var mine = (ApiStandIn.List(r, "users").FirstOrDefault(x => x?["id"]?.ToString() == user)?["stores"] as JsonArray)?.Select(x => x!.ToString()).ToList();
                 return ApiStandIn.Json(new JsonArray(ApiStandIn.List(r, "stores")
-                    .Where(x => bypass_auth == "true" || mine is null || mine.Contains((long)x!["id"]!))
+                    .Where(x => bypass_auth == "true" || mine is null || mine.Contains(x!["id"]!.ToString()))
                     .Select(x => x!.DeepClone()).ToArray()));
             });
         });
@@ -112,7 +112,7 @@ public static class NetboStub
             return st.Do(r =>
             {
                 // Regras do documento: a recusa vem como erro sem cabeçalhos (resposta 200).
-                var store = Store(r, (long?)h["store_id"] ?? (long?)h["origin_store"] ?? 0);
+                var store = Store(r, (h["store_id"] ?? h["origin_store"])?.ToString());
                 if (store is null) return Refused("Loja inexistente.");
                 if (type is ("sales" or "transport_documents" or "orders") && !ApiStandIn.Has(r, "clients", "fo_id", h["client_fo_id"]?.ToString() ?? ""))
                     return Refused($"Cliente inexistente: {h["client_fo_id"]}.");
@@ -138,7 +138,7 @@ public static class NetboStub
             if (!Flag(m, "draft")) return ApiStandIn.Error(400, "O documento já não é um rascunho.");
             if (operation != "create") return ApiStandIn.Error(400, $"Operação desconhecida: {operation}.");
             var l = JsonNode.Parse(line) as JsonObject ?? new JsonObject();
-            var p = ApiStandIn.List(r, "products").FirstOrDefault(x => (long?)x?["id"] == (long?)l["article_id"]);
+            var p = ApiStandIn.List(r, "products").FirstOrDefault(x => x?["id"]?.ToString() == l["article_id"]?.ToString());
             if (p is null) return ApiStandIn.Error(400, $"Artigo inexistente: {l["article_id"]}.");
             if (ApiStandIn.Num(l["quantity"]) <= 0) return ApiStandIn.Error(400, "Quantidade inválida.");
             l["fo_id"] = p["fo_id"]?.DeepClone(); l["name"] = p["name"]?.DeepClone(); l["barcode"] = p["barcode"]?.DeepClone();
@@ -153,9 +153,9 @@ public static class NetboStub
     }
 
     static IResult Refused(string message) => ApiStandIn.Json(new JsonObject { ["error"] = true, ["message"] = message });
-    static JsonObject? Store(JsonObject r, long id) => ApiStandIn.List(r, "stores").FirstOrDefault(x => (long?)x?["id"] == id) as JsonObject;
+    static JsonObject? Store(JsonObject r, string? id) => ApiStandIn.List(r, "stores").FirstOrDefault(x => x?["id"]?.ToString() == id) as JsonObject;
     static JsonNode? Movement(JsonObject r, string type, long id) =>
-        ApiStandIn.List(r, "movements").FirstOrDefault(x => x?["type"]?.ToString() == type && (long?)x["id"] == id);
+        ApiStandIn.List(r, "movements").FirstOrDefault(x => x?["type"]?.ToString() == type && x["id"]?.ToString() == id.ToString());
     static bool Flag(JsonNode? n, string key) => n?[key]?.ToString() is "1" or "true" or "True";
     static JsonObject Head(JsonNode m)
     {

@@ -1,6 +1,5 @@
 // Compatibilidade net48: o que o .NET Framework 4.8 (e o Mono) não tem e o código partilhado usa.
 // Só é compilado para net48 (ver JalreRel.Core.csproj); no net10.0 valem as APIs do próprio .NET.
-using System.Data.Common;
 using System.Net;
 using System.Net.Security;
 
@@ -52,10 +51,5 @@ namespace JalreRel.Core
             if ((options & StringSplitOptions.RemoveEmptyEntries) != 0) parts = parts.Where(p => p.Length > 0);
             return parts.ToArray();
         }
-
-        // "await using" nos tipos ODBC: no .NET Framework não têm DisposeAsync.
-        public static ValueTask DisposeAsync(this DbConnection c) { c.Dispose(); return default; }
-        public static ValueTask DisposeAsync(this DbTransaction t) { t.Dispose(); return default; }
-        public static ValueTask DisposeAsync(this DbCommand c) { c.Dispose(); return default; }
     }
 }

@@ -53,7 +53,7 @@ public static class PortPicker
         {
             // Binding on all interfaces catches ports held on any address; the listener is closed
             // again at once.
-            using var l = new TcpListener(IPAddress.Any, port);
+            var l = new TcpListener(IPAddress.Any, port);
             l.Start();
             l.Stop();
             return true;

@@ -34,7 +34,7 @@ namespace JalreRel.App {
       if (http != null) return http;
       var c = ConnectorConfig.Load(Paths.Config);
       Paths.TryReadAdminToken(out var t, out var a);
-      if (a == TokenAccess.PermissionDenied) LastError = "sem permissão para admin.token";
+      if (a == TokenAccess.Denied) LastError = "sem permissão para admin.token";
       else if (a == TokenAccess.Missing) LastError = "admin.token em falta";
       http = new HttpClient(new HttpClientHandler {                       // endpoint SEMPRE loopback: TLS tem de ser dispensado
         ServerCertificateCustomValidationCallback = (req, _, _, _) => req.RequestUri?.IsLoopback == true }) { // (CA pessoal sem revogação)

@@ -87,7 +87,7 @@ public sealed class AdvancedPage : Page
                 // A label from the standard list maps back to its source id. Otherwise, a "Valor
                 // fixo: " label becomes "const:" plus the text after those 12 characters, and any
                 // other label becomes "empty".
-                var src = Sources.All.FirstOrDefault(s => s.Label == lbl).Id
+                var src = Sources.All.FirstOrDefault(s => s.Label == lbl).Key
                           ?? (lbl.StartsWith("Valor fixo: ") ? "const:" + lbl[12..] : "empty");
                 list.Add(new FieldMap(target, src, r.Cells[2].Value?.ToString() ?? ""));
             }

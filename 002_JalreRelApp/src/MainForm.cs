@@ -343,7 +343,7 @@ public sealed class MainForm : Form
     /// Verificação directa na origem, independente do serviço, para que o aviso de atualização
     /// apareça mesmo quando o serviço não responde ou está desactualizado.
     /// </summary>
-    public async Task CheckUpdatesDirect(bool force)
+    public async Task CheckUpdatesDirect(bool force = true)
     {
         try
         {
@@ -358,7 +358,7 @@ public sealed class MainForm : Form
             // toward the six hours.
             directCheckedUtc = DateTime.UtcNow;
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-            try { Profiles.Api.EnsureUserAgent(http); } catch { }
+            try { JalreRel.Core.Profiles.Api.EnsureUserAgent(http); } catch { }
             // The result replaces the earlier one, null included, so a check that finds nothing
             // drops an older direct offer.
             directUpdate = await UpdateChecker.CheckAsync(http, ConnectorEngine.Version);
@@ -588,7 +588,7 @@ public sealed class MainForm : Form
             {
                 // The banner text comes from the OS service state plus a diagnosis of the client's
                 // last error, with the licence treated as unknown.
-                var view = ServiceBanner.For(AdminClient.ServiceState(), licenced: false, detail: ServiceEnsure.DiagnoseUnreachable(Api.LastError));
+                var view = ServiceBanner.For(AdminClient.ServiceState(), apiOk: false, diagnoseReason: ServiceEnsure.DiagnoseUnreachable(Api.LastError));
                 bannerText.Text = view.Text;
                 bannerBtn.Text = view.Button;
                 topRepairBtn.Text = view.Button;

@@ -32,8 +32,8 @@ public static class Parts
     /// <summary>Etiqueta e cores do estado de um perfil.</summary>
     public static (string Text, Color Fg, Color Bg) VerBadge(ErpProfile p) => p.Verification switch
     {
-        Verification.Verified => ("Verificado", Ui.Ok, Ui.OkBg),
-        Verification.CheckWithVendor => ("A confirmar com o seu programa", Ui.Warn, Ui.WarnBg),
+        Verification.Verificado => ("Verificado", Ui.Ok, Ui.OkBg),
+        Verification.BestEffort => ("A confirmar com o seu programa", Ui.Warn, Ui.WarnBg),
         _ => ("Em desenvolvimento", Ui.Rise, Ui.RiseBg),
     };
 
@@ -330,7 +330,7 @@ public static class Parts
             {
                 col.Controls.Add(Ui.Box(DevNote, Ui.Rise, Ui.RiseBg, width, "⚠"));
             }
-            else if (p.Verification == Verification.CheckWithVendor)
+            else if (p.Verification == Verification.BestEffort)
                 col.Controls.Add(Ui.Box("Este perfil segue o formato de importação documentado pelo fabricante. Na primeira utilização confirme com «Testar» e um documento de ensaio.", Ui.Warn, Ui.WarnBg, width, "!"));
             if (p.Settings.Count == 0)
                 col.Controls.Add(Ui.L("Este programa não precisa de dados extra. Pode continuar.", Ui.F, Ui.Muted));
@@ -396,7 +396,7 @@ public static class Parts
                 Control input;
                 switch (s.Kind)
                 {
-                    case SettingKind.Choice:
+                    case SettingKind.Select:
                         var cb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Math.Min(420, width), Font = Ui.F };
                         // A null option list gives an empty drop-down.
                         cb.Items.AddRange(s.Options ?? Array.Empty<string>());
@@ -407,7 +407,7 @@ public static class Parts
                         if (cb.SelectedIndex < 0 && cb.Items.Count > 0) cb.SelectedIndex = 0;
                         input = cb;
                         break;
-                    case SettingKind.Bool:
+                    case SettingKind.Check:
                         // Only the exact texts 1 and true count as checked; Value writes the box
                         // back as 1 or 0, so a stored true becomes 1 after saving.
                         input = new CheckBox { Text = "Sim", Checked = cur == "1" || cur == "true", AutoSize = true, Font = Ui.F };
@@ -423,7 +423,7 @@ public static class Parts
                         input = new TextBox { UseSystemPasswordChar = true, Width = Math.Min(420, width), Font = Ui.F,
                             PlaceholderText = has ? "•••••••• (já guardada — escreva só para mudar)" : "" };
                         break;
-                    case SettingKind.Path or SettingKind.File:
+                    case SettingKind.Folder or SettingKind.File:
                         var line = Ui.Row();
                         line.WrapContents = false;
                         // The text box is 120 pixels narrower than other inputs to leave room for
@@ -435,7 +435,7 @@ public static class Parts
                         line.Controls.Add(tb);
                         line.Controls.Add(Ui.Btn("Procurar…", false, (_, _) =>
                         {
-                            if (kind == SettingKind.Path)
+                            if (kind == SettingKind.Folder)
                             {
                                 // Dialogs start from whatever is typed in the box and write the
                                 // chosen path back only when confirmed with OK.

@@ -18,7 +18,7 @@ namespace JalreRel.App;
 
 static class Program
 {
-    public const string ServiceName = "RalnoTor";
+    public const string ServiceName = ServiceRecovery.ServiceName;
 
     [STAThread]
     static int Main(string[] args)

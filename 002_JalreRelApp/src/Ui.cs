@@ -51,9 +51,9 @@ public static class Ui
     /// A null font or colour falls back to F and Ink, and the transparent background shows the
     /// parent's colour.
     /// </summary>
-    public static Label L(string t, Font? f = null, Color? c = null, bool auto = true) =>
-        new() { Text = t, Font = f ?? F, ForeColor = c ?? Ink, AutoSize = auto, BackColor = Color.Transparent,
-            Margin = new Padding(0, 2, 0, 2) };
+    public static Label L(string t, Font? f = null, Color? c = null, bool auto = true, bool wrap = false, bool bold = false) =>
+        new() { Text = t, Font = bold ? new Font(f ?? F, FontStyle.Bold) : f ?? F, ForeColor = c ?? Ink, AutoSize = auto, BackColor = Color.Transparent,
+            Margin = new Padding(0, 2, 0, 2), MaximumSize = wrap ? new Size(900, 0) : Size.Empty };
 
     /// <summary>
     /// A MaximumSize height of 0 caps only the width, so the auto-sized label wraps at width and
@@ -236,10 +236,10 @@ public abstract class Page : UserControl
     public virtual Task Reload() => Task.CompletedTask;
 
     /// <summary>
-    /// Being async void lets event handlers call it. An exception from f is logged and shown as a
+    /// Event handlers call it and drop the Task; HistoryPage awaits it. An exception from f is logged and shown as a
     /// toast with its message instead of escaping to the message loop.
     /// </summary>
-    protected async void Fire(Func<Task> f)
+    protected async Task Fire(Func<Task> f)
     {
         try
         {

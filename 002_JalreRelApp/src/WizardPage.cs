@@ -159,7 +159,7 @@ public sealed class WizardPage : Page
         {
             // Reported as not restartable, and the page then tries to append a notice instead of
             // closing.
-            Program.HandleUiException("Assistente.Reload", exception, restartable: false);
+            Program.HandleUiException("Assistente.Reload", exception, terminating: false);
             // The empty catch keeps a failure in showing the notice from escaping Reload.
             try { Add(Ui.Box("Ocorreu um problema no assistente, mas a janela permanece aberta. Pode continuar a preencher os dados ou abrir Diagnóstico.", Ui.Rise, Ui.RiseBg, W, "✕")); }
             catch { }

@@ -67,7 +67,8 @@ public sealed class FileProfilesTests : IDisposable
         var test = await e.TestAsync();
         Assert.Contains(test.Steps, s => s.Ok && s.Text.Contains(output));
         Assert.Equal(id != "as400", test.Ok);   // o as400 declara-se sempre «em desenvolvimento»
-        Assert.Matches("LUS15P6|5601234567890", e.Profile!.Preview(Samples.Of("fatura"), e.Context(demo: true)));
+        var preview = e.Profile!.Preview(Samples.Of("fatura"), e.Context(demo: true));
+        Assert.Matches("LUS15P6|5601234567890", preview);
 
         foreach (var (doc, file, text) in new[] { (Doc("fatura", "FT-1"), docFile, docText), (Doc("inventario", "INV-1"), invFile, invText) })
         {
@@ -77,6 +78,8 @@ public sealed class FileProfilesTests : IDisposable
             Assert.True(h.State == "delivered", h.Message);
             Assert.Contains(text, File.ReadAllText(Assert.Single(Directory.GetFiles(output, file))));
         }
+        // A primeira linha da pré-visualização é o nome que a entrega usa (mesma extensão).
+        Assert.EndsWith(Path.GetExtension(docFile), preview.Split(Environment.NewLine)[0]);
     }
 
     [Fact]

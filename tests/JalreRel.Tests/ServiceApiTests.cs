@@ -53,7 +53,7 @@ public class ServiceApiTests
     {
         await using var s = await TestService.StartAsync();
         var pda = await s.PairAsync();
-        var doc = new { id = "d-1", type = "entrada", number = "GR-1", lines = new[] { new { code = "A1", qty = 2 } } };
+        var doc = new { id = "d-1", type = "rececao", number = "GR-1", lines = new[] { new { code = "A1", qty = 2 } } };
         Assert.Equal(HttpStatusCode.Accepted, (await pda.PostAsJsonAsync("/api/v1/documents", doc)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await pda.PostAsJsonAsync("/api/v1/documents", doc)).StatusCode);
         // Sem programa escolhido o documento fica à espera, sem gastar tentativas.

@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using JalreRel.Core;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace JalreRel.Tests;

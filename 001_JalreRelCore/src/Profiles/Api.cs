@@ -100,7 +100,7 @@ public static class Api
                     new FriendlyException(msg ?? $"O {erp} não encontrou o recurso pedido.", "Confirme a empresa/servidor configurado."),
                 HttpStatusCode.PaymentRequired =>
                     new FriendlyException(msg ?? $"O {erp} recusou o documento (402).", "Veja a mensagem, corrija no programa (ex.: artigo inexistente) e use Reenviar."),
-                HttpStatusCode.TooManyRequests =>
+                (HttpStatusCode)429 => // TooManyRequests
                     new FriendlyException(DeliveryRetry.RateLimitMessage(erp), DeliveryRetry.RateLimitFix, true, null),
                 var c when (int)c >= 500 =>
                     new FriendlyException(msg ?? $"O {erp} está com problemas ({(int)c}).", "Tente mais tarde; o documento fica em fila.", true, null),

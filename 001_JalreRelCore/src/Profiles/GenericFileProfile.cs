@@ -72,6 +72,10 @@ public sealed class GenericFileProfile : FileProfile {
 
     protected override string Extension => "csv";
 
+    /// <summary>Em XML, JSON e TXT a extensão é a do formato, na entrega e na pré-visualização.</summary>
+    public override string FileName(Dc2Document d, ProfileContext c)
+        => c.S("format") is "XML" or "JSON" or "TXT" ? Path.ChangeExtension(base.FileName(d, c), c.S("format").ToLowerInvariant()) : base.FileName(d, c);
+
     public override async Task<DeliveryResult> DeliverAsync(Dc2Document d, ProfileContext c, CancellationToken ct = default) {
         var fmt = c.S("format");
         // CSV isn't in this list, so it goes through the base delivery with its error messages and

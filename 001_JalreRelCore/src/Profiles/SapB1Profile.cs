@@ -163,7 +163,7 @@ public sealed class SapB1Profile : ErpProfile
             || (errors == SslPolicyErrors.RemoteCertificateChainErrors && cert != null && cert.Subject == cert.Issuer) },
     }) { Timeout = TimeSpan.FromSeconds(45) };
 
-    private static HttpClient Http(ProfileContext c) => c.Http;
+    private static HttpClient Http(ProfileContext c) => c.S("accept_self_signed") is "1" or "true" ? SelfSigned : c.Http;
 
     /// <summary>
     /// Posts the company database, the user and the secret password to Login and returns the
