@@ -6,10 +6,13 @@
  * em POST /netbo/_seed, ver em GET /netbo/_state, limite de pedidos em «rateLimit»). Começa com
  * uma empresa de demonstração «demo» (utilizador admin/admin). O perfil fala em http simples com
  * servidores em loopback, por isso o servidor da empresa responde também num porto http
- * (STUBS_NETBO_HTTP_PORT, por omissão 9080), e é esse o endereço que o serviço de empresas devolve.
+ * (STUBS_NETBO_HTTP_PORT; por omissão um porto livre), e é esse o endereço que o serviço de empresas
+ * devolve.
  */
 using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Options;
 
@@ -19,9 +22,10 @@ public static class NetboStub
 {
     public static void Map(WebApplication app)
     {
-        var httpPort = int.TryParse(Environment.GetEnvironmentVariable("STUBS_NETBO_HTTP_PORT"), out var hp) ? hp : 9080;
+        var httpPort = int.TryParse(Environment.GetEnvironmentVariable("STUBS_NETBO_HTTP_PORT"), out var hp) ? hp : 0;
         app.Services.GetRequiredService<IOptions<KestrelServerOptions>>().Value.Listen(IPAddress.Loopback, httpPort);
-        var server = $"http://127.0.0.1:{httpPort}/netbo";
+        string Server() => app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!
+            .Addresses.First(a => a.StartsWith("http://")) + "/netbo";
         var st = new ApiStandIn("netbo", Demo);
         var tokens = new Dictionary<string, (string Db, string User)>();
         var g = st.Group(app);
@@ -29,7 +33,7 @@ public static class NetboStub
         g.MapGet("/companies/detailed", (string company) => ApiStandIn.Json(new JsonObject
         {
             ["name"] = company,
-            ["server"] = st.Read(r => r["company"]?.ToString()) == company ? new JsonObject { ["url"] = server } : null
+            ["server"] = st.Read(r => r["company"]?.ToString()) == company ? new JsonObject { ["url"] = Server() } : null
         }));
 
         g.MapPost("/v2/login", async (HttpRequest req, string db) =>

@@ -73,6 +73,7 @@ public static class UpdateChecker
             if (!ManifestSignature.Verify(info))
             {
                 LastRejected = $"{DateTime.Now:yyyy-MM-dd HH:mm} — versão {info.Version} recusada: o manifesto não tem uma assinatura Norvale válida.";
+                Log.Write("aviso", $"Atualização {info.Version} recusada: o manifesto não tem uma assinatura Norvale válida.");
                 return null;
             }
             return info;

@@ -223,8 +223,13 @@ public sealed class MainForm : Form
                     // Captura directa da janela (a Base já está renderizada)
                     using (var bmp = new Bitmap(ClientSize.Width, ClientSize.Height))
                     {
-                        // Only the client area is drawn, so the PNG has no window frame.
-                        DrawToBitmap(bmp, new Rectangle(0, 0, ClientSize.Width, ClientSize.Height));
+                        // Only the client area is drawn, so the PNG has no window frame. Under Mono
+                        // DrawToBitmap paints only the form's own background, so there the client area
+                        // is copied from the screen.
+                        if (Type.GetType("Mono.Runtime") != null)
+                            using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(PointToScreen(Point.Empty), Point.Empty, ClientSize);
+                        else
+                            DrawToBitmap(bmp, new Rectangle(0, 0, ClientSize.Width, ClientSize.Height));
                         bmp.Save(shot, ImageFormat.Png);
                     }
                     // The exit request comes before Application.Exit so that OnFormClosing treats

@@ -19,7 +19,7 @@ namespace JalreRel.Tests;
 
 public sealed class ApiProfilesNetboMoloniVendusJasminTests : IAsyncLifetime
 {
-    static readonly int Port = FreePort(), NetboHttpPort = FreePort();
+    static readonly int Port = FreePort();
     static readonly string Base = $"https://127.0.0.1:{Port}";
 
     // Os perfis de ProfileCatalog leem os endereços ao serem criados: apontam-se ao stand-in antes
@@ -32,7 +32,6 @@ public sealed class ApiProfilesNetboMoloniVendusJasminTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("DC2C_VENDUS_BASE", Base + "/vendus/ws/v1.1");
         Environment.SetEnvironmentVariable("DC2C_JASMIN_IDENTITY_BASE", Base + "/jasmin/identity");
         Environment.SetEnvironmentVariable("DC2C_JASMIN_API_BASE", Base + "/jasmin/api");
-        Environment.SetEnvironmentVariable("STUBS_NETBO_HTTP_PORT", NetboHttpPort.ToString());
     }
 
     readonly string dir = Path.Combine(Path.GetTempPath(), "jr-api-" + Guid.NewGuid().ToString("N"));

@@ -53,6 +53,7 @@ public sealed class TestService : IAsyncDisposable
     public static async Task<TestService> StartAsync(Action<ConnectorConfig>? configure = null, HttpClient? engineHttp = null)
     {
         var dir = NewDataDir(configure);
+        CatalogService.ResetForTests(); // o catálogo em memória é do processo, não do motor
         var e = new ConnectorEngine(http: engineHttp);
         e.EnsureBindPort();
         var app = ConnectorServer.Build(e);

@@ -55,10 +55,16 @@ public sealed class JasminProfile : ErpProfile
         new("client_secret", "Client Secret", SettingKind.Secret, "", "", null, true),
         new("serie", "Série das faturas", SettingKind.Text),
         new("warehouse", "Armazém", SettingKind.Text, "01"),
+        new("articles_file", "Ficheiro de artigos exportado pelo programa (opcional)", SettingKind.File, "",
+            "CSV com código, EAN, descrição, preço e stock. Os terminais atualizam os artigos a partir daqui."),
         new("customers_file", "Ficheiro de clientes (CSV, opcional)", SettingKind.File, "", "Se a API não listar clientes, exporte-os no programa e indique o ficheiro."),
         new("suppliers_file", "Ficheiro de fornecedores (CSV, opcional)", SettingKind.File),
         new("warehouses_file", "Ficheiro de armazéns (CSV, opcional)", SettingKind.File),
         new("inventories_file", "Ficheiro de inventários abertos (CSV, opcional)", SettingKind.File),
+        new("orders_purchase_dir", "Pasta de encomendas a fornecedor (opcional)", SettingKind.Folder, "",
+            "Um CSV por encomenda, para a Receção comparar o encomendado com o recebido."),
+        new("orders_sale_dir", "Pasta de encomendas de cliente (opcional)", SettingKind.Folder, "",
+            "Um CSV por encomenda, para o Picking e a Expedição conferirem por leitura."),
     };
 
     public override string Describe(string t) => t == "fatura"

@@ -60,7 +60,15 @@ public sealed class MoloniProfile : ErpProfile
         new("warehouse_id", "Armazém (opcional)", SettingKind.Text, "",
             "Onde encontrar: no Moloni, o identificador do armazém. Deixe vazio para o armazém por omissão.", null, false),
         new("document_set_id", "Série de documentos (opcional)", SettingKind.Text, "",
-            "Onde encontrar: no Moloni, a série de documentos. Deixe vazio para usar a primeira série.", null, false)
+            "Onde encontrar: no Moloni, a série de documentos. Deixe vazio para usar a primeira série.", null, false),
+        new("customers_file", "Ficheiro de clientes (CSV, opcional)", SettingKind.File, "",
+            "Se a API não listar clientes, exporte-os no programa e indique o ficheiro."),
+        new("suppliers_file", "Ficheiro de fornecedores (CSV, opcional)", SettingKind.File),
+        new("warehouses_file", "Ficheiro de armazéns (CSV, opcional)", SettingKind.File),
+        new("orders_purchase_dir", "Pasta de encomendas a fornecedor (opcional)", SettingKind.Folder, "",
+            "Um CSV por encomenda, para a Receção comparar o encomendado com o recebido."),
+        new("orders_sale_dir", "Pasta de encomendas de cliente (opcional)", SettingKind.Folder, "",
+            "Um CSV por encomenda, para o Picking e a Expedição conferirem por leitura.")
     };
 
     /// <summary>

@@ -74,7 +74,11 @@ public sealed class NetboProfile : ErpProfile
         new("client_fo_id", "Cliente por omissão nas guias (fo_id)", SettingKind.Text, "",
             "Usado quando o terminal não indica cliente.", null, false),
         new("export_dir", "Pasta para ficheiros de inventário/receção", SettingKind.Folder,
-            Path.Combine(Paths.DefaultExportDir, "netbo"), "", null, false)
+            Path.Combine(Paths.DefaultExportDir, "netbo"), "", null, false),
+        new("orders_purchase_dir", "Pasta de encomendas a fornecedor (opcional)", SettingKind.Folder, "",
+            "Um CSV por encomenda, para a Receção comparar o encomendado com o recebido."),
+        new("orders_sale_dir", "Pasta de encomendas de cliente (opcional)", SettingKind.Folder, "",
+            "Um CSV por encomenda, para o Picking e a Expedição conferirem por leitura.")
     };
 
     /// <summary>

@@ -48,7 +48,15 @@ public sealed class VendusProfile : ErpProfile
         new SettingDef("guide_type", "Tipo de guia", SettingKind.Select, "GT", "", new[]{"GT","GR"}),
         new SettingDef("invoice_type", "Tipo de fatura", SettingKind.Select, "FT", "", new[]{"FT","FR","FS"}),
         new SettingDef("tests", "Modo de testes do Vendus (documentos sem valor fiscal)", SettingKind.Check, "0"),
-        new SettingDef("export_dir", "Pasta para ficheiros de stock (inventário/receção)", SettingKind.Folder, Path.Combine(Paths.DefaultExportDir, "vendus"))
+        new SettingDef("export_dir", "Pasta para ficheiros de stock (inventário/receção)", SettingKind.Folder, Path.Combine(Paths.DefaultExportDir, "vendus")),
+        new SettingDef("customers_file", "Ficheiro de clientes (CSV, opcional)", SettingKind.File, "",
+            "Se a API não listar clientes, exporte-os no programa e indique o ficheiro."),
+        new SettingDef("suppliers_file", "Ficheiro de fornecedores (CSV, opcional)", SettingKind.File),
+        new SettingDef("warehouses_file", "Ficheiro de armazéns (CSV, opcional)", SettingKind.File),
+        new SettingDef("orders_purchase_dir", "Pasta de encomendas a fornecedor (opcional)", SettingKind.Folder, "",
+            "Um CSV por encomenda, para a Receção comparar o encomendado com o recebido."),
+        new SettingDef("orders_sale_dir", "Pasta de encomendas de cliente (opcional)", SettingKind.Folder, "",
+            "Um CSV por encomenda, para o Picking e a Expedição conferirem por leitura.")
     };
 
     /// <summary>

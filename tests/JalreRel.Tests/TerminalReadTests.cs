@@ -1,0 +1,51 @@
+/*
+ * What a terminal reads from the PC: articles (searched), orders and the catalog, from the files
+ * the generic profile's settings name; update routes when nothing is known.
+ */
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+
+namespace JalreRel.Tests;
+
+public class TerminalReadTests
+{
+    [Fact]
+    public async Task Without_a_profile_articles_answer_503()
+    {
+        await using var s = await TestService.StartAsync();
+        var pda = await s.PairAsync();
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await pda.GetAsync("/api/v1/articles")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await pda.GetAsync("/api/v1/updates/app")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await pda.GetAsync("/api/v1/updates/apk")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Articles_orders_and_catalog_come_from_the_profile_files()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "dc2c-files-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(Path.Combine(dir, "compras"));
+        File.WriteAllText(Path.Combine(dir, "artigos.csv"), "Codigo;EAN;Descricao;Preco;Stock\nA1;5601;Parafuso 6mm;0,10;40\nB2;5602;Porca 6mm;0,05;12\n");
+        File.WriteAllText(Path.Combine(dir, "compras", "EF-1.csv"), "ref;nome;nif;codigo;ean;descricao;qtd\nEF-1;Fornecedor X;500000000;A1;5601;Parafuso 6mm;10\n");
+        await using var s = await TestService.StartAsync(c =>
+        {
+            c.ProfileId = "generico";
+            c.Settings["articles_file"] = Path.Combine(dir, "artigos.csv");
+            c.Settings["orders_purchase_dir"] = Path.Combine(dir, "compras");
+        });
+        var pda = await s.PairAsync();
+        var found = await pda.GetFromJsonAsync<JsonObject>("/api/v1/articles?q=porca");
+        Assert.Equal("B2", found!["articles"]!.AsArray().Single()!["code"]!.ToString());
+        var orders = await pda.GetFromJsonAsync<JsonObject>("/api/v1/orders?kind=purchase");
+        Assert.Equal("EF-1", orders!["orders"]![0]!["number"]?.ToString() ?? orders["orders"]![0]!["reference"]!.ToString());
+        var sync = await (await pda.PostAsync("/api/v1/catalog/sync", null)).Content.ReadFromJsonAsync<JsonObject>();
+        var cat = await pda.GetFromJsonAsync<JsonObject>("/api/v1/catalog");
+        var rev = cat!["revision"]!.ToString();
+        Assert.Equal(2, cat["articles"]!.AsArray().Count);
+        var same = await pda.GetFromJsonAsync<JsonObject>("/api/v1/catalog?since=" + Uri.EscapeDataString(rev));
+        Assert.True(same!["unchanged"]!.GetValue<bool>());
+        var status = await pda.GetFromJsonAsync<JsonObject>("/api/v1/catalog/status");
+        Assert.Equal(rev, status!["revision"]!.ToString());
+        Assert.NotNull(sync);
+    }
+}
