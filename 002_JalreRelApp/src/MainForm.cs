@@ -574,7 +574,12 @@ public sealed class MainForm : Form
             // Draws the whole form at its outer size. The caller owns the returned bitmap, and any
             // drawing failure yields null instead of an exception.
             var bmp = new Bitmap(Width, Height);
-            DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+            // Under Mono DrawToBitmap paints only the form's own background: the window is copied
+            // from the screen instead.
+            if (Type.GetType("Mono.Runtime") != null)
+                using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(Location, Point.Empty, Size);
+            else
+                DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
             return bmp;
         }
         catch { return null; }
