@@ -116,8 +116,11 @@ public static class AppUpdateCache
     public static string Dir => Path.Combine(Paths.DataDir, "Atualizacoes");
     public static string ManifestPath => Path.Combine(Dir, "norvale-dc2inventory.json");
 
+    /// <summary>Reads the cache of the current data folder; what another folder left in memory goes.</summary>
     public static void LoadFromDisk()
     {
+        Current = null;
+        ApkPath = null;
         try
         {
             if (File.Exists(ManifestPath)) Current = UpdateChecker.ParseApp(File.ReadAllText(ManifestPath));

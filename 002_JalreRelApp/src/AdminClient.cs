@@ -132,7 +132,7 @@ namespace JalreRel.App {
     // `restart` pede reparação em vez de arranque simples. Espera até 3 minutos pelo auxiliar.
     public static bool StartService(bool restart = false) {
       try {
-        var exe = Environment.ProcessPath ?? WinForms.ExecutablePath;
+        var exe = WinForms.ExecutablePath;
         var args = ServiceProcessPolicy.HelperArguments(restart);
         Log.Ui($"A pedir {(restart ? "reparação" : "arranque")} do serviço no auxiliar «{args}». "
              + "A janela permanece aberta.");

@@ -143,7 +143,6 @@ static class ServiceEnsure
             StopService();
             Sc("start " + Svc);
             var h = Wait(StatusProbe, ServiceHealth.DefaultTimeout);
-            Log.Startup($"Vigia: {why}, reiniciado · {(h.Ok ? "responde" : "não responde: " + h.Detail)}");
             action = h.Ok ? WatchdogAction.Healthy : WatchdogAction.Unhealthy;
             reason = h.Ok ? why + ", reiniciado" : why + ", não respondeu depois de reiniciar: " + h.Detail;
         }
@@ -169,7 +168,10 @@ static class ServiceEnsure
                     st.LastAlertUtc = DateTime.UtcNow;
         }
         SaveState(st);
-        Say(quiet, $"Vigia: {action}{(reason != "" ? " · " + reason : "")}");
+        // Corre a cada minuto: um serviço saudável sem nada feito não enche os registos.
+        if (action == WatchdogAction.Healthy && reason == "") { if (!quiet) Console.WriteLine("Vigia: serviço a responder."); }
+        else Say(quiet, "Vigia: " + (action == WatchdogAction.WaitBoot ? "o Windows acabou de arrancar; verifica-se no próximo minuto"
+            : (action == WatchdogAction.Healthy ? "serviço a responder · " : "FALHA · ") + reason));
         return action == WatchdogAction.Unhealthy ? 1 : 0;
     }
 
@@ -285,7 +287,8 @@ static class ServiceEnsure
             var output = ServiceQuery.ReadConsole(p.StandardOutput.BaseStream, p.StandardError.BaseStream);
             p.WaitForExit(30_000);
             var code = p.HasExited ? p.ExitCode : -1;
-            Log.Write(code == 0 ? "info" : "aviso", $"{tool} {args} → {code} {output.Trim().Replace(Environment.NewLine, " ")}");
+            if (code != 0 || !args.StartsWith("query ", StringComparison.Ordinal))
+                Log.Write(code == 0 ? "info" : "aviso", $"{tool} {args} → {code} {output.Trim().Replace(Environment.NewLine, " ")}");
             return (code, output);
         }
         catch (Exception ex)

@@ -64,7 +64,7 @@ public static class UpdateUi
 
             // O ficheiro da instalação está em uso por esta instância; copiar o executável
             // para a TEMP e iniciar essa cópia, que aplica a atualização depois de esta terminar.
-            var source = Environment.ProcessPath ?? Application.ExecutablePath;
+            var source = Application.ExecutablePath;
             var runner = Path.Combine(Path.GetTempPath(), "RalnoTor_UpdateHost.exe");
             // Overwriting replaces a copy left behind by an earlier run.
             File.Copy(source, runner, true);

@@ -67,17 +67,26 @@ public class DocumentFlowTests
     {
         await using var s = await Generic(c => c.AutoDeliver = false);
         var cfg = s.Engine.Config;
-        cfg.WatchInbox = true;
-        s.Engine.SaveConfig(cfg);
         Directory.CreateDirectory(cfg.EffectiveInbox);
-        File.WriteAllText(Path.Combine(cfg.EffectiveInbox, "ok.json"), "{\"id\":\"in1\",\"type\":\"rececao\",\"number\":\"X\",\"lines\":[]}");
-        File.WriteAllText(Path.Combine(cfg.EffectiveInbox, "bad.json"), "not json");
-        await Task.Delay(2200); // ficheiros com menos de 2 s ainda se estão a escrever
+        foreach (var (name, text) in new[] { ("ok.json", "{\"id\":\"in1\",\"type\":\"rececao\",\"number\":\"X\",\"lines\":[]}"), ("bad.json", "not json") })
+        {
+            var f = Path.Combine(cfg.EffectiveInbox, name);
+            File.WriteAllText(f, text);
+            File.SetLastWriteTime(f, DateTime.Now.AddMinutes(-1)); // ficheiros com menos de 2 s ainda se estão a escrever
+        }
+        cfg.WatchInbox = true; // sem vigia: só a rota conta o que recebe
         var r = await s.Http.PostAsync(s.Base + "/admin/scan-inbox", null);
         Assert.Equal(1, (await r.Content.ReadFromJsonAsync<JsonObject>())!["n"]!.GetValue<int>());
         Assert.True(File.Exists(Path.Combine(cfg.EffectiveInbox, "Processados", "ok.json")));
         Assert.True(File.Exists(Path.Combine(cfg.EffectiveInbox, "Erros", "bad.json")));
         Assert.Equal("pasta", s.Engine.History.Get("in1")!.Source);
+        // Com a vigia ligada, um ficheiro largado na pasta entra sozinho.
+        s.Engine.SaveConfig(cfg);
+        var tmp = Path.GetTempFileName();
+        File.WriteAllText(tmp, "{\"id\":\"in2\",\"type\":\"rececao\",\"number\":\"Y\",\"lines\":[]}");
+        File.SetLastWriteTime(tmp, DateTime.Now.AddMinutes(-1));
+        File.Move(tmp, Path.Combine(cfg.EffectiveInbox, "w.json"));
+        await TestService.Until(() => s.Engine.History.Get("in2") != null);
     }
 
     [Fact]

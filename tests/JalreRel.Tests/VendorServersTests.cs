@@ -1,12 +1,13 @@
 /*
  * The vendor's four servers (licence, reports, payment, updates) against the stand-ins in stubs/,
  * through the connector's own classes and the settings a run uses: DC2C_LICENCE_BASE,
- * DC2C_PAY_BASE's base and DC2C_UPDATE_BASE. The stand-ins serve HTTPS; the run must trust their
- * certificate through configuration: STUBS_DATA=<folder> and SSL_CERT_FILE=<folder>/stubs-cert.pem
- * set before the test process starts (the PEM may not exist yet: the stand-in writes it).
+ * DC2C_PAY_BASE's base and DC2C_UPDATE_BASE. The stand-ins serve HTTPS with their own certificate:
+ * a run of the product trusts it through SSL_CERT_FILE; here only the test's client trusts it (by
+ * thumbprint), and the product's code is handed that client.
  */
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using JalreRel.Core;
 using Microsoft.AspNetCore.Builder;
@@ -17,7 +18,7 @@ namespace JalreRel.Tests;
 public sealed class VendorServersTests : IDisposable
 {
     readonly string data = Path.Combine(Path.GetTempPath(), "jalrerel-vendor-" + Guid.NewGuid().ToString("N")[..8]);
-    readonly string stubsData = Environment.GetEnvironmentVariable("STUBS_DATA") is { Length: > 0 } d ? d : Path.Combine(AppContext.BaseDirectory, "stubs-data");
+    string stubsData => Path.Combine(data, "stubs");
     readonly int port = FreePort();
     readonly Dictionary<string, string?> saved = new();
     WebApplication? stubs;
@@ -51,13 +52,13 @@ public sealed class VendorServersTests : IDisposable
     {
         stubs = Stubs.Host.Build(port, stubsData);
         await stubs.StartAsync();
-        // The trust is the run's configuration, not the code's: say so plainly when it is missing.
-        using var h = new HttpClient();
-        try { await h.GetAsync($"https://127.0.0.1:{port}/norvale/apk/norvale-dc2inventory.json"); }
-        catch (HttpRequestException ex)
-        {
-            Assert.Fail($"O certificado dos stand-ins não é de confiança ({ex.GetBaseException().Message}). Corra com STUBS_DATA={stubsData} e SSL_CERT_FILE={Path.Combine(stubsData, "stubs-cert.pem")}.");
-        }
+    }
+
+    /// <summary>A client that trusts the stand-ins' certificate only (the same one across restarts).</summary>
+    HttpClient Http()
+    {
+        var cert = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(stubsData, "stubs-cert.pem")));
+        return new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c?.Thumbprint == cert.Thumbprint });
     }
 
     async Task StopStubs()
@@ -73,6 +74,7 @@ public sealed class VendorServersTests : IDisposable
         StopStubs().GetAwaiter().GetResult();
         foreach (var (k, v) in saved) Environment.SetEnvironmentVariable(k, v);
         try { Directory.Delete(data, true); } catch { }
+        AppUpdateCache.LoadFromDisk(); // the process-wide cache follows DC2C_DATA again
     }
 
     [Fact]
@@ -80,7 +82,7 @@ public sealed class VendorServersTests : IDisposable
     {
         await StartStubs();
         // Built as the engine builds it when no endpoint is given: the address comes from the setting.
-        var lic = new LicenceService();
+        var lic = new LicenceService(Http());
         var st = await lic.CheckAsync(Brand.Version);
         Assert.Equal("teste", st.State);
         Assert.True(st.Trial);
@@ -109,7 +111,7 @@ public sealed class VendorServersTests : IDisposable
 
         // Up: sent at once, kept by the stand-in with a number.
         await StartStubs();
-        var svc = new ReportService(new HttpClient());
+        var svc = new ReportService(Http());
         var r1 = new ReportRequest { Type = "Erro", Message = "O terminal não envia a contagem.", Attachments = [shot] };
         var res1 = await svc.SendAsync(r1, machine);
         Assert.True(res1.Sent, res1.Message);
@@ -118,7 +120,7 @@ public sealed class VendorServersTests : IDisposable
 
         // Down: queued locally ("Q-…"), counted, and the mailto fallback is there.
         await StopStubs();
-        svc = new ReportService(new HttpClient());
+        svc = new ReportService(Http());
         var r2 = new ReportRequest { Type = "Erro", Message = "Sem ligação ao servidor de reports.", Attachments = [shot] };
         var res2 = await svc.SendAsync(r2, machine);
         Assert.False(res2.Sent);
@@ -128,7 +130,7 @@ public sealed class VendorServersTests : IDisposable
 
         // Up again: the next flush sends it and empties the queue.
         await StartStubs();
-        svc = new ReportService(new HttpClient());
+        svc = new ReportService(Http());
         Assert.Equal(1, await svc.FlushAsync(default, machine));
         Assert.Equal(0, svc.QueuedCount);
         var folder = Directory.GetDirectories(Path.Combine(stubsData, "vendor-reports"))
@@ -153,7 +155,7 @@ public sealed class VendorServersTests : IDisposable
     public async Task Payment_stand_in_answers_unpaid()
     {
         await StartStubs();
-        var pay = new LicencePaymentClient(new HttpClient(), "jalrerel", "PC-0123456789ABCDEF", PayBase);
+        var pay = new LicencePaymentClient(Http(), "jalrerel", "PC-0123456789ABCDEF", PayBase);
 
         var o = await pay.OptionsAsync();
         Assert.True(o.Enabled);
@@ -177,7 +179,7 @@ public sealed class VendorServersTests : IDisposable
         var card = await pay.StartAsync("anual", "ccard", "123456789", "Loja Teste", "loja@example.com");
         Assert.Equal("pending", card.Status);
         Assert.StartsWith($"https://127.0.0.1:{port}/", card.PaymentUrl);
-        using (var h = new HttpClient())
+        using (var h = Http())
             Assert.Contains(card.OrderId, await h.GetStringAsync(card.PaymentUrl));
 
         // The status stays pending, so the order is kept to be restored later.
@@ -195,7 +197,7 @@ public sealed class VendorServersTests : IDisposable
     public async Task Update_stand_in_manifest_is_refused_and_the_apk_is_cached()
     {
         await StartStubs();
-        using var http = new HttpClient();
+        using var http = Http();
 
         // The connector manifest cannot carry the vendor's signature: no update, and the refusal is recorded.
         Assert.Null(await UpdateChecker.CheckAsync(http, Brand.Version));
@@ -206,7 +208,7 @@ public sealed class VendorServersTests : IDisposable
         Assert.Equal(Stubs.VendorUpdates.ApkVersionCode, AppUpdateCache.Current?.VersionCode);
         Assert.True(AppUpdateCache.Current!.IsNewerThan(100));
         Assert.NotNull(AppUpdateCache.ApkPath);
-        Assert.StartsWith(data, AppUpdateCache.ApkPath);
+        Assert.Equal(AppUpdateCache.Dir, Path.GetDirectoryName(AppUpdateCache.ApkPath));
         Assert.Equal(File.ReadAllBytes(Stubs.VendorUpdates.ApkPath), File.ReadAllBytes(AppUpdateCache.ApkPath!));
         Assert.True(UpdateChecker.VerifySha256(AppUpdateCache.ApkPath!, AppUpdateCache.Current.Sha256));
     }

@@ -85,7 +85,7 @@ public static class Api
             var t = body.TrimStart();
             // Only bodies that look like JSON are parsed, and a parse failure leaves j null; a
             // successful call can therefore return null for an empty or non-JSON body.
-            if (t.StartsWith("{") || t.StartsWith("[")) try { j = JsonNode.Parse(body); } catch { }
+            if (t.StartsWith("{") || t.StartsWith("[") || t.StartsWith("\"")) try { j = JsonNode.Parse(body); } catch { }
             if (resp.IsSuccessStatusCode) return j;
             var msg = ErrorText(j);
             // A last 429 still reaching this point means the retries ran out. 401/403 ignore the
