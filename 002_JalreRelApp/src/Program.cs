@@ -67,6 +67,12 @@ static class Program
         // The "Global\\" prefix makes the mutex visible to every session on the machine. When
         // created is false, another process already owns it.
         var mutex = new Mutex(true, "Global\\RalnoTorUI", out var created);
+        // Sob Mono o mutex com nome não passa entre processos: um bloqueio (fcntl) no ficheiro
+        // ui.lock da pasta de dados faz o mesmo papel.
+        FileStream? uiLock = null;
+        if (created && Type.GetType("Mono.Runtime") != null)
+            try { uiLock = new FileStream(Path.Combine(Paths.DataDir, "ui.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite); uiLock.Lock(0, 1); }
+            catch (IOException) { created = false; }
         try
         {
             if (!created)
@@ -93,6 +99,7 @@ static class Program
         finally
         {
             mutex.Dispose();
+            uiLock?.Dispose();
         }
 #endif
     }
