@@ -12,10 +12,6 @@ public sealed record DiscardOutcome(bool Ok, string Id, string Reason);
 /// <summary>Estados de Delivery.State: queued|accepted|delivering|delivered|error|discarded.</summary>
 public static class DeliveryState
 {
-    public const string Queued = "queued";
-    public const string Accepted = "accepted";
-    public const string Delivering = "delivering";
-    public const string Delivered = "delivered";
     public const string Error = "error";
     public const string Discarded = "discarded";
 }
