@@ -17,7 +17,7 @@ public sealed class ContactInfo
     public string InstalledBy { get; set; } = "";
 
     [JsonIgnore] public bool HasEmail => IsValidEmail(Email);
-    [JsonIgnore] private string path = "";
+    private string path = "";
 
     private static string DefaultPath => Path.Combine(Paths.DataDir, "contacto.json");
 
