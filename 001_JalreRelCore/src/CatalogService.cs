@@ -1,7 +1,8 @@
 /*
  * Builds one catalog snapshot from the active billing profile, writes it as JSON to a shared file
  * and keeps the same object in memory as Current. RefreshAsync lets only one sync run at a time
- * and, unless forced, returns the in-memory snapshot while it is younger than MinRefreshInterval.
+ * and, unless forced, returns the in-memory snapshot of the active profile while it is younger than
+ * MinRefreshInterval.
  * RefreshLocked asks the profile for each list in turn, and Fill turns every result or exception
  * into a per-list status, so one failing list never aborts the others. Save replaces the file and
  * Current together under a lock, and Rev hashes the data so IfNewer can tell a terminal whether
@@ -99,8 +100,8 @@ public static class CatalogService
         await RefreshLock.WaitAsync(ct);
         try
         {
-            // Cache entre refreshes (só com force == false).
-            if (!force && Current is { } cached && DateTimeOffset.Now - cached.SyncedAt < MinRefreshInterval)
+            // Cache entre refreshes (só com force == false), só do perfil activo.
+            if (!force && Current is { } cached && cached.ProfileId == (e.Profile?.Id ?? "") && DateTimeOffset.Now - cached.SyncedAt < MinRefreshInterval)
                 return cached;
             // The semaphore is released in finally, so a thrown or cancelled refresh never blocks
             // later callers.

@@ -363,7 +363,8 @@ public static class ConnectorServer
             if (p == null) return Results.NotFound();
             // format defaults to csv. diff defaults to the PdfIncludeDiff setting when the query
             // omits it.
-            var f = StandaloneExport.Build(p, e.Profile!, e.Context(), format ?? "csv", diff ?? e.Config.PdfIncludeDiff);
+            var ctx = e.Context();
+            var f = StandaloneExport.Build(p, ctx.Profile, ctx, format ?? "csv", diff ?? e.Config.PdfIncludeDiff);
             return Results.File(f.Bytes, f.ContentType, f.FileName);
         });
         admin.MapPost("/resend/{id}", (string id) =>
@@ -453,7 +454,6 @@ public static class ConnectorServer
             // Each request gets its own folder: 8 hex characters from a new Guid. Concurrent
             // reports therefore don't mix attachments.
             var tmpDir = Path.Combine(Paths.DataDir, "reports", "_tmp_" + Guid.NewGuid().ToString("N")[..8]);
-            Directory.CreateDirectory(tmpDir);
 
             // type defaults to "Erro". InstalledBy keeps only "cliente", "parceiro" or "agente"
             // and becomes "" for anything else.
@@ -474,6 +474,8 @@ public static class ConnectorServer
             if (req.Contact != "" && !ContactInfo.IsValidEmail(req.Contact)
                                   && !System.Text.RegularExpressions.Regex.IsMatch(req.Contact, @"^\+?[0-9 ]{9,20}$"))
                 return Results.Json(new { sent = false, number = "", message = "O email de contacto não é válido.", mailto = "" }, J, statusCode: 400);
+            // A pasta só é criada depois da validação: um relatório recusado não fica em fila.
+            Directory.CreateDirectory(tmpDir);
 
             // Lembrar o contacto (só email válido); uma falha ao gravar não impede o envio.
             if (body?["saveContact"]?.GetValue<bool>() == true && ContactInfo.IsValidEmail(req.Contact))

@@ -36,6 +36,10 @@ public class AdminRouteTests
         var bad = await s.Http.PostAsJsonAsync(s.Base + "/admin/contact", new { name = "Ana", email = "ana@" });
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
         Assert.Equal("O email de contacto não é válido.", (await bad.Content.ReadFromJsonAsync<JsonObject>())!["message"]!.ToString());
+        // Um relatório recusado pelo contacto não fica em fila.
+        var report = await s.Http.PostAsJsonAsync(s.Base + "/admin/report", new { message = "Teste", contact = "ana@@exemplo" });
+        Assert.Equal(HttpStatusCode.BadRequest, report.StatusCode);
+        Assert.Equal(0, (await s.Http.GetFromJsonAsync<JsonObject>(s.Base + "/admin/status"))!["reportsQueued"]!.GetValue<int>());
         await s.Http.PostAsJsonAsync(s.Base + "/admin/contact", new { name = "  Ana   Silva ", email = "ana@loja.pt", installedBy = "outro" });
         var c = await s.Http.GetFromJsonAsync<JsonObject>(s.Base + "/admin/contact");
         Assert.Equal(("Ana Silva", "ana@loja.pt", ""), (c!["name"]!.ToString(), c["email"]!.ToString(), c["installedBy"]!.ToString()));

@@ -119,7 +119,8 @@ public class DocumentFlowTests
     [Fact]
     public async Task Export_gives_csv_txt_and_pdf_with_optional_difference()
     {
-        await using var s = await Generic(c => c.AutoDeliver = false);
+        // Sem programa escolhido: a exportação usa o perfil genérico.
+        await using var s = await TestService.StartAsync(c => c.AutoDeliver = false);
         var pda = await s.PairAsync();
         await pda.PostAsJsonAsync("/api/v1/documents", Doc("x1", "inventario", "INV-7", 3));
         var csv = await s.Http.GetAsync(s.Base + "/admin/export/x1?format=csv");

@@ -76,7 +76,10 @@ public sealed class FileProfilesTests : IDisposable
             await e.DeliverOne(doc.Id);
             var h = e.History.Get(doc.Id)!;
             Assert.True(h.State == "delivered", h.Message);
-            Assert.Contains(text, File.ReadAllText(Assert.Single(Directory.GetFiles(output, file))));
+            var path = Assert.Single(Directory.GetFiles(output, file));
+            Assert.Contains(text, File.ReadAllText(path));
+            // O XML declara a codificação em que foi gravado: um leitor de XML aceita-o.
+            if (format == "XML") new System.Xml.XmlDocument().Load(path);
         }
         // A primeira linha da pré-visualização é o nome que a entrega usa (mesma extensão).
         Assert.EndsWith(Path.GetExtension(docFile), preview.Split(Environment.NewLine)[0]);

@@ -78,6 +78,14 @@ public sealed class ServiceEnsureTests : IDisposable
         Assert.Equal("parado", Query());
     }
 
+    // O vigia não mexe no serviço nos primeiros 120 s depois do arranque da máquina (WaitBoot):
+    // numa máquina acabada de ligar, o teste espera que esse tempo passe.
+    static void AfterBootGrace()
+    {
+        var wait = 125_000 - Environment.TickCount64;
+        if (wait > 0) Thread.Sleep((int)wait);
+    }
+
     async Task<JsonNode?> AdminStatus()
     {
         // Só no teste: confia no certificado do próprio serviço em loopback.
@@ -125,6 +133,7 @@ public sealed class ServiceEnsureTests : IDisposable
     {
         Assert.Equal(0, App("--ensure-service").Code);
         StopService();
+        AfterBootGrace();
 
         Assert.Equal(0, App(WatchdogTask.Flag).Code);
 
@@ -138,6 +147,7 @@ public sealed class ServiceEnsureTests : IDisposable
     [Fact]
     public void Watchdog_CountsAFailureWhenTheServiceIsNotInstalled()
     {
+        AfterBootGrace();
         Assert.Equal(1, App(WatchdogTask.Flag).Code);
 
         var st = System.Text.Json.JsonSerializer.Deserialize<WatchdogState>(File.ReadAllText(Path.Combine(data, "vigilancia.json")))!;

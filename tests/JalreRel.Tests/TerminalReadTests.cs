@@ -5,6 +5,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using JalreRel.Core;
 
 namespace JalreRel.Tests;
 
@@ -29,16 +30,23 @@ public class TerminalReadTests
         File.WriteAllText(Path.Combine(dir, "compras", "EF-1.csv"), "ref;nome;nif;codigo;ean;descricao;qtd\nEF-1;Fornecedor X;500000000;A1;5601;Parafuso 6mm;10\n");
         await using var s = await TestService.StartAsync(c =>
         {
-            c.ProfileId = "generico";
             c.Settings["articles_file"] = Path.Combine(dir, "artigos.csv");
             c.Settings["orders_purchase_dir"] = Path.Combine(dir, "compras");
         });
         var pda = await s.PairAsync();
+        // Com a cache do serviço (10 min), o catálogo sem programa não fica depois de o escolher.
+        CatalogService.MinRefreshInterval = TimeSpan.FromMinutes(10);
+        var none = await (await pda.PostAsync("/api/v1/catalog/sync", null)).Content.ReadFromJsonAsync<JsonObject>();
+        Assert.Equal("", none!["profileId"]!.ToString());
+        var cfg = await s.Http.GetFromJsonAsync<JsonObject>(s.Base + "/admin/config");
+        cfg!["profileId"] = "generico";
+        (await s.Http.PostAsJsonAsync(s.Base + "/admin/config", cfg)).EnsureSuccessStatusCode();
         var found = await pda.GetFromJsonAsync<JsonObject>("/api/v1/articles?q=porca");
         Assert.Equal("B2", found!["articles"]!.AsArray().Single()!["code"]!.ToString());
         var orders = await pda.GetFromJsonAsync<JsonObject>("/api/v1/orders?kind=purchase");
         Assert.Equal("EF-1", orders!["orders"]![0]!["number"]?.ToString() ?? orders["orders"]![0]!["reference"]!.ToString());
         var sync = await (await pda.PostAsync("/api/v1/catalog/sync", null)).Content.ReadFromJsonAsync<JsonObject>();
+        Assert.Equal("generico", sync!["profileId"]!.ToString());
         var cat = await pda.GetFromJsonAsync<JsonObject>("/api/v1/catalog");
         var rev = cat!["revision"]!.ToString();
         Assert.Equal(2, cat["articles"]!.AsArray().Count);
@@ -46,6 +54,5 @@ public class TerminalReadTests
         Assert.True(same!["unchanged"]!.GetValue<bool>());
         var status = await pda.GetFromJsonAsync<JsonObject>("/api/v1/catalog/status");
         Assert.Equal(rev, status!["revision"]!.ToString());
-        Assert.NotNull(sync);
     }
 }

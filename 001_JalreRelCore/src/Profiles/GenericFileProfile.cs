@@ -41,7 +41,8 @@ public sealed class GenericFileProfile : FileProfile {
         // the output of ToJson.
         if (fmt == "JSON") return d.ToJson();
         if (fmt == "XML") {
-            var sb = new StringBuilder();
+            // A declaração XML nomeia a codificação em que o ficheiro é gravado (Enc).
+            var sb = new EncodedStringWriter(Enc(c));
             // The using block disposes the writer before sb.ToString runs, which flushes the
             // closing tags into the builder. Reading the builder inside the block could return
             // truncated XML.
@@ -68,6 +69,11 @@ public sealed class GenericFileProfile : FileProfile {
             return sb.ToString();
         }
         return base.Render(d, c);
+    }
+
+    /// <summary>StringWriter que anuncia a codificação do ficheiro ao XmlWriter.</summary>
+    private sealed class EncodedStringWriter(Encoding encoding) : StringWriter {
+        public override Encoding Encoding => encoding;
     }
 
     protected override string Extension => "csv";
