@@ -161,7 +161,7 @@ public static class CatalogService
             };
         }
         catch (FriendlyException ex) { snap.ArticlesStatus = new CatalogListStatus { Supported = true, Source = "none", Message = Join(ex), Count = 0 }; }
-        catch (Exception ex) { snap.ArticlesStatus = new CatalogListStatus { Supported = true, Source = "none", Message = "Não foi possível obter os artigos. " + Friendly(ex), Count = 0 }; }
+        catch (Exception ex) when (!ct.IsCancellationRequested) { snap.ArticlesStatus = new CatalogListStatus { Supported = true, Source = "none", Message = "Não foi possível obter os artigos. " + Friendly(ex), Count = 0 }; }
         // Inventories and orders pass an empty hint, so an empty result shows only whatever
         // message the profile itself returned.
         snap.WarehousesStatus = await Fill<WarehouseDto>(ct, () => p.WarehousesAsync(ctx, ct), x => snap.Warehouses = x, MissingFile(p.Name, "armazéns", "warehouses_file"));
@@ -218,7 +218,7 @@ public static class CatalogService
             return new CatalogListStatus { Supported = res.Supported, Source = res.Source, Count = res.Items?.Count ?? 0, Message = msg ?? "" };
         }
         catch (FriendlyException ex) { assign(new List<T>()); return new CatalogListStatus { Supported = true, Source = "none", Message = Join(ex) }; }
-        catch (Exception ex) { assign(new List<T>()); return new CatalogListStatus { Supported = true, Source = "none", Message = Friendly(ex) }; }
+        catch (Exception ex) when (!ct.IsCancellationRequested) { assign(new List<T>()); return new CatalogListStatus { Supported = true, Source = "none", Message = Friendly(ex) }; }
     }
 
     private static string MissingFile(string erp, string what, string setting) =>

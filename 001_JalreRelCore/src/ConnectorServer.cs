@@ -491,26 +491,32 @@ public static class ConnectorServer
 
             // Only the first three attachments are read; any more are ignored.
             var atts = body?["attachments"] as JsonArray ?? [];
-            foreach (var a in atts.Take(3))
+            ReportResult res;
+            try
             {
-                // Only the last path segment of the supplied name is kept, so the file is written
-                // directly inside tmpDir.
-                var name = Path.GetFileName(a?["name"]?.ToString() ?? "anexo.png");
-                string b64 = a?["data"]?.ToString() ?? "";
-                var bytes = Convert.FromBase64String(b64);
-                // Empty attachments, and those of 8,000,000 bytes or more after decoding, are
-                // skipped without an error.
-                if (bytes.Length == 0 || bytes.Length >= 8_000_000) continue;
-                var path = Path.Combine(tmpDir, name);
-                File.WriteAllBytes(path, bytes);
-                req.Attachments.Add(path);
-            }
+                foreach (var a in atts.Take(3))
+                {
+                    // Only the last path segment of the supplied name is kept, so the file is written
+                    // directly inside tmpDir.
+                    var name = Path.GetFileName(a?["name"]?.ToString() ?? "anexo.png");
+                    string b64 = a?["data"]?.ToString() ?? "";
+                    var bytes = Convert.FromBase64String(b64);
+                    // Empty attachments, and those of 8,000,000 bytes or more after decoding, are
+                    // skipped without an error.
+                    if (bytes.Length == 0 || bytes.Length >= 8_000_000) continue;
+                    var path = Path.Combine(tmpDir, name);
+                    // Um anexo com o nome de outro já gravado leva o número de ordem à frente.
+                    if (File.Exists(path)) path = Path.Combine(tmpDir, $"{req.Attachments.Count + 1}_{name}");
+                    File.WriteAllBytes(path, bytes);
+                    req.Attachments.Add(path);
+                }
 
-            // The report is sent together with the licence's machine id.
-            var res = await e.Reports.SendAsync(req, e.Licence.MachineId, ct);
-            // The temporary folder is removed whether or not sending worked. A failure to delete
-            // it is ignored.
-            try { Directory.Delete(tmpDir, true); } catch { }
+                // The report is sent together with the licence's machine id.
+                res = await e.Reports.SendAsync(req, e.Licence.MachineId, ct);
+            }
+            // The temporary folder is removed whether or not sending worked, also when an
+            // attachment or the sending throws. A failure to delete it is ignored.
+            finally { try { Directory.Delete(tmpDir, true); } catch { } }
 
             // mailto is filled only when sending failed, so the UI can offer the manual email
             // route.

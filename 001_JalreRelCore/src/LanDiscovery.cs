@@ -37,7 +37,7 @@ public sealed class LanDiscovery : IDisposable
         try
         {
             sock = new UdpClient(new IPEndPoint(IPAddress.Any, UdpPort)) { EnableBroadcast = true };
-            sock.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+            sock.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, true);
             // cts is declared below as a field, but field initializers run before this body, so
             // the token already exists here.
             loop = Task.Run(() => Listen(info, cts.Token));

@@ -115,14 +115,14 @@ public static class LanFirewall
     }
 
     /// <summary>
-    /// Scans the whole lower-cased netsh output, so matching words anywhere count, not only on the
-    /// profile line. Any all-profiles word returns just "all", which Inspect counts as covering
-    /// both Public and Private. Example: "Profiles: Domain,Private,Public" gives private, public,
-    /// domain.
+    /// Reads the profile line of the netsh output (Profiles/Perfis), or the whole text when there
+    /// is none, so "Action: Allow" or "IP local: Qualquer" on other lines do not count. Any
+    /// all-profiles word returns just "all", which Inspect counts as covering both Public and
+    /// Private. Example: "Profiles: Domain,Private,Public" gives private, public, domain.
     /// </summary>
     public static List<string> DetectProfiles(string raw)
     {
-        var low = raw.ToLowerInvariant();
+        var low = (raw.Split('\n').FirstOrDefault(l => l.Contains("profile", StringComparison.OrdinalIgnoreCase) || l.Contains("perfi", StringComparison.OrdinalIgnoreCase)) ?? raw).ToLowerInvariant();
         // perfis todos
         if (low.Contains("all") || low.Contains("todos") || low.Contains("qualquer")) return new() { "all" };
         var list = new List<string>();

@@ -50,9 +50,9 @@ public static class ServiceRecovery
     public static string FailureFlagArgs(string serviceName = ServiceName) =>
         $"failureflag {serviceName} 1";
 
-    /// <summary>Arranque automático.</summary>
+    /// <summary>Arranque automático (atrasado).</summary>
     public static string DelayedAutoArgs(string serviceName = ServiceName) =>
-        $"config {serviceName} start= auto";
+        $"config {serviceName} start= delayed-auto";
 
     /// <summary>Descrição apresentada em services.msc.</summary>
     public static string DescriptionArgs(string serviceName = ServiceName) =>

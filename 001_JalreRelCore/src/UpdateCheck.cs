@@ -47,7 +47,7 @@ public static class UpdateNotice
         var s = "Carregue aqui e depois em «Atualizar agora»." + (first == "" ? "" : " " + first);
         // Longer texts keep 197 characters plus an ellipsis, so the result never exceeds 198
         // characters.
-        return s.Length <= 200 ? s : s[..197] + "…";
+        return s.Length <= 198 ? s : s[..197] + "…";
     }
 
     /// <summary>Mostrar o aviso: sempre no 1.º da sessão, depois a cada versão nova ou, para a mesma versão, passado RemindEvery.</summary>

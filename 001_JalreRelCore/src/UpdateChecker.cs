@@ -148,6 +148,8 @@ public static class AppUpdateCache
             Directory.CreateDirectory(Dir);
             await File.WriteAllTextAsync(ManifestPath, body, ct);
             Current = info;
+            // O APK anterior deixa de corresponder ao manifesto novo.
+            ApkPath = null;
             if (string.IsNullOrWhiteSpace(info.Url) || !info.Url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return;
             var dest = Path.Combine(Dir, "dc2-inventory-" + info.VersionName + ".apk");
             if (File.Exists(dest) && UpdateChecker.VerifySha256(dest, info.Sha256)) { ApkPath = dest; return; }

@@ -92,7 +92,7 @@ public sealed class AdvancedPage : Page
                 list.Add(new FieldMap(target, src, r.Cells[2].Value?.ToString() ?? ""));
             }
             cfg!.MappingOverrides[key] = list;
-            await Api.SaveConfig(cfg);
+            if (await Api.SaveConfig(cfg) == null) { Main.Toast("Não foi possível guardar: " + Api.LastError, false); return; }
             Main.Toast("Mapeamento guardado.", true);
             await Reload();
         })));
@@ -100,7 +100,7 @@ public sealed class AdvancedPage : Page
         {
             // Removing the key makes the next reload show the profile's default map again.
             cfg!.MappingOverrides.Remove(key);
-            await Api.SaveConfig(cfg);
+            if (await Api.SaveConfig(cfg) == null) { Main.Toast("Não foi possível guardar: " + Api.LastError, false); return; }
             Main.Toast("Mapeamento de origem reposto.", true);
             await Reload();
         })));

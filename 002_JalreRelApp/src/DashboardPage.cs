@@ -111,7 +111,7 @@ public sealed class DashboardPage : Page, IAutoRefresh
         // errors remain.
         if (er > 0) ql.Controls.Add(Ui.Btn($"Reenviar {er} com erro", false, async (a, b) =>
         {
-            await Api.Post("resend-errors", null);
+            if (await Api.Post("resend-errors", null) == null) { Main.Toast("Não foi possível reenviar: " + Api.LastError, false); return; }
             Main.Toast("Documentos com erro voltaram para a fila.", true);
             await Tick();
         }));

@@ -36,9 +36,10 @@ public sealed class DiagnosticsPage : Page
         row.Controls.Add(Ui.Btn("Reparar firewall", false, (_, _) => Fire(async () =>
         {
             // A null reply from the service triggers a fallback: the app relaunches itself
-            // elevated with --fix-firewall, waits up to 20 seconds, and ignores any failure, such
-            // as a declined elevation prompt.
+            // elevated with --fix-firewall and waits up to 20 seconds away from the window's
+            // thread; a failure, such as a declined elevation prompt, is shown as such.
             var res = await Api.Post("fix-firewall");
+            var done = res is not null;
             if (res is null)
             {
                 try
@@ -48,12 +49,14 @@ public sealed class DiagnosticsPage : Page
                         Verb = "runas",
                         UseShellExecute = true,
                     };
-                    Process.Start(psi)?.WaitForExit(20000);
+                    using var p = Process.Start(psi);
+                    done = p != null && await Task.Run(() => p.WaitForExit(20000)) && p.ExitCode == 0;
                 }
                 catch
                 {
                 }
             }
+            if (!done) { Main.Toast("Não foi possível recriar a regra da firewall.", false); return; }
             Main.Toast("Regra da firewall recriada (Privada + Pública + Domínio).", true);
             await Reload();
         })));

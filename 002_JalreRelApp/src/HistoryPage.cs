@@ -50,14 +50,14 @@ public sealed class HistoryPage : Page, IAutoRefresh
             if (ds.Count == 0) { Main.Toast("Selecione um documento na lista.", false); return; }
             if (ds.Any(d => d.State == "discarded")) { Main.Toast("Um documento descartado não se reenvia.", false); return; }
             foreach (var d in ds)
-                await Api.Post($"resend/{Uri.EscapeDataString(d.DocId)}");
+                if (await Api.Post($"resend/{Uri.EscapeDataString(d.DocId)}") == null) { Main.Toast("Não foi possível reenviar " + d.Number + ": " + Api.LastError, false); return; }
             Main.Toast(ds.Count == 1 ? ds[0].Number + " voltou para a fila." : $"{ds.Count} documentos voltaram para a fila.", true);
             // Reload builds a new grid, so the current selection is lost after every action.
             await Reload();
         })));
         row.Controls.Add(Ui.Btn("Reenviar todos com erro", false, async (_, _) => await Fire(async () =>
         {
-            await Api.Post("resend-errors");
+            if (await Api.Post("resend-errors") == null) { Main.Toast("Não foi possível reenviar: " + Api.LastError, false); return; }
             Main.Toast("Documentos com erro voltaram para a fila.", true);
             await Reload();
         })));
@@ -131,8 +131,9 @@ public sealed class HistoryPage : Page, IAutoRefresh
         var d = Sel();
         if (d == null) { Main.Toast("Selecione um documento na lista.", false); return; }
         // A null config falls back to a default ConnectorConfig, which then decides the folder and
-        // the PDF diff option.
-        var cfg = await Api.Config() ?? new ConnectorConfig();
+        // the PDF diff option; that default is never saved over the service's config.
+        var served = await Api.Config();
+        var cfg = served ?? new ConnectorConfig();
         var folder = StandaloneExport.DefaultFolder(cfg);
         // A failure here is ignored; the dialog then opens with no initial folder because
         // Directory.Exists is checked.
@@ -160,8 +161,8 @@ public sealed class HistoryPage : Page, IAutoRefresh
         await File.WriteAllBytesAsync(dlg.FileName, bytes);
         var dir = Path.GetDirectoryName(dlg.FileName);
         // The folder of this export is remembered, and the config saved, only when it differs from
-        // the stored one.
-        if (!string.IsNullOrWhiteSpace(dir) && cfg.StandaloneExportDir != dir) { cfg.StandaloneExportDir = dir!; await Api.SaveConfig(cfg); }
+        // the stored one and the config came from the service.
+        if (served != null && !string.IsNullOrWhiteSpace(dir) && cfg.StandaloneExportDir != dir) { cfg.StandaloneExportDir = dir!; await Api.SaveConfig(cfg); }
         Main.Toast("Ficheiro gravado: " + dlg.FileName, true);
         // The /select argument opens Explorer with the written file highlighted.
         try { Process.Start("explorer.exe", "/select," + dlg.FileName); } catch { }

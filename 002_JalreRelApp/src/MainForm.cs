@@ -160,7 +160,7 @@ public sealed class MainForm : Form
                 topRepairBtn.Location = new Point(Math.Max(title.Right + 16, licPill.Left - topRepairBtn.Width - 12), 8);
         };
         licPill.Click += (_, _) => Go("definicoes");
-        top.Paint += (_, e) => e.Graphics.DrawLine(new Pen(Ui.Line), 0, top.Height - 1, top.Width, top.Height - 1);
+        top.Paint += (_, e) => { using var pen = new Pen(Ui.Line); e.Graphics.DrawLine(pen, 0, top.Height - 1, top.Width, top.Height - 1); };
 
         // Starts collapsed at height 0; Refresh opens it only when the service gives no status.
         banner = new Panel { Dock = DockStyle.Top, Height = 0, BackColor = Ui.RiseBg };
@@ -427,6 +427,8 @@ public sealed class MainForm : Form
         Hide();
         // The tray icon is made visible again so the hidden window can still be reached.
         tray.Visible = true;
+        // Este aviso não é o da atualização: o clique nele não a mostra.
+        tray.Tag = null;
         try { tray.ShowBalloonTip(2500, "RalnoTor", "O Connector continua disponível neste ícone junto ao relógio.", ToolTipIcon.Info); } catch { }
     }
 

@@ -55,11 +55,11 @@ public sealed class PaymentPage : Page
     /// </summary>
     private string DeviceId => Main.Status?["machineId"]?.ToString() ?? (LicenceService.ComputeMachineId());
     /// <summary>
-    /// Builds a new client on every access. The base address can be overridden by a non-empty
-    /// DC2C_PAY_BASE environment variable.
+    /// Builds a new client on every access, over one shared HttpClient. The base address can be
+    /// overridden by a non-empty DC2C_PAY_BASE environment variable.
     /// </summary>
     private LicencePaymentClient Client =>
-        new(new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) }, "jalrerel", DeviceId,
+        new(PayHttp, "jalrerel", DeviceId,
             Environment.GetEnvironmentVariable("DC2C_PAY_BASE") is { Length: > 0 } ovr
                 ? ovr : "https://licencas.vendor.example/api/licence/payments/");
 
@@ -68,6 +68,7 @@ public sealed class PaymentPage : Page
     /// directly.
     /// </summary>
     private readonly System.Windows.Forms.Timer poll = new() { Interval = 4000 };
+    static readonly System.Net.Http.HttpClient PayHttp = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     public PaymentPage(MainForm m) : base(m, "Pagar licença", "DC2 Inventory Connector · licença por empresa")
     {
@@ -126,8 +127,8 @@ public sealed class PaymentPage : Page
             {
                 poll.Stop();
                 // After payment, asks the backend to re-check the licence and refreshes the main
-                // form before redrawing this page.
-                if (o.Status == "paid") { await Api.Post("licence/check"); await Main.Refresh(); }
+                // form before redrawing this page; a failure there still lets the page redraw.
+                if (o.Status == "paid") { try { await Api.Post("licence/check"); await Main.Refresh(); } catch { } }
             }
             await Reload();
         }

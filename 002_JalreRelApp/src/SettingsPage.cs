@@ -124,7 +124,8 @@ public sealed class SettingsPage : Page
         {
             // This comparison must happen before cfg.Port is overwritten on the next line,
             // otherwise it would always be false.
-            var portChanged = cfg.Port != (int)port.Value;
+            var oldPort = cfg.Port;
+            var portChanged = oldPort != (int)port.Value;
             cfg.Port = (int)port.Value;
             // A blank or whitespace-only name falls back to Environment.MachineName; for example,
             // "  " saves the machine's own name.
@@ -140,8 +141,8 @@ public sealed class SettingsPage : Page
             cfg.PdfIncludeDiff = pdfDiff.Checked;
             cfg.StandaloneExportDir = exportDir.Text.Trim() == Paths.DefaultExportDir ? "" : exportDir.Text.Trim();
             // A null result stops here, so neither the port steps nor the refresh run, and the
-            // toast shows Api.LastError.
-            if (await Api.SaveConfig(cfg) == null) { Main.Toast("Não foi possível guardar: " + Api.LastError, false); return; }
+            // toast shows Api.LastError; the old port is put back so a later Guardar sees the change.
+            if (await Api.SaveConfig(cfg) == null) { cfg.Port = oldPort; Main.Toast("Não foi possível guardar: " + Api.LastError, false); return; }
             if (portChanged)
             {
                 // O serviço reinicia e a regra da firewall segue a porta nova.

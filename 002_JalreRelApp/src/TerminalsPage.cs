@@ -65,7 +65,7 @@ public sealed class TerminalsPage : Page
                 if (MessageBox.Show("Desligar este terminal? Deixa de poder enviar até ler de novo o QR.", "Desligar terminal", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 // The id is escaped so that it stays a single path segment of the revoke URL even
                 // if it contains "/" or spaces.
-                await Api.Post("terminals/" + Uri.EscapeDataString(id) + "/revoke");
+                if (await Api.Post("terminals/" + Uri.EscapeDataString(id) + "/revoke") == null) { Main.Toast("Não foi possível desligar o terminal: " + Api.LastError, false); return; }
                 Main.Toast("Terminal desligado.", true);
                 await Reload();
             })));
@@ -86,14 +86,16 @@ public sealed class TerminalsPage : Page
             {
                 // The app's own executable is relaunched with --fix-firewall and the "runas" verb,
                 // which needs UseShellExecute, so Windows shows the administrator prompt. The wait
-                // is capped at 20 seconds.
+                // is capped at 20 seconds and runs away from the window's thread.
                 var psi = new ProcessStartInfo(Application.ExecutablePath, "--fix-firewall") { Verb = "runas", UseShellExecute = true };
-                Process.Start(psi)?.WaitForExit(20_000);
+                using var p = Process.Start(psi);
+                if (p == null || !await Task.Run(() => p.WaitForExit(20_000)) || p.ExitCode != 0)
+                { Main.Toast("Não foi possível reparar a firewall.", false); return; }
             }
-            catch (Exception ex) { Main.Toast($"Não foi possível reparar a firewall: {ex.Message}", true); return; }
+            catch (Exception ex) { Main.Toast($"Não foi possível reparar a firewall: {ex.Message}", false); return; }
         }
-        // This line is reached after an API success or after the relaunch returns without
-        // throwing; only an exception skips it.
+        // This line is reached after an API success or after the relaunch ends in time with exit
+        // code 0.
         Main.Toast("Regra da firewall recriada (Privada + Pública + Domínio).", true);
         await Reload();
     }

@@ -137,7 +137,8 @@ public static class Ui
     public static Image Logo()
     {
         // A missing resource yields a 1x1 bitmap instead of null, so callers always get an image.
-        using var s = typeof(Ui).Assembly.GetManifestResourceStream("JalreRel.App.logo.png");
+        // The stream stays open for the image's lifetime, as Image.FromStream needs.
+        var s = typeof(Ui).Assembly.GetManifestResourceStream("JalreRel.App.logo.png");
         return s != null ? Image.FromStream(s) : new Bitmap(1, 1);
     }
 

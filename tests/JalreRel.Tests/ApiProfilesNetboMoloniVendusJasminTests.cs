@@ -76,6 +76,14 @@ public sealed class ApiProfilesNetboMoloniVendusJasminTests : IAsyncLifetime
         Assert.Equal(("delivered", "GT rascunho n.º 1 (#2)"), (h.State, h.ErpNumber));
         var gt = (await State("netbo"))["movements"]!.AsArray().Single(m => m!["type"]!.ToString() == "transport_documents")!;
         Assert.Equal(["LUS15P6", "CMP1L", "GAL750"], gt["lines"]!.AsArray().Select(l => l!["fo_id"]!.ToString()));
+
+        // Nesta empresa o tipo 48 não é de receção: a receção usa o tipo de receção que existe.
+        await Seed("netbo", """{"document_types":[{"id":48,"fo_id":"NC","abbrev":"NC","name":"Nota de crédito","sale_type":1,"deleted":0},{"id":60,"fo_id":"FTC","abbrev":"FT","name":"Fatura de fornecedor","reception_type":1,"deleted":0}]}""");
+        var rec = Samples.Of("rececao");
+        (rec.Id, rec.Partner) = ("REC-1", new PartnerInfo { Code = "F001" });
+        Assert.Equal("delivered", (await Deliver(e, rec)).State);
+        var re = (await State("netbo"))["movements"]!.AsArray().Single(m => m!["type"]!.ToString() == "receptions")!;
+        Assert.Equal(60, (int)re["document_type_id"]!);
     }
 
     [Fact]
@@ -93,6 +101,14 @@ public sealed class ApiProfilesNetboMoloniVendusJasminTests : IAsyncLifetime
         var doc = (await State("moloni"))["documents"]!.AsArray().Single()!;
         Assert.Equal(("202", "0"), (doc["customer_id"]!.ToString(), doc["status"]!.ToString()));
         Assert.Equal([24.0, 48, 14], doc["products"]!.AsArray().Select(p => (double)p!["qty"]!));
+
+        // O mesmo artigo em dois lotes: o stock fica na soma das contagens (20 + 6).
+        var inv = Samples.Inventory();
+        inv.Id = "INV-1";
+        inv.Lines = [inv.Lines[0], new Dc2Line { Code = "LUS15P6", Qty = 6, Lot = "L2612-01" }];
+        inv.Lines[0].Qty = 20;
+        Assert.Equal("delivered", (await Deliver(e, inv)).State);
+        Assert.Equal(26, (double)(await State("moloni"))["products"]!.AsArray().Single(p => p!["reference"]!.ToString() == "LUS15P6")!["stock"]!);
     }
 
     [Fact]
@@ -111,6 +127,10 @@ public sealed class ApiProfilesNetboMoloniVendusJasminTests : IAsyncLifetime
         var ft = st["documents"]!.AsArray().Single(x => x!["type"]!.ToString() == "FT")!;
         Assert.Equal(["LUS15P6", "CMP1L", "GAL750"], ft["items"]!.AsArray().Select(i => i!["reference"]!.ToString()));
         Assert.Equal(0, (double)st["products"]![1]!["stock"]!);
+
+        // Uma caixa que não é número é um passo falhado do teste, e não uma exceção.
+        e.Config.Settings["register_id"] = "caixa 1";
+        Assert.Contains((await e.TestAsync()).Steps, s => !s.Ok && s.Text == "A caixa (register_id) do Vendus tem de ser um número.");
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 /*
  * Rules the jobs rest on: the legacy settings default of an old config.json, the retry backoff,
- * and the tolerant JSON reading of the billing APIs.
+ * the tolerant JSON reading of the billing APIs and the firewall rule's profiles read from netsh.
  */
 using System.Text.Json.Nodes;
 using JalreRel.Core;
@@ -39,5 +39,14 @@ public class CoreRulesTests
         Assert.Equal((true, true, false, false), (JsonCatalog.B(o, "a"), JsonCatalog.B(o, "b"), JsonCatalog.B(o, "c"), JsonCatalog.B(o, "x")));
         Assert.Equal("7", JsonCatalog.S(o, "id", "ref"));
         Assert.Equal(2.5, JsonCatalog.D(o, "quantity", "qty"));
+    }
+
+    [Fact]
+    public void Firewall_profiles_come_from_the_profiles_line_only()
+    {
+        var netsh = "Rule Name:                            DC2 Inventory Connector\r\nEnabled:                              Yes\r\n" +
+                    "Profiles:                             Domain\r\nLocalPort:                            8765\r\nAction:                               Allow\r\n";
+        Assert.Equal(["domain"], LanFirewall.DetectProfiles(netsh));
+        Assert.Equal(["private", "public"], LanFirewall.DetectProfiles(netsh.Replace("Domain", "Private,Public")));
     }
 }

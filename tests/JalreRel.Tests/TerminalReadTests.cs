@@ -27,11 +27,13 @@ public class TerminalReadTests
         var dir = Path.Combine(Path.GetTempPath(), "dc2c-files-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(Path.Combine(dir, "compras"));
         File.WriteAllText(Path.Combine(dir, "artigos.csv"), "Codigo;EAN;Descricao;Preco;Stock\nA1;5601;Parafuso 6mm;0,10;40\nB2;5602;Porca 6mm;0,05;12\n");
+        File.WriteAllText(Path.Combine(dir, "clientes.csv"), "Cliente;Nome;NIF\nC1;Loja Central;501442600\n");
         File.WriteAllText(Path.Combine(dir, "compras", "EF-1.csv"), "ref;nome;nif;codigo;ean;descricao;qtd\nEF-1;Fornecedor X;500000000;A1;5601;Parafuso 6mm;10\n");
         await using var s = await TestService.StartAsync(c =>
         {
             c.Settings["articles_file"] = Path.Combine(dir, "artigos.csv");
             c.Settings["orders_purchase_dir"] = Path.Combine(dir, "compras");
+            c.Settings["customers_file"] = Path.Combine(dir, "clientes.csv");
         });
         var pda = await s.PairAsync();
         // Com a cache do serviço (10 min), o catálogo sem programa não fica depois de o escolher.
@@ -50,6 +52,7 @@ public class TerminalReadTests
         var cat = await pda.GetFromJsonAsync<JsonObject>("/api/v1/catalog");
         var rev = cat!["revision"]!.ToString();
         Assert.Equal(2, cat["articles"]!.AsArray().Count);
+        Assert.Equal(("C1", "Loja Central"), (cat["customers"]![0]!["code"]!.ToString(), cat["customers"]![0]!["name"]!.ToString()));
         var same = await pda.GetFromJsonAsync<JsonObject>("/api/v1/catalog?since=" + Uri.EscapeDataString(rev));
         Assert.True(same!["unchanged"]!.GetValue<bool>());
         var status = await pda.GetFromJsonAsync<JsonObject>("/api/v1/catalog/status");

@@ -365,12 +365,14 @@ public sealed class MoloniProfile : ErpProfile
         if (d.Type is "inventario" or "rececao")
         {
             var moves = 0;
+            var counted = new HashSet<string>();
             foreach (var l in d.Lines)
             {
                 var p = await FindProduct(l, ++n);
                 // A receipt adds the line quantity as it is. A count posts the difference from
-                // current stock: counted 7 with stock 10 sends -3.
-                var diff = d.Type=="rececao" ? l.Qty : l.Qty - D(p["stock"]); // inventário: ajuste face ao stock atual
+                // current stock: counted 7 with stock 10 sends -3. A further line of the same
+                // article (another lot or place) adds its count, so the stock ends at the sum.
+                var diff = d.Type=="rececao" || !counted.Add(p["product_id"]!.ToString()) ? l.Qty : l.Qty - D(p["stock"]); // inventário: ajuste face ao stock atual
                 // Differences below 1e-9 count as zero, so counted 10 with stock 10 sends nothing
                 // and does not add to the total.
                 if (Math.Abs(diff) < 1e-9) continue;

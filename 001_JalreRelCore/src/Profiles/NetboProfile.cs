@@ -914,7 +914,7 @@ public sealed class NetboProfile : ErpProfile
         var arr = await Get(c, s, "/document_types/list", "", ct) as JsonArray ?? new JsonArray();
         JsonNode? dt;
         if (reception)
-            dt = arr.FirstOrDefault(o => (long?)(o?["id"]?.GetValue<double>()) == 48)
+            dt = arr.FirstOrDefault(o => (long?)(o?["id"]?.GetValue<double>()) == 48 && JsonCatalog.B(o, "reception_type"))
                  ?? arr.FirstOrDefault(o => JsonCatalog.B(o, "reception_type") && JsonCatalog.S(o, "abbrev") == "FT")
                  ?? arr.FirstOrDefault(o => JsonCatalog.B(o, "reception_type"));
         else

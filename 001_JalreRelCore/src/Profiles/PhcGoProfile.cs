@@ -42,8 +42,8 @@ public sealed class PhcGoProfile : ErpProfile
     };
 
     /// <summary>
-    /// doc_guia has an empty default. A delivery note sent before it is configured fails the int
-    /// parse in Body and goes out as docType 1, the same value as the invoice default.
+    /// doc_guia has an empty default. A delivery note sent before it is configured is refused in
+    /// Body, so it never goes out with the invoice's docType.
     /// </summary>
     public override IReadOnlyList<SettingDef> Settings => new List<SettingDef>
     {
@@ -100,6 +100,8 @@ public sealed class PhcGoProfile : ErpProfile
         }
 
         var docType = d.Type == "fatura" ? c.S("doc_fatura") : c.S("doc_guia");
+        if (d.Type != "fatura" && docType == "")
+            throw new FriendlyException("Falta o docType da guia do PHC GO.", "Em Programa de faturação indique o «docType da guia» do PHC GO.");
 
         // An empty partner name is sent as "Consumidor final". The VerificationNote ties
         // requestOptions option 2 to draft creation, which matches the text returned by Describe.

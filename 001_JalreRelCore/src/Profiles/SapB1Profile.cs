@@ -288,7 +288,7 @@ public sealed class SapB1Profile : ErpProfile
             var list = (arr ?? new JsonArray()).Select(p => new InventoryDto
             {
                 Id = JsonCatalog.S(p, "DocumentEntry"), Number = JsonCatalog.S(p, "DocumentNumber", "DocNum"),
-                Name = JsonCatalog.S(p, "Remarks"), Warehouse = JsonCatalog.S(p, "CountDate"),
+                Name = JsonCatalog.S(p, "Remarks"), Warehouse = JsonCatalog.S((p?["InventoryCountingLines"] as JsonArray)?.FirstOrDefault(), "WarehouseCode"),
                 Date = JsonCatalog.S(p, "CountDate"), Status = "aberto",
             }).Where(i => i.Id.Length > 0 || i.Number.Length > 0).ToList();
             if (list.Count > 0) return CatalogResult<InventoryDto>.Ok(list, "api");

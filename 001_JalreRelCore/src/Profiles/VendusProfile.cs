@@ -345,7 +345,8 @@ public sealed class VendusProfile : ErpProfile
             ["mode"] = c.S("tests") == "1" ? "tests" : "normal"
         };
         // Sent as a number, and only when set; when empty, the account's default register applies.
-        if (c.S("register_id") != "") body["register_id"] = long.Parse(c.S("register_id"));
+        if (c.S("register_id") != "") body["register_id"] = long.TryParse(c.S("register_id"), out var reg) ? reg
+            : throw new FriendlyException("A caixa (register_id) do Vendus tem de ser um número.", "Em Programa de faturação corrija a «Caixa (register_id)» ou deixe-a vazia.");
         // A client is added when either the tax id or the name is present.
         if (d.Partner.Nif != "" || d.Partner.Name != "")
             body["client"] = new JsonObject { ["fiscal_id"] = d.Partner.Nif, ["name"] = d.Partner.Name };
@@ -356,7 +357,7 @@ public sealed class VendusProfile : ErpProfile
             {
                 ["vehicle_id"] = d.Transport?.Vehicle ?? "",
                 ["show_prices"] = "no",
-                ["loadpoint"] = new JsonObject { ["date"] = d.Date.ToString("yyyy-MM-dd"),
+                ["loadpoint"] = new JsonObject { ["date"] = d.Date.AddMinutes(5).ToString("yyyy-MM-dd"),
                     ["time"] = d.Date.AddMinutes(5).ToString("HH:mm"), ["address"] = d.Transport?.LoadPlace ?? "" },
                 ["landpoint"] = new JsonObject { ["address"] = d.Transport?.UnloadPlace ?? "" }
             };
