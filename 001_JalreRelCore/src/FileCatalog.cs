@@ -159,16 +159,13 @@ public static class FileCatalog
         // Each concept takes the first header column that equals or contains one of its synonyms;
         // because some synonyms belong to several concepts, one column can feed code, name and
         // warehouse at the same time (the name moves to a later name column when there is one).
-        var idx = Syn.Keys.ToDictionary(k => k, k =>
-        {
-            var syn = Syn[k];
-            return head.FindIndex(h => syn.Any(s => s == h || h.Contains(s)));
-        });
+        bool Names(string k, string h) => Syn[k].Any(s => s == h || h.Contains(s));
+        var idx = Syn.Keys.ToDictionary(k => k, k => head.FindIndex(h => Names(k, h)));
 
         // Se não reconhecer o código, assume a 1.ª coluna.
         if (idx["code"] < 0) idx["code"] = 0;
         // Se o nome caiu na coluna do código (cabeçalho «cliente;nome»), usa a coluna de nome seguinte.
-        if (idx["name"] == idx["code"] && head.FindIndex(idx["code"] + 1, h => Syn["name"].Any(s => s == h || h.Contains(s))) is var other and >= 0) idx["name"] = other;
+        if (idx["name"] == idx["code"] && head.FindIndex(idx["code"] + 1, h => Names("name", h)) is var other and >= 0) idx["name"] = other;
         // Each row lookup returns the trimmed cell, or an empty string when the concept has no
         // column or the row is shorter; for headers "codigo","nome" a row "A1","Loja" gives code
         // "A1", name "Loja" and nif "".
