@@ -64,8 +64,8 @@ public sealed class ServiceEnsureTests : IDisposable
 
     (int Code, string Output) App(string args, params (string Key, string Value)[] env)
     {
-        var exe = Path.Combine(Repo, "002_JalreRelApp", "bin", "Debug", "net10.0", "RalnoTor");
-        Assert.True(File.Exists(exe), "Compile antes o RalnoTor: dotnet build 002_JalreRelApp -f net10.0");
+        var exe = Path.Combine(Repo, "JalreRel.App", "bin", "Debug", "net10.0", "RalnoTor");
+        Assert.True(File.Exists(exe), "Compile antes o RalnoTor: dotnet build JalreRel.App -f net10.0");
         return Run(exe, args, env);
     }
 
