@@ -15,7 +15,7 @@ public sealed class ConnectorConfig
     /// <summary>Marca das configurações criadas por esta versão (instalações novas).</summary>
     public const string OriginNew = "nova";
 
-    public int Port { get; set; } = 8765;
+    public int Port { get; set; } = PortPicker.Default;
     public string PcName { get; set; } = Environment.MachineName;
     /// <summary>Programa de faturação escolhido; "" enquanto não há escolha.</summary>
     public string ProfileId { get; set; } = "";

@@ -34,7 +34,7 @@ public static class InstallLogReport
         // it existed but was empty.
         bool suspect = problems.Count > 0 || string.IsNullOrWhiteSpace(installLog);
         var message =
-            "Registo de instalação do DC2 Inventory Connector 1.1.18 (envio automático, sem palavras-passe): " +
+            "Registo de instalação do DC2 Inventory Connector " + Brand.Version + " (envio automático, sem palavras-passe): " +
             (suspect
                 ? (string.IsNullOrWhiteSpace(installLog)
                     ? "o ficheiro instalacao.log não foi encontrado."
@@ -43,10 +43,10 @@ public static class InstallLogReport
 
         var request = new ReportRequest
         {
-            Type = suspect ? "Erro" : "Registo",
+            Type = suspect ? "Erro" : ReportRequest.TypeInstallLog,
             Message = message,
             Source = "instalador",
-            AppVersion = "1.1.18",
+            AppVersion = Brand.Version,
             InstallerName = contact.Name != "" ? contact.Name : "Instalador",
             ContactName = contact.Name,
             Contact = contact.HasEmail ? contact.Email : "",

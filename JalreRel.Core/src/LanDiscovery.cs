@@ -20,7 +20,7 @@ namespace JalreRel.Core;
 /// </summary>
 public sealed class LanDiscovery : IDisposable
 {
-    public const int UdpPort = 8765;
+    public const int UdpPort = PortPicker.DiscoveryUdp;
     public const string QueryText = "DC2C?";
     public const string Prefix = "DC2C!";
 

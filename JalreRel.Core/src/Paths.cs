@@ -119,11 +119,11 @@ public static class Paths
             // come from the data folder: the well-known LocalSystem and Administrators SIDs get
             // full control, while Interactive, Remote Interactive Logon and Users only read.
             sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-            foreach (var sid in new[] { "S-1-5-18", "S-1-5-32-544" })
+            foreach (var sid in new[] { TokenAcl.LocalSystem, TokenAcl.BuiltinAdministrators })
                 sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
                     new System.Security.Principal.SecurityIdentifier(sid),
                     System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-            foreach (var sid in new[] { "S-1-5-4", "S-1-5-14", "S-1-5-32-545" })
+            foreach (var sid in new[] { TokenAcl.Interactive, TokenAcl.RemoteInteractive, TokenAcl.BuiltinUsers })
                 sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
                     new System.Security.Principal.SecurityIdentifier(sid),
                     System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow));
@@ -211,12 +211,12 @@ public static class Paths
 
             var current = System.Security.Principal.WindowsIdentity.GetCurrent().User;
             var currentSid = current?.Value;
-            // elevated is true only when the process runs as LocalSystem.
-            var elevated = current is not null && current.IsWellKnown(System.Security.Principal.WellKnownSidType.LocalSystemSid);
+            // isLocalSystem is true only when the process runs as LocalSystem.
+            var isLocalSystem = current is not null && current.IsWellKnown(System.Security.Principal.WellKnownSidType.LocalSystemSid);
             // TokenAcl.PrincipalsToGrant picks the final SIDs from explicit grants, remembered
             // users, owners and the current identity; each one gets full control below.
             var keep = TokenAcl.PrincipalsToGrant(
-                granted, RememberedSids(), owners, currentSid, elevated);
+                granted, RememberedSids(), owners, currentSid, isLocalSystem);
 
             // ACL dedicada ao token, sem herança.
             var clean = new System.Security.AccessControl.FileSecurity();
@@ -258,12 +258,12 @@ public static class Paths
             }
 
             // Serviço e administradores: total.
-            Allow("S-1-5-18", System.Security.AccessControl.FileSystemRights.FullControl, inherit: true);
-            Allow("S-1-5-32-544", System.Security.AccessControl.FileSystemRights.FullControl, inherit: true);
+            Allow(TokenAcl.LocalSystem, System.Security.AccessControl.FileSystemRights.FullControl, inherit: true);
+            Allow(TokenAcl.BuiltinAdministrators, System.Security.AccessControl.FileSystemRights.FullControl, inherit: true);
 
             // Utilizadores interactivos e de sessão remota: modificação.
-            Allow("S-1-5-4", System.Security.AccessControl.FileSystemRights.Modify, inherit: true);
-            Allow("S-1-5-14", System.Security.AccessControl.FileSystemRights.Modify, inherit: true);
+            Allow(TokenAcl.Interactive, System.Security.AccessControl.FileSystemRights.Modify, inherit: true);
+            Allow(TokenAcl.RemoteInteractive, System.Security.AccessControl.FileSystemRights.Modify, inherit: true);
 
             // Utilizador actual.
             var current = System.Security.Principal.WindowsIdentity.GetCurrent().User;
@@ -307,13 +307,13 @@ public static class Paths
             // Adds read access for Interactive, Remote Interactive Logon and Users to the file's
             // current ACL, and all other rules stay.
             sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                new System.Security.Principal.SecurityIdentifier("S-1-5-4"),
+                new System.Security.Principal.SecurityIdentifier(TokenAcl.Interactive),
                 System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow));
             sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                new System.Security.Principal.SecurityIdentifier("S-1-5-14"),
+                new System.Security.Principal.SecurityIdentifier(TokenAcl.RemoteInteractive),
                 System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow));
             sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                new System.Security.Principal.SecurityIdentifier("S-1-5-32-545"),
+                new System.Security.Principal.SecurityIdentifier(TokenAcl.BuiltinUsers),
                 System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow));
             fi.SetAccessControl(sec);
         }
@@ -333,7 +333,7 @@ public static class Paths
             var fi = new FileInfo(path);
             var sec = fi.GetAccessControl();
             // Lista canónica: utilizadores da máquina, serviço e administradores.
-            var sids = new[] { "S-1-5-4", "S-1-5-14", "S-1-5-32-545", "S-1-5-18", "S-1-5-32-544" };
+            var sids = new[] { TokenAcl.Interactive, TokenAcl.RemoteInteractive, TokenAcl.BuiltinUsers, TokenAcl.LocalSystem, TokenAcl.BuiltinAdministrators };
             foreach (var sid in sids)
                 sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
                     new System.Security.Principal.SecurityIdentifier(sid),

@@ -133,7 +133,7 @@ public static class WatchdogTask
                 new XElement(ns + "Principals",
                     new XElement(ns + "Principal",
                         new XAttribute("id", "Author"),
-                        new XElement(ns + "UserId", "S-1-5-18"),
+                        new XElement(ns + "UserId", TokenAcl.LocalSystem),
                         new XElement(ns + "RunLevel", "HighestAvailable"))),
                 new XElement(ns + "Settings",
                     new XElement(ns + "MultipleInstancesPolicy", "IgnoreNew"),

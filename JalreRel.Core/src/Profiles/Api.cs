@@ -122,7 +122,7 @@ public static class Api
         {
             // A User-Agent is added only when none is present, so a value already set on the
             // client or request is kept.
-            if (h.UserAgent.Count == 0) h.UserAgent.ParseAdd(UserAgentProduct + "/1.1.18");
+            if (h.UserAgent.Count == 0) h.UserAgent.ParseAdd(UserAgentProduct + "/" + ConnectorEngine.Version);
         }
         Add(http.DefaultRequestHeaders);
         if (req != null) Add(req.Headers);
