@@ -13,7 +13,7 @@ namespace JalreRel.Core;
 
 /// <summary>
 /// Pesquisa de artigos para o terminal — por <b>código de barras</b> (EAN), referência ou
-/// designação (17-06): «pode digitar o código de barras ou nome do
+/// designação: «pode digitar o código de barras ou nome do
 /// produto», para não consumir tempo a seguir a ordem alfabética quando se conhece pouco
 /// da referência.
 ///

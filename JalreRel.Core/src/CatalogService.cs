@@ -41,7 +41,7 @@ public static class CatalogService
     /// them see.
     /// </summary>
     public static string Dir => Path.Combine(Paths.DataDir, "Catalogo");
-    public static string PathFile => Path.Combine(Dir, "catalogo.json");
+    public static string FilePath => Path.Combine(Dir, "catalogo.json");
 
     /// <summary>
     /// Names are written in camelCase and null properties are left out; the relaxed encoder writes
@@ -81,8 +81,8 @@ public static class CatalogService
     {
         try
         {
-            if (File.Exists(PathFile))
-                Current = JsonSerializer.Deserialize<CatalogSnapshot>(File.ReadAllText(PathFile), J);
+            if (File.Exists(FilePath))
+                Current = JsonSerializer.Deserialize<CatalogSnapshot>(File.ReadAllText(FilePath), J);
         }
         catch { Current = null; }
     }
@@ -128,14 +128,14 @@ public static class CatalogService
         if (e.Profile is not { } p)
         {
             var msg = "Ainda não escolheu o programa de faturação no Connector. Abra o assistente e escolha o programa.";
-            var mk = new CatalogListStatus { Supported = false, Source = "none", Message = msg };
-            snap.CustomersStatus = mk;
-            snap.SuppliersStatus = mk;
-            snap.ArticlesStatus = mk;
-            snap.WarehousesStatus = mk;
-            snap.InventoriesStatus = mk;
-            snap.PurchaseOrdersStatus = mk;
-            snap.SaleOrdersStatus = mk;
+            var status = new CatalogListStatus { Supported = false, Source = "none", Message = msg };
+            snap.CustomersStatus = status;
+            snap.SuppliersStatus = status;
+            snap.ArticlesStatus = status;
+            snap.WarehousesStatus = status;
+            snap.InventoriesStatus = status;
+            snap.PurchaseOrdersStatus = status;
+            snap.SaleOrdersStatus = status;
             return Save(snap);
         }
 
@@ -181,9 +181,9 @@ public static class CatalogService
             var json = JsonSerializer.Serialize(snap, J);
             // Writing to a side file and then moving it over the target means the target never
             // holds half-written JSON, and Current changes only once the move succeeds.
-            var tmp = PathFile + ".tmp";
+            var tmp = FilePath + ".tmp";
             File.WriteAllText(tmp, json);
-            File.Move(tmp, PathFile, true);
+            File.Move(tmp, FilePath, true);
             Current = snap;
         }
         return snap;

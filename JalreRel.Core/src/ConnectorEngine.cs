@@ -183,7 +183,7 @@ public sealed class ConnectorEngine : IDisposable
             // The offer is built by a lambda each time, so a port or PC name changed later is
             // announced without recreating the discovery.
             discovery = new LanDiscovery(() => new LanDiscovery.Offer(
-                Config.Port, Config.PcName, Pairing.Fingerprint, PairingService.LocalIPv4()));
+                Config.Port, Config.PcName, Pairing.Fingerprint, PairingService.LocalAddresses()));
         }
         catch (Exception ex) { Log.Write("aviso", "Descoberta UDP: " + ex.Message); }
         // Must run before the worker starts, so documents left "delivering" by a crash are queued
@@ -254,26 +254,25 @@ public sealed class ConnectorEngine : IDisposable
                 "Divida a contagem em vários documentos.");
         // A document that was discarded stays discarded: resends are logged and ignored, and the
         // old record is returned.
-        var existing0 = History.Get(doc.Id);
-        if (existing0 != null && DiscardPolicy.AlreadyDiscarded(existing0))
+        var existing = History.Get(doc.Id);
+        if (existing != null && DiscardPolicy.AlreadyDiscarded(existing))
         {
-            Log.Write("info", DiscardPolicy.LogResendIgnored(existing0));
-            return (false, existing0);
+            Log.Write("info", DiscardPolicy.LogResendIgnored(existing));
+            return (false, existing);
         }
         // An inventory count resent under the same Id replaces the stored payload and is queued
         // again, but only while it is not being or has not been delivered.
-        if (existing0 != null && InventorySession.IsInventory(doc))
+        if (existing != null && InventorySession.IsInventory(doc))
         {
-            var st = existing0.State;
+            var st = existing.State;
             if (st != "delivered" && st != "delivering")
             {
                 History.UpdatePayload(doc);
                 var finalized = InventorySession.IsFinalized(doc);
-                var nstate = finalized ? "queued" : "queued";
                 var msg = finalized
                     ? "Finalizado no terminal — a criar no programa."
                     : "Contagem atualizada.";
-                History.Update(doc.Id, nstate, "", msg);
+                History.Update(doc.Id, "queued", "", msg);
                 Log.Write("info", $"Atualizado {doc.Number} ({doc.Lines.Count} linhas) de {doc.Device.Name} via {source}");
                 signal.Release();
                 return (false, History.Get(doc.Id)!);

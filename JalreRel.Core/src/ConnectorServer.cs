@@ -585,7 +585,7 @@ public static class ConnectorServer
         qr = e.Pairing.QrText(e.Config, e.Profile?.Name ?? ""),
         code = e.Pairing.CurrentCode,
         codeExpires = e.Pairing.ExpiresUtc,
-        ips = PairingService.LocalIPv4(),
+        ips = PairingService.LocalAddresses(),
         fingerprint = e.Pairing.Fingerprint,
         terminals = e.Config.Terminals,
         lastErpTest = e.LastErpTest,
@@ -617,7 +617,7 @@ public static class ConnectorServer
         bool anyOk = listen.OnAny || (!listen.OnLoopbackOnly && listen.Addresses != "nada a escuta");
         return new
         {
-            ips = PairingService.LocalIPv4(),
+            ips = PairingService.LocalAddresses(),
             port = e.Config.Port,
             listening = anyOk,
             listenAny = listen.OnAny,
@@ -660,7 +660,7 @@ public static class ConnectorServer
     public static async Task<List<DiagCheck>> Diagnose(ConnectorEngine e, CancellationToken ct)
     {
         var r = new List<DiagCheck>();
-        var addresses = PairingService.LocalIPv4();
+        var addresses = PairingService.LocalAddresses();
 
         r.Add(new DiagCheck("Serviço do Connector", $"A funcionar desde {e.StartedAt:dd/MM HH:mm} · versão {AppVersion}", true, ""));
         // With no local IPv4 address the check fails and points to connecting the PC to the

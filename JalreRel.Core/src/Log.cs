@@ -15,13 +15,13 @@ namespace JalreRel.Core;
 /// <summary>Registo mínimo e sem dependências (rotativo pelo tamanho).</summary>
 public static class Log
 {
-    private static readonly object L = new();
+    private static readonly object Gate = new();
 
     public static void Write(string kind, string msg)
     {
         try
         {
-            lock (L)
+            lock (Gate)
             {
                 var p = Paths.LogFile;
                 // Above 2,000,000 bytes the file becomes .1, replacing the older .1, so at most
@@ -44,7 +44,7 @@ public static class Log
     {
         try
         {
-            lock (L)
+            lock (Gate)
             {
                 var p = Paths.StartupLog;
                 if (File.Exists(p) && new FileInfo(p).Length > 200_000)
@@ -66,7 +66,7 @@ public static class Log
     {
         try
         {
-            lock (L)
+            lock (Gate)
             {
                 var p = Paths.UiLog;
                 if (File.Exists(p) && new FileInfo(p).Length > 200_000)

@@ -33,7 +33,7 @@ public static class Mapper
             "location" => l.Location,
             "lot_location" => string.Join(" · ", new[] { l.Lot.Length > 0 ? "Lote " + l.Lot : "", l.Location }.Where(s => s.Length > 0)),
             "warehouse" => warehouseOverride.Length > 0 ? warehouseOverride : d.Warehouse,
-            "date" => (object)d.Date.Date, // data sem componente horária
+            "date" => d.Date.Date, // data sem componente horária
             "datetime" => d.Date,
             "number" => d.Number,
             "reference" => d.Reference,
@@ -116,7 +116,7 @@ public static class Mapper
         // "1,234.5" gives 1234.5; unparsable text becomes 0.
         if (raw is string s1 && m.Format == "number") return double.TryParse(s1, NumberStyles.Any, CultureInfo.InvariantCulture, out var dd2) ? dd2 : 0d;
         // Under "int", text must be a plain integer; anything else becomes 0.
-        if (raw is string s2 && m.Format == "int") return long.TryParse(s2, out var iv) ? (object)iv : 0L;
+        if (raw is string s2 && m.Format == "int") return long.TryParse(s2, out var iv) ? iv : 0L;
         if (raw is string s) return Format(s, m.Format, '.');
         // Only the int line number reaches this point, and it is returned as is.
         return raw;

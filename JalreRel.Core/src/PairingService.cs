@@ -123,15 +123,15 @@ public sealed class PairingService
     /// <summary>Certificado autoassinado de servidor (ECDSA P-256 ou RSA 2048), válido por 10 anos.</summary>
     public static X509Certificate2 Create(bool rsa = false)
     {
-        using AsymmetricAlgorithm equipamento = rsa
+        using AsymmetricAlgorithm key = rsa
             ? RSA.Create(2048)
             : ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
         // CN estável por equipamento. O QR transporta o fingerprint, portanto a identidade permanece verificada.
         var dn = "CN=DC2 Inventory Connector " + Environment.MachineName + ", O=FENVETO";
         var req = rsa
-            ? new CertificateRequest(dn, (RSA)equipamento, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            : new CertificateRequest(dn, (ECDsa)equipamento, HashAlgorithmName.SHA256);
+            ? new CertificateRequest(dn, (RSA)key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            : new CertificateRequest(dn, (ECDsa)key, HashAlgorithmName.SHA256);
         req.CertificateExtensions.Add(new X509KeyUsageExtension(
             rsa ? X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment : X509KeyUsageFlags.DigitalSignature,
             false));
@@ -225,7 +225,7 @@ public sealed class PairingService
 
     /// <summary>Endereços de rede local (IPv4 primeiro, depois IPv6): interfaces com default gateway
     /// à frente; descarta loopback, túneis e adaptadores ignorados (Name e Description).</summary>
-    public static List<string> LocalIPv4()
+    public static List<string> LocalAddresses()
     {
         var ranked = new List<(string ip, int score)>();
         foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
@@ -260,7 +260,7 @@ public sealed class PairingService
 
     /// <summary>O texto que o QR codifica.</summary>
     public string QrText(ConnectorConfig cfg, string profileName) =>
-        "dc2c://pair?h=" + string.Join(",", LocalIPv4()) +
+        "dc2c://pair?h=" + string.Join(",", LocalAddresses()) +
         "&p=" + cfg.Port +
         "&n=" + Uri.EscapeDataString(cfg.PcName) +
         "&c=" + CurrentCode +

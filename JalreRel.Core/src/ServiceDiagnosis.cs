@@ -16,7 +16,7 @@ public static class ServiceDiagnosis
     /// A linha mais útil do fim do registo de arranque: a última que fala de
     /// falha, erro ou exceção; senão, a última linha. Cortada a 220 caracteres.
     /// </summary>
-    private static string? FirstUseful(string tail)
+    private static string? LastUseful(string tail)
     {
         // A null or blank tail means there is no log line to show.
         if (string.IsNullOrWhiteSpace(tail))
@@ -59,7 +59,7 @@ public static class ServiceDiagnosis
 
         // Example: lastError "timeout" and a log line "FALHA porta" give "Verificação agora:
         // timeout · Último registo de arranque: FALHA porta".
-        var cause = FirstUseful(startupTail);
+        var cause = LastUseful(startupTail);
         if (!string.IsNullOrWhiteSpace(lastError))
             return $"Verificação agora: {lastError.Trim()}"
                 + (string.IsNullOrWhiteSpace(cause) ? "" : $" · Último registo de arranque: {cause}");

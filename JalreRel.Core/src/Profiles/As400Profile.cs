@@ -34,7 +34,7 @@ public sealed class As400Profile : FileProfile
     {
         get
         {
-            var os = new List<SettingDef>
+            var odbc = new List<SettingDef>
             {
                 new("mode", "Modo", SettingKind.Select, "Ficheiro", "", new[] { "Ficheiro", "ODBC" }, optional: false),
                 new("dsn", "DSN ODBC (IBM i Access)", SettingKind.Text, "", optional: false),
@@ -42,7 +42,7 @@ public sealed class As400Profile : FileProfile
                 new("odbc_password", "Palavra-passe", SettingKind.Secret, optional: false),
                 new("table", "Tabela de destino (BIBLIOTECA.TABELA)", SettingKind.Text, "DC2LIB.DC2MOV", optional: false),
             };
-            return os.Concat(base.Settings).ToList();
+            return odbc.Concat(base.Settings).ToList();
         }
     }
 

@@ -40,7 +40,7 @@ public abstract class FileProfile : ErpProfile {
     /// </summary>
     public override IReadOnlyList<SettingDef> Settings {
         get {
-            var list = new List<SettingDef> {
+            return new List<SettingDef> {
                 new("export_dir", "Pasta onde o programa vai buscar os ficheiros", SettingKind.Folder,
                     Path.Combine(Paths.DefaultExportDir, DefaultFolderName),
                     "É criada automaticamente. Pode ser uma pasta partilhada na rede.", Folder: true),
@@ -64,7 +64,6 @@ public abstract class FileProfile : ErpProfile {
                 new("encoding", "Codificação", SettingKind.Select, EncodingName, "", new[] { "UTF-8", "Windows-1252" }),
                 new("extension", "Extensão", SettingKind.Select, Extension, "", new[] { "csv", "txt" }),
             };
-            return list;
         }
     }
 

@@ -247,7 +247,7 @@ public sealed class MoloniProfile : ErpProfile
             if (list.Count>0) return list;
         }
         catch { }
-        return JalreRel.Core.Profiles.FileOrders.Read(c, kind);
+        return FileOrders.Read(c, kind);
     }
 
     /// <summary>
@@ -397,46 +397,46 @@ public sealed class MoloniProfile : ErpProfile
         if (series=="") { var ds = await Call(c, tk, "documentSets/getAll", new() { ["company_id"]=co }, ct) as JsonArray; series = ds?.FirstOrDefault()?["document_set_id"]?.ToString() ?? ""; }
         // your_reference carries the document's reference and notes carries its number, which
         // links the draft back to the terminal document.
-        var form1 = new Dictionary<string, string> { ["company_id"]=co, ["date"]=d.Date.ToString("yyyy-MM-dd"), ["document_set_id"]=series,
+        var docForm = new Dictionary<string, string> { ["company_id"]=co, ["date"]=d.Date.ToString("yyyy-MM-dd"), ["document_set_id"]=series,
             ["status"]="0" /* rascunho */, ["your_reference"]=d.Reference, ["notes"]="DC2 "+d.Number };
         // A customer NIF is required and must match an existing customer. Both checks run before
         // any product lookup, so a missing customer fails before the per-line calls.
         if (d.Partner.Nif != "") {
             var cs = await Call(c, tk, "customers/getByVat", new() { ["company_id"]=co, ["vat"]=d.Partner.Nif }, ct) as JsonArray;
-            form1["customer_id"] = cs?.FirstOrDefault()?["customer_id"]?.ToString()
+            docForm["customer_id"] = cs?.FirstOrDefault()?["customer_id"]?.ToString()
                 ?? throw new FriendlyException($"O cliente com NIF {d.Partner.Nif} não existe no Moloni.", "Crie o cliente no Moloni e use Reenviar.");
         } else throw new FriendlyException("O documento não tem cliente (NIF).", "Indique o cliente no terminal. Para consumidor final use o NIF 999999990 criado no Moloni.");
         // Invoices fall due 30 days after the document date. Delivery notes get a delivery time 30
         // minutes after the document time and the transport unload place, which is empty when
         // there is no transport data.
-        if (d.Type=="fatura") form1["expiration_date"] = d.Date.AddDays(30).ToString("yyyy-MM-dd");
-        else { form1["delivery_datetime"] = d.Date.AddMinutes(30).ToString("yyyy-MM-dd HH:mm:ss"); form1["delivery_destination_address"] = d.Transport?.UnloadPlace ?? ""; form1["vehicle_id"] = ""; }
+        if (d.Type=="fatura") docForm["expiration_date"] = d.Date.AddDays(30).ToString("yyyy-MM-dd");
+        else { docForm["delivery_datetime"] = d.Date.AddMinutes(30).ToString("yyyy-MM-dd HH:mm:ss"); docForm["delivery_destination_address"] = d.Transport?.UnloadPlace ?? ""; docForm["vehicle_id"] = ""; }
         // pi numbers only the lines that are sent, keeping the products[] indexes contiguous:
         // lines with quantities 2, 0 and 5 become products[0] and products[1].
         var pi = 0;
         foreach (var l in d.Lines.Where(x => x.Qty > 0))
         {
             var p = await FindProduct(l, ++n); var k = $"products[{pi}]";
-            form1[k+"[product_id]"] = p["product_id"]!.ToString();
+            docForm[k+"[product_id]"] = p["product_id"]!.ToString();
             // The service's product name takes priority over the line description.
-            form1[k+"[name]"] = p["name"]?.ToString() ?? l.Description;
-            form1[k+"[qty]"] = Api.Num(l.Qty);
+            docForm[k+"[name]"] = p["name"]?.ToString() ?? l.Description;
+            docForm[k+"[qty]"] = Api.Num(l.Qty);
             // A line price above zero is used; otherwise the product's own price is sent, so line
             // price 0 with product price 4.5 sends 4.5.
-            form1[k+"[price]"] = Api.Num(l.Price>0 ? l.Price : D(p["price"]));
-            form1[k+"[summary]"] = Map(l, "summary", n);
+            docForm[k+"[price]"] = Api.Num(l.Price>0 ? l.Price : D(p["price"]));
+            docForm[k+"[summary]"] = Map(l, "summary", n);
             // Taxes are copied from the product record with index-numbered keys; a product without
             // taxes sends its exemption reason instead, if it has one.
             if (p["taxes"] is JsonArray tx && tx.Count > 0)
-            { for (var i = 0; i < tx.Count; i++) { form1[$"{k}[taxes][{i}][tax_id]"] = tx[i]?["tax_id"]?.ToString() ?? ""; form1[$"{k}[taxes][{i}][value]"] = tx[i]?["value"]?.ToString() ?? "0"; } }
-            else if (p["exemption_reason"]?.ToString() is { Length: > 0 } er) form1[k+"[exemption_reason]"] = er;
+            { for (var i = 0; i < tx.Count; i++) { docForm[$"{k}[taxes][{i}][tax_id]"] = tx[i]?["tax_id"]?.ToString() ?? ""; docForm[$"{k}[taxes][{i}][value]"] = tx[i]?["value"]?.ToString() ?? "0"; } }
+            else if (p["exemption_reason"]?.ToString() is { Length: > 0 } er) docForm[k+"[exemption_reason]"] = er;
             pi++;
         }
         var ep = d.Type=="fatura" ? "invoices/insert" : "billsOfLading/insert";
         // Dry run returns only after every customer and product lookup, so it proves they exist
         // without creating a document.
         if (c.DryRun) return new DeliveryResult { Message="Modo de prova" };
-        var r = await Call(c, tk, ep, form1, ct);
+        var r = await Call(c, tk, ep, docForm, ct);
         // A reply without document_id still counts as success and leaves the number suffix empty.
         var docId = r?["document_id"]?.ToString() ?? "";
         return new DeliveryResult { ErpNumber = (d.Type=="fatura" ? "Fatura rascunho #" : "Guia rascunho #") + docId, Message = "Criado em rascunho no Moloni. Feche/certifique no Moloni." };

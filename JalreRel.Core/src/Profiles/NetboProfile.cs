@@ -147,9 +147,9 @@ public sealed class NetboProfile : ErpProfile
                 return cachedSession;
 
         // Looks the company up by name; the reply is expected to carry server.url.
-        var db0 = await Api.SendAsync(c.Http,
+        var company = await Api.SendAsync(c.Http,
             new HttpRequestMessage(HttpMethod.Get, $"{CompaniesBase}/companies/detailed?company={Uri.EscapeDataString(db)}"), "NET-BO", ct);
-        var server = db0?["server"]?["url"]?.ToString().Replace("https://", "").Replace("http://", "").TrimEnd('/') ?? "";
+        var server = company?["server"]?["url"]?.ToString().Replace("https://", "").Replace("http://", "").TrimEnd('/') ?? "";
         if (server == "")
             throw new FriendlyException($"A empresa «{db}» não existe no NET-BO.", "Confirme o nome da empresa (base de dados) tal como usa para entrar no NET-BO.");
 
@@ -205,7 +205,7 @@ public sealed class NetboProfile : ErpProfile
     {
         // Line writes go through Get as GET requests, so this flag is what marks them high volume
         // in the traffic gate.
-        var lf = path.Contains("/movements/line", StringComparison.OrdinalIgnoreCase);
+        var lineWrite = path.Contains("/movements/line", StringComparison.OrdinalIgnoreCase);
         return await NetboTraffic.RunAsync(async () =>
         {
             var req = new HttpRequestMessage(HttpMethod.Get,
@@ -213,7 +213,7 @@ public sealed class NetboProfile : ErpProfile
             req.Headers.Authorization = new("Bearer", s.Token);
             req.Headers.Accept.Add(new("application/json"));
             return await Api.SendAsync(c.Http, req, "NET-BO", ct);
-        }, highVolume: lf, ct);
+        }, highVolume: lineWrite, ct);
     }
 
     /// <summary>Testa o caminho de escrita sem gravar nada: POST /movements/create com um tipo inválido
@@ -229,7 +229,7 @@ public sealed class NetboProfile : ErpProfile
         req.Headers.Authorization = new("Bearer", s.Token);
         // The response body is ignored; only whether the call throws, and with what, matters.
         try { await NetboTraffic.RunAsync(async () => { await Api.SendAsync(c.Http, req, "NET-BO", ct); return 0; }, highVolume: true, ct); }
-        catch (FriendlyException e) when (JalreRel.Core.Profiles.DeliveryRetry.IsRateLimit(e) || e.Message.Contains("credenciais", StringComparison.OrdinalIgnoreCase)) { r.Step(false, e.Message); r.Fix = e.Fix; return; }
+        catch (FriendlyException e) when (DeliveryRetry.IsRateLimit(e) || e.Message.Contains("credenciais", StringComparison.OrdinalIgnoreCase)) { r.Step(false, e.Message); r.Fix = e.Fix; return; }
         catch (FriendlyException) { /* rejeição = salvaguarda confirmada, nada gravado no ERP */ }
         r.Step(true, "Caminho de escrita (/movements/create) acessível — nada foi gravado no NET-BO");
     }
@@ -249,10 +249,10 @@ public sealed class NetboProfile : ErpProfile
             // A reply that is not a JSON array gives null and a failed step.
             var prods = await Get(c, s, "/products/list", "", ct) as JsonArray;
             r.Step(prods is not null, $"{prods?.Count ?? 0} artigos encontrados");
-            var stores0 = await Stores(c, s, ct);
+            var stores = await Stores(c, s, ct);
             // PickStore is called only when stores exist, because it throws on an empty list. With
             // no warehouse argument it shows the store deliveries would use by default.
-            r.Step(stores0.Count > 0, stores0.Count > 0 ? "Loja de origem: " + PickStore(c, stores0).Name : "Nenhuma loja disponível para este utilizador");
+            r.Step(stores.Count > 0, stores.Count > 0 ? "Loja de origem: " + PickStore(c, stores).Name : "Nenhuma loja disponível para este utilizador");
             // GtType returns 0 when no matching type exists, which this step reports as a failure.
             var gt = await GtType(c, s, ct);
             r.Step(gt > 0, gt > 0 ? "Tipo de documento Guia de Transporte (AT_GT) encontrado" : "Tipo de documento AT_GT não encontrado");
@@ -584,11 +584,11 @@ public sealed class NetboProfile : ErpProfile
             if (list.Count > 0) return CatalogResult<OrderDto>.Ok(list, "api");
             var file = FileOrders.Read(c, kind);
             if (file.Count > 0) return CatalogResult<OrderDto>.Ok(file, "file");
-            var receptionNote = kind == "purchase"
+            var emptyNote = kind == "purchase"
                 ? "Não há encomendas a fornecedor pendentes no NET-BO (o endpoint de receções veio vazio). Se tiver uma encomenda no programa, confirme o estado, ou importe um CSV."
                 : "Não há encomendas de cliente pendentes no NET-BO. Se existirem no programa e não aparecerem, importe um CSV ou crie a expedição escolhendo o cliente da lista.";
             // The empty message depends on the kind, and no files were found in the folder.
-            return CatalogResult<OrderDto>.Empty("api", receptionNote);
+            return CatalogResult<OrderDto>.Empty("api", emptyNote);
         }
         catch (FriendlyException ex)
         {
@@ -756,8 +756,8 @@ public sealed class NetboProfile : ErpProfile
             // NetboCreditSale.Pick chooses the credit-sale type from this company's list; when it
             // finds none the invoice is refused.
             if (NetboCreditSale.Pick(documentTypes) is not { } creditSale)
-                throw new FriendlyException("Esta empresa NET-BO não tem o tipo de documento fiscal Fatura (FT) usado em Venda › Faturar a Crédito.",
-                    "Peça ao administrador NET-BO para ativar o tipo de fatura a crédito (FT fiscal) nesta empresa. O Connector não usa faturas importadas, simplificadas, nem um número de tipo de outra empresa.");
+                throw new FriendlyException(NetboCreditSale.MissingTypeTitle,
+                    NetboCreditSale.MissingTypeFix);
             // Header building is delegated to NetboCreditSale, which receives the signed-in user
             // id.
             var attrs = NetboCreditSale.DraftHeaders(creditSale, d.Date, st.Id, client,
@@ -768,7 +768,7 @@ public sealed class NetboProfile : ErpProfile
             return new DeliveryResult
             {
                 ErpNumber = num.Length > 0 ? $"FT rascunho n.º {num} (#{id})" : $"FT rascunho #{id}",
-                Message = "Fatura criada em rascunho em Venda › Faturar a Crédito no NET-BO. Confirme e emita no NET-BO; o Connector não certifica o documento."
+                Message = NetboCreditSale.DraftMessage
             };
         }
         // guia de transporte

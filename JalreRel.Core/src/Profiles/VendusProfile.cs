@@ -372,7 +372,7 @@ public sealed class VendusProfile : ErpProfile
     /// </summary>
     public override async Task<DeliveryResult> DeliverAsync(Dc2Document d, ProfileContext c, CancellationToken ct = default)
     {
-        ErpProfile.Require(d, this);
+        Require(d, this);
         if (d.Type == "inventario" || d.Type == "rececao")
             return await new FileShim(this).DeliverAsync(d, c, ct);
         var req = Req(c, HttpMethod.Post, "/documents/");

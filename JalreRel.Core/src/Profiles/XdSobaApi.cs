@@ -178,13 +178,13 @@ public static class XdSobaApi
             }
 
             // A blank result counts as a failed login even when the HTTP call itself succeeded.
-            var token2 = ExtractToken(res);
-            if (string.IsNullOrWhiteSpace(token2))
+            var newToken = ExtractToken(res);
+            if (string.IsNullOrWhiteSpace(newToken))
                 throw new FriendlyException("O XD Soba respondeu ao login sem token.", "Confirme as credenciais e tente «Testar».");
 
             // The expiry comes from the response fields or from the JWT exp claim; without either,
             // the token is assumed to last DefaultLifetime, which is two hours.
-            var expires = TokenExpiry(res, token2) ?? (Clock() + DefaultLifetime);
+            var expires = TokenExpiry(res, newToken) ?? (Clock() + DefaultLifetime);
             var now = Clock();
             // With an expiry 60 minutes away, renewal is at 55 minutes. A 3-minute token would get
             // a renewal time in the past, so the fallback keeps one tenth of the remaining 180 s
@@ -195,8 +195,8 @@ public static class XdSobaApi
 
             // Overwrites any earlier entry for the key; the token is cached and also returned to
             // the caller.
-            Cache[key] = new CachedToken(token2, expires, renew, now);
-            return token2;
+            Cache[key] = new CachedToken(newToken, expires, renew, now);
+            return newToken;
         }
         finally { gate.Release(); }
     }
