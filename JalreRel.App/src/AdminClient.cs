@@ -109,7 +109,7 @@ namespace JalreRel.App {
     /// </summary>
     public static string ServiceState() {
       try {
-        var si = new ProcessStartInfo("sc.exe", "query DC2InventoryConnector") {
+        var si = new ProcessStartInfo("sc.exe", "query " + ServiceRecovery.ServiceName) {
           RedirectStandardOutput = true, RedirectStandardError = true,
           UseShellExecute = false, CreateNoWindow = true,
           StandardOutputEncoding = ServiceQuery.ConsoleEncoding(),

@@ -75,7 +75,7 @@ public sealed class DashboardPage : Page, IAutoRefresh
         Clear();
         if (s == null)
         {
-            Add(Ui.Box("O serviço do Connector não está a funcionar. Carregue em «Reparar serviço» no topo ou no botão abaixo.", Ui.Rise, Ui.RiseBg, W, "✕"));
+            Add(Ui.Box("O serviço do Connector não está a funcionar. Carregue em «Reparar serviço» no topo ou no botão abaixo.", Ui.Error, Ui.ErrorBg, W, "✕"));
             Add(Ui.Btn("Reparar serviço", true, (a, b) => Main.RequestRepair()));
             // The early return must resume layout too, or the page would stay frozen.
             ResumeLayout();
@@ -95,12 +95,12 @@ public sealed class DashboardPage : Page, IAutoRefresh
         var okErp = s["lastErpOk"]?.GetValue<bool?>();
         card("Programa de faturação", s["profileName"]?.ToString() is { Length: >0 } nm ? nm : "—",
             okErp == true ? "Ligação testada ✓" : okErp == false ? "Último teste falhou — veja Diagnóstico" : "Ainda não testado",
-            okErp == false ? Ui.Rise : Ui.Navy);
+            okErp == false ? Ui.Error : Ui.Navy);
         card("Terminais ligados", s["terminals"] is JsonArray tm ? tm.Count.ToString() : "0", "PDA e telemóveis emparelhados", Ui.Navy);
         card("Documentos hoje", s["counts"]?["today"]?.ToString() ?? "0",
             $"{s["counts"]?["delivered"]} criados no programa · {s["counts"]?["queued"]} em fila", Ui.Ok);
         int er = s["counts"]?["errors"]?.GetValue<int>() ?? 0;
-        card("Com erro", er.ToString(), er > 0 ? "No Histórico, use «Reenviar» ou «Descartar» se não puder ser criado no programa" : "Tudo em ordem", er > 0 ? Ui.Rise : Ui.Ok);
+        card("Com erro", er.ToString(), er > 0 ? "No Histórico, use «Reenviar» ou «Descartar» se não puder ser criado no programa" : "Tudo em ordem", er > 0 ? Ui.Error : Ui.Ok);
         Add(cards);
 
         // Botões de ação
@@ -122,7 +122,7 @@ public sealed class DashboardPage : Page, IAutoRefresh
         {
             // A fix or mandatory update switches the banner to warning colours and icon.
             var urgent = pu.Fix || pu.Mandatory;
-            Add(Ui.Box(UpdateNotice.Banner(pu, "1.1.18"), urgent ? Ui.Rise : Ui.Info, urgent ? Ui.RiseBg : Ui.InfoBg, W, urgent ? "⚠" : "ℹ"));
+            Add(Ui.Box(UpdateNotice.Banner(pu, ConnectorEngine.Version), urgent ? Ui.Error : Ui.Info, urgent ? Ui.ErrorBg : Ui.InfoBg, W, urgent ? "⚠" : "ℹ"));
             var apps = Ui.Row();
             apps.Controls.Add(Ui.Btn("Atualizar agora", true, (a, b) => Fire(async () => await UpdateUi.Install(Main, UpdateUi.ToNode(pu)))));
             Add(apps);

@@ -124,10 +124,10 @@ public sealed class DiagnosticsPage : Page
         col.Controls.Add(Ui.L(c.Title, Ui.FB, null, true));
         col.Controls.Add(Ui.Wrap(c.Detail, W - 100, Ui.F, Ui.Muted));
         // Advice appears when Ok is false or null, Fix is not empty and Fix differs from Detail. A
-        // false check is coloured Rise and a null one Warn, so Ok null with a distinct Fix gives
+        // false check is coloured Error and a null one Warn, so Ok null with a distinct Fix gives
         // Warn-coloured advice.
         if (c.Ok != true && c.Fix != "" && !string.Equals(c.Fix, c.Detail, StringComparison.Ordinal))
-            col.Controls.Add(Ui.Wrap("O que fazer: " + c.Fix, W - 100, Ui.F, c.Ok == false ? Ui.Rise : Ui.Warn));
+            col.Controls.Add(Ui.Wrap("O que fazer: " + c.Fix, W - 100, Ui.F, c.Ok == false ? Ui.Error : Ui.Warn));
         row.Controls.Add(col);
         card.Body.Controls.Add(row);
         return card;

@@ -35,7 +35,7 @@ namespace JalreRel.App {
       var cancel = Ui.Btn("Cancelar", false, (_, _) => { DialogResult = DialogResult.Cancel; Close(); });
       var discard = Ui.Btn("Descartar", true, (_, _) => { DialogResult = DialogResult.OK; Close(); });
       // Realce em Descartar (acção destrutiva).
-      discard.BackColor = Ui.Rise; discard.FlatAppearance.BorderColor = Ui.Rise;
+      discard.BackColor = Ui.Error; discard.FlatAppearance.BorderColor = Ui.Error;
       discard.ForeColor = System.Drawing.Color.White;
       cancel.Anchor = discard.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
       // Both Enter and Esc map to Cancelar, so neither default key confirms the destructive

@@ -203,7 +203,7 @@ public sealed class HistoryPage : Page, IAutoRefresh
             (g.Rows[i].Cells[5].Style.ForeColor, g.Rows[i].Cells[5].Style.BackColor) = d.State switch
             {
                 "delivered" => (Ui.Ok, Ui.OkBg),
-                "error" => (Ui.Rise, Ui.RiseBg),
+                "error" => (Ui.Error, Ui.ErrorBg),
                 "discarded" => (Ui.Muted, blockedBg),
                 _ => (Ui.Warn, Ui.WarnBg)
             };

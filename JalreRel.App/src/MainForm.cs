@@ -93,8 +93,7 @@ public sealed class MainForm : Form
     {
         get
         {
-            var fromServer = UpdateUi.FromNode(Status?["update"]);
-            UpdateInfo? upd = fromServer;
+            UpdateInfo? upd = UpdateUi.FromNode(Status?["update"]);
             // The direct-check offer wins when there is no server offer or when its version
             // compares higher; for example, server 2.3.0 against direct 2.4.0 gives 2.4.0.
             if (directUpdate is not null &&
@@ -163,8 +162,8 @@ public sealed class MainForm : Form
         top.Paint += (_, e) => { using var pen = new Pen(Ui.Line); e.Graphics.DrawLine(pen, 0, top.Height - 1, top.Width, top.Height - 1); };
 
         // Starts collapsed at height 0; Refresh opens it only when the service gives no status.
-        banner = new Panel { Dock = DockStyle.Top, Height = 0, BackColor = Ui.RiseBg };
-        bannerText = Ui.L("", Ui.FB, Ui.Rise, wrap: true);
+        banner = new Panel { Dock = DockStyle.Top, Height = 0, BackColor = Ui.ErrorBg };
+        bannerText = Ui.L("", Ui.FB, Ui.Error, wrap: true);
         bannerBtn = Ui.Btn("Reparar serviço", true, (_, _) => RepairServiceAsync());
         var bannerRow = Ui.Row();
         bannerRow.WrapContents = true;
@@ -385,8 +384,8 @@ public sealed class MainForm : Form
 
             trayUpdate.Text = "Atualizar agora (versão " + upd.Version + ")";
             bool urgent = upd.Fix || upd.Mandatory;
-            updBanner.BackColor = urgent ? Ui.RiseBg : Ui.InfoBg;
-            updText.ForeColor = urgent ? Ui.Rise : Ui.Navy;
+            updBanner.BackColor = urgent ? Ui.ErrorBg : Ui.InfoBg;
+            updText.ForeColor = urgent ? Ui.Error : Ui.Navy;
             updText.Text = (urgent ? "⚠  " : "ℹ  ") + UpdateNotice.Banner(upd, ConnectorEngine.Version);
             // A version hidden through "Lembrar mais tarde" keeps the banner collapsed while the
             // tray item stays available.
@@ -611,8 +610,8 @@ public sealed class MainForm : Form
                 // px floor.
                 banner.Height = Math.Max(88, 52 + Math.Max(28, bannerText.PreferredSize.Height));
                 licPill.Text = view.Pill;
-                licPill.BackColor = Ui.RiseBg;
-                licPill.ForeColor = Ui.Rise;
+                licPill.BackColor = Ui.ErrorBg;
+                licPill.ForeColor = Ui.Error;
                 // a licença é a única que não aparece (não há resposta do serviço) — fica explícito em vez de enganar
             }
             else
@@ -632,8 +631,8 @@ public sealed class MainForm : Form
                 };
                 // "bloqueada" is red, "ativa" is green, and every other state keeps the neutral
                 // cyan.
-                licPill.BackColor = state == "bloqueada" ? Ui.RiseBg : state == "ativa" ? Ui.OkBg : Ui.Cyan;
-                licPill.ForeColor = state == "bloqueada" ? Ui.Rise : state == "ativa" ? Ui.Ok : Ui.Navy;
+                licPill.BackColor = state == "bloqueada" ? Ui.ErrorBg : state == "ativa" ? Ui.OkBg : Ui.Cyan;
+                licPill.ForeColor = state == "bloqueada" ? Ui.Error : state == "ativa" ? Ui.Ok : Ui.Navy;
             }
             // o texto da pílula da licença muda de largura: reposiciona-a e ao botão de reparar no topo
             if (licPill.Parent is { } topBar)
@@ -657,8 +656,8 @@ public sealed class MainForm : Form
     public void Toast(string text, bool ok = true)
     {
         toast.Text = (ok ? "✓  " : "✕  ") + text;
-        toast.BackColor = ok ? Ui.OkBg : Ui.RiseBg;
-        toast.ForeColor = ok ? Ui.Ok : Ui.Rise;
+        toast.BackColor = ok ? Ui.OkBg : Ui.ErrorBg;
+        toast.ForeColor = ok ? Ui.Ok : Ui.Error;
         toast.Height = 40;
         // Restarting the timer gives each toast a full 4.5 s, even when it replaces a toast that
         // is still showing.

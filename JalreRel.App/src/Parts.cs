@@ -30,11 +30,11 @@ public static class Parts
       + "Contacte suporte@fornecedor.example antes de a usar em produção.";
 
     /// <summary>Etiqueta e cores do estado de um perfil.</summary>
-    public static (string Text, Color Fg, Color Bg) VerBadge(ErpProfile p) => p.Verification switch
+    public static (string Text, Color Fg, Color Bg) VerificationBadge(ErpProfile p) => p.Verification switch
     {
         Verification.Verificado => ("Verificado", Ui.Ok, Ui.OkBg),
         Verification.BestEffort => ("A confirmar com o seu programa", Ui.Warn, Ui.WarnBg),
-        _ => ("Em desenvolvimento", Ui.Rise, Ui.RiseBg),
+        _ => ("Em desenvolvimento", Ui.Error, Ui.ErrorBg),
     };
 
     /// <summary>Cor de marca de cada programa, para a lista de escolha. São apenas as cores reconhecíveis de cada marca; o texto dentro é branco em todos.</summary>
@@ -99,7 +99,7 @@ public static class Parts
             card.Body.Controls.Add(head);
             // The subtitle wraps 36 pixels inside the card width.
             card.Body.Controls.Add(Ui.Wrap(p.Subtitle, cw - 36, Ui.FS, Ui.Muted));
-            var (vt, vfg, vbg) = VerBadge(p);
+            var (vt, vfg, vbg) = VerificationBadge(p);
             var b = Ui.Badge(vt, vfg, vbg);
             b.Margin = new Padding(0, 2, 0, 0);
             card.Body.Controls.Add(b);
@@ -137,7 +137,7 @@ public static class Parts
         // when null, is appended to the message and no steps are drawn.
         if (r == null)
         {
-            box.Controls.Add(Ui.Box($"Não foi possível falar com o serviço do Connector. {connError}\nO que fazer: abra o Diagnóstico.", Ui.Rise, Ui.RiseBg, width, "✕"));
+            box.Controls.Add(Ui.Box($"Não foi possível falar com o serviço do Connector. {connError}\nO que fazer: abra o Diagnóstico.", Ui.Error, Ui.ErrorBg, width, "✕"));
             return box;
         }
         foreach (var s in r.Steps)
@@ -189,7 +189,7 @@ public static class Parts
         // is drawn.
         if (st == null)
         {
-            line.Controls.Add(Ui.Box("O serviço do Connector não está a funcionar, por isso não há QR. Carregue em «Reparar serviço» no topo.", Ui.Rise, Ui.RiseBg, width, "✕"));
+            line.Controls.Add(Ui.Box("O serviço do Connector não está a funcionar, por isso não há QR. Carregue em «Reparar serviço» no topo.", Ui.Error, Ui.ErrorBg, width, "✕"));
             return line;
         }
         // A missing qr key makes the QR from an empty string; the picture is zoomed into a fixed
@@ -258,7 +258,7 @@ public static class Parts
         var ips = string.Join(", ", (n["ips"] as JsonArray)?.Select(x => x?.ToString()).Where(x => !string.IsNullOrWhiteSpace(x)) ?? Enumerable.Empty<string?>());
         // Missing values fall back: port to 8765, the listen text to listenAddresses, then listen,
         // then a dash, and each flag to false.
-        var port = n["port"]?.ToString() ?? "8765";
+        var port = n["port"]?.ToString() ?? PortPicker.Default.ToString();
         var listen = n["listenAddresses"]?.ToString() ?? n["listen"]?.ToString() ?? "—";
         var any = n["listenAny"]?.GetValue<bool>() ?? false;
         var loopOnly = n["listenLoopbackOnly"]?.GetValue<bool>() ?? false;
@@ -270,10 +270,10 @@ public static class Parts
         // interfaces and not loopback only; the loopback note is added only when listenAny is
         // false.
         card.Body.Controls.Add(Ui.Wrap("Porta: " + port + "  ·  A escuta: " + listen
-            + (any ? " (todas as interfaces)" : loopOnly ? " (só neste PC — o telemóvel não chega)" : ""), width - 40, Ui.FS, any && !loopOnly ? Ui.Muted : Ui.Rise));
+            + (any ? " (todas as interfaces)" : loopOnly ? " (só neste PC — o telemóvel não chega)" : ""), width - 40, Ui.FS, any && !loopOnly ? Ui.Muted : Ui.Error));
         // A missing firewallOk counts as not working, so the firewall line then turns to the
         // warning colour.
-        card.Body.Controls.Add(Ui.Wrap("Firewall: " + (detail.Length > 0 ? detail : "estado desconhecido"), width - 40, Ui.FS, fw ? Ui.Muted : Ui.Rise));
+        card.Body.Controls.Add(Ui.Wrap("Firewall: " + (detail.Length > 0 ? detail : "estado desconhecido"), width - 40, Ui.FS, fw ? Ui.Muted : Ui.Error));
 
         var row = Ui.Row();
         row.Controls.Add(Ui.Btn("Testar ligação", false, (_, _) => onTest()));
@@ -328,7 +328,7 @@ public static class Parts
             var ed = new SettingsEditor(p, cfg, col);
             if (p.InDevelopment)
             {
-                col.Controls.Add(Ui.Box(DevNote, Ui.Rise, Ui.RiseBg, width, "⚠"));
+                col.Controls.Add(Ui.Box(DevNote, Ui.Error, Ui.ErrorBg, width, "⚠"));
             }
             else if (p.Verification == Verification.BestEffort)
                 col.Controls.Add(Ui.Box("Este perfil segue o formato de importação documentado pelo fabricante. Na primeira utilização confirme com «Testar» e um documento de ensaio.", Ui.Warn, Ui.WarnBg, width, "!"));
@@ -463,7 +463,7 @@ public static class Parts
                 if (help != "") col.Controls.Add(Ui.Wrap(help, width, Ui.FS, Ui.Muted));
                 // Hidden warning line under each field, shown by HookSafeTyping only when
                 // validation returns a hint.
-                var hintLabel = Ui.L("", Ui.FS, Ui.Rise);
+                var hintLabel = Ui.L("", Ui.FS, Ui.Error);
                 hintLabel.Visible = false;
                 hintLabel.MaximumSize = new Size(width, 0);
                 hintLabel.AutoSize = true;

@@ -165,7 +165,7 @@ public sealed class PaymentPage : Page
 
         if (loadError != null)
         {
-            Add(Ui.Box(loadError, Ui.Rise, Ui.RiseBg, W, "✕"));
+            Add(Ui.Box(loadError, Ui.Error, Ui.ErrorBg, W, "✕"));
             // Clearing the error lets the next Reload try OptionsAsync again.
             Add(Ui.Btn("Tentar de novo", true, (_, _) => { loadError = null; Fire(Reload); }));
             ResumeLayout(); return;
@@ -190,8 +190,8 @@ public sealed class PaymentPage : Page
         grid.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 130));
         grid.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110));
         grid.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 150));
-        grid.Controls.Add(HdrL("Plano"), 0, 0); grid.Controls.Add(HdrL("Preço s/ IVA", System.Drawing.ContentAlignment.MiddleRight), 1, 0);
-        grid.Controls.Add(HdrL("IVA 23%", System.Drawing.ContentAlignment.MiddleRight), 2, 0); grid.Controls.Add(HdrL("Total c/ IVA", System.Drawing.ContentAlignment.MiddleRight), 3, 0);
+        grid.Controls.Add(HeaderLabel("Plano"), 0, 0); grid.Controls.Add(HeaderLabel("Preço s/ IVA", System.Drawing.ContentAlignment.MiddleRight), 1, 0);
+        grid.Controls.Add(HeaderLabel("IVA 23%", System.Drawing.ContentAlignment.MiddleRight), 2, 0); grid.Controls.Add(HeaderLabel("Total c/ IVA", System.Drawing.ContentAlignment.MiddleRight), 3, 0);
         var planRadios = new List<(PayPlan P, System.Windows.Forms.RadioButton Rb)>();
         int r = 1;
         var vis = PayText.SellablePlans(o.Plans);
@@ -210,10 +210,10 @@ public sealed class PaymentPage : Page
             };
             if (p.Defined && p.Id == defPlan) rb.Checked = true;
             // The bold total label is widened to 140 to fit its 150-wide column.
-            var tot = HVal(p.Defined ? Eur(p.Total) : "—", true); tot.Width = 140;
+            var tot = ValueLabel(p.Defined ? Eur(p.Total) : "—", true); tot.Width = 140;
             grid.Controls.Add(rb, 0, r);
-            grid.Controls.Add(HVal(p.Defined ? Eur(p.Net) : "preço a definir"), 1, r);
-            grid.Controls.Add(HVal(p.Defined ? PayText.VatOf(p) : "—"), 2, r);
+            grid.Controls.Add(ValueLabel(p.Defined ? Eur(p.Net) : "preço a definir"), 1, r);
+            grid.Controls.Add(ValueLabel(p.Defined ? PayText.VatOf(p) : "—"), 2, r);
             grid.Controls.Add(tot, 3, r);
             // Copies the loop variable for the handler to capture.
             var pp = p;
@@ -263,7 +263,7 @@ public sealed class PaymentPage : Page
 
         // Adds a bold caption and a text box to the card, in order. It captures the card and the
         // options, so fields follow the disabled state of the whole form.
-        System.Windows.Forms.TextBox TB2(string label, string val, int width = 360, int max = 120)
+        System.Windows.Forms.TextBox AddField(string label, string val, int width = 360, int max = 120)
         {
             pc.Body.Controls.Add(Ui.L(label, Ui.FB, null, bold: true));
             var tb = new System.Windows.Forms.TextBox { Text = val, Width = width, Font = Ui.F, Enabled = o.Enabled, MaxLength = max };
@@ -273,18 +273,18 @@ public sealed class PaymentPage : Page
 
         // Typed values take precedence over defaults from the options. The NIF box is limited to 9
         // characters.
-        var nif = TB2("NIF *", fNif ?? o.Nif, 160, 9);
-        var name = TB2("Nome ou empresa *", fName ?? o.Name);
-        var email = TB2("Email para receber a Fatura-Recibo *", fEmail ?? o.Email);
-        var phone = TB2("Telemóvel MB WAY (só para MB WAY)", fPhone ?? "", 160, 16);
-        var addr = TB2("Morada (opcional)", fAddr ?? "", Math.Min(520, w), 250);
+        var nif = AddField("NIF *", fNif ?? o.Nif, 160, 9);
+        var name = AddField("Nome ou empresa *", fName ?? o.Name);
+        var email = AddField("Email para receber a Fatura-Recibo *", fEmail ?? o.Email);
+        var phone = AddField("Telemóvel MB WAY (só para MB WAY)", fPhone ?? "", 160, 16);
+        var addr = AddField("Morada (opcional)", fAddr ?? "", Math.Min(520, w), 250);
         // mantém estado ao re-compor (troca de método/plano)
         nif.TextChanged += (_, _) => fNif = nif.Text; name.TextChanged += (_, _) => fName = name.Text;
         email.TextChanged += (_, _) => fEmail = email.Text; phone.TextChanged += (_, _) => fPhone = phone.Text;
         addr.TextChanged += (_, _) => fAddr = addr.Text;
         // Validation and start errors are shown here after the redraw that follows setting
         // formError.
-        if (formError != null) pc.Body.Controls.Add(Ui.Box(formError, Ui.Rise, Ui.RiseBg, Math.Min(700, w), "✕"));
+        if (formError != null) pc.Body.Controls.Add(Ui.Box(formError, Ui.Error, Ui.ErrorBg, Math.Min(700, w), "✕"));
 
         var actions = Ui.Row();
         // The caption reads "A pedir…" only during the redraw that happens while starting is true.
@@ -350,7 +350,7 @@ public sealed class PaymentPage : Page
         else if (o.Status is "expired" or "failed" or "cancelled")
         {
             // The three end states share one message and differ only in the word used.
-            c.Body.Controls.Add(Ui.Box("O pagamento não foi concluído (" + (o.Status == "expired" ? "expirou" : o.Status == "failed" ? "falhou" : "foi cancelado") + "). Pode tentar de novo.", Ui.Rise, Ui.RiseBg, w, "✕"));
+            c.Body.Controls.Add(Ui.Box("O pagamento não foi concluído (" + (o.Status == "expired" ? "expirou" : o.Status == "failed" ? "falhou" : "foi cancelado") + "). Pode tentar de novo.", Ui.Error, Ui.ErrorBg, w, "✕"));
         }
         else if (o.Method == "multibanco")
         {
@@ -452,12 +452,12 @@ public sealed class PaymentPage : Page
     }
 
     // labels da grelha de planos
-    internal static System.Windows.Forms.Label HdrL(string t, System.Drawing.ContentAlignment a = System.Drawing.ContentAlignment.MiddleLeft)
+    internal static System.Windows.Forms.Label HeaderLabel(string t, System.Drawing.ContentAlignment a = System.Drawing.ContentAlignment.MiddleLeft)
         => new() { Text = t, Font = Ui.FS, ForeColor = Ui.Muted, AutoSize = false, Width = a == System.Drawing.ContentAlignment.MiddleLeft ? 220 : 120, Height = 22, TextAlign = a, Margin = new System.Windows.Forms.Padding(0) };
     /// <summary>
     /// Right-aligned value cell of the plan grid; bold is used for the total column.
     /// </summary>
-    internal static System.Windows.Forms.Label HVal(string t, bool bold = false)
+    internal static System.Windows.Forms.Label ValueLabel(string t, bool bold = false)
         => new() { Text = t, Font = bold ? Ui.FB : Ui.F, ForeColor = bold ? Ui.Navy : Ui.Ink, AutoSize = false, Width = 120, Height = 28, TextAlign = System.Drawing.ContentAlignment.MiddleRight, Margin = new System.Windows.Forms.Padding(0) };
 
 }

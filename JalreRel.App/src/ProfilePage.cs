@@ -49,7 +49,7 @@ public sealed class ProfilePage : Page
             int iw = W - 40;
             var head = Ui.Row();
             head.Controls.Add(Ui.L(sel.Name, Ui.FH, Ui.Navy));
-            var (ver, vc, vb) = Parts.VerBadge(sel);
+            var (ver, vc, vb) = Parts.VerificationBadge(sel);
             head.Controls.Add(Ui.Badge(ver, vc, vb));
             card.Body.Controls.Add(head);
             if (sel.VerificationNote != "") card.Body.Controls.Add(Ui.Wrap(sel.VerificationNote, iw, Ui.FS, Ui.Muted));

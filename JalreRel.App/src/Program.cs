@@ -153,7 +153,7 @@ static class Program
             // Autocura do certificado TLS num processo NÃO interativo também (depois de o HTTPS subir),
             // sem depender da interface gráfica.
             try { await TlsSelfHeal.RunAsync(engine); }
-            catch (Exception hex) { Log.Startup("Autoverificação HTTPS: " + TlsSelfTest.Chain(hex)); }
+            catch (Exception ex) { Log.Startup("Autoverificação HTTPS: " + TlsSelfTest.Chain(ex)); }
             // This runs after the TLS self-heal, so the saved status reflects its outcome.
             ServiceRuntime.Write(engine.Config.Port, engine.TlsStatus);
             // Returns when the host is stopped. The engine is disposed only after the web endpoint

@@ -93,12 +93,12 @@ public sealed class ReportsPage : Page
 
         card.Body.Controls.Add(Ui.L("Quem instalou", Ui.FB, null, true));
         var by = Ui.Row();
-        (string Id, string Label)[] lts = [("", "Não indicar"), ("cliente", "Cliente"),
+        (string Id, string Label)[] installers = [("", "Não indicar"), ("cliente", "Cliente"),
             ("parceiro", "Parceiro/revendedor"), ("agente", "Agente FENVETO")];
         // Pairs each installer button with its stored id; the id posted is the one paired with the
         // checked button, and "" means not stated.
         var radios = new List<(string, RadioButton)>();
-        foreach (var (id, lb) in lts)
+        foreach (var (id, lb) in installers)
         {
             var rl = new RadioButton
             {

@@ -48,9 +48,9 @@ public sealed class SettingsPage : Page
         ai.Body.Controls.Add(Ui.L("Porta para os terminais", Ui.FB));
         // Assigning Value outside Minimum..Maximum throws ArgumentOutOfRangeException, so a stored
         // port outside 1024–65535 stops Reload at this line.
-        var port = new NumericUpDown { Minimum = 1024, Maximum = 65535, Value = (decimal)cfg.Port, Width = 120, Font = Ui.F };
+        var port = new NumericUpDown { Minimum = 1024, Maximum = 65535, Value = cfg.Port, Width = 120, Font = Ui.F };
         ai.Body.Controls.Add(port);
-        ai.Body.Controls.Add(Ui.Wrap("Normalmente não precisa de mudar (8765). Se mudar, o serviço reinicia, a regra da firewall é atualizada e os terminais têm de ler o QR de novo.", inner, Ui.FS, Ui.Muted));
+        ai.Body.Controls.Add(Ui.Wrap($"Normalmente não precisa de mudar ({PortPicker.Default}). Se mudar, o serviço reinicia, a regra da firewall é atualizada e os terminais têm de ler o QR de novo.", inner, Ui.FS, Ui.Muted));
 
         ai.Body.Controls.Add(Ui.L("Nome deste PC (aparece nos terminais)", Ui.FB));
         var pc = new TextBox { Text = cfg.PcName, Width = 300, Font = Ui.F };
@@ -196,14 +196,14 @@ public sealed class SettingsPage : Page
         // upNode is built once per Reload; the Atualizar agora handler installs exactly this node,
         // not whatever PendingUpdate holds when it is clicked.
         var upNode = Main.PendingUpdate == null ? null : UpdateUi.ToNode(Main.PendingUpdate);
-        // The title uses Ui.Rise only when a pending update is marked Fix or Mandatory, and
+        // The title uses Ui.Error only when a pending update is marked Fix or Mandatory, and
         // Ui.Navy otherwise.
-        upc.Body.Controls.Add(Ui.L(Main.PendingUpdate != null ? UpdateNotice.Title(Main.PendingUpdate) : "Versão 1.1.18 — está atualizado.",
-            Ui.FB, Main.PendingUpdate != null && (Main.PendingUpdate.Fix || Main.PendingUpdate.Mandatory) ? Ui.Rise : Ui.Navy, true));
+        upc.Body.Controls.Add(Ui.L(Main.PendingUpdate != null ? UpdateNotice.Title(Main.PendingUpdate) : $"Versão {ConnectorEngine.Version} — está atualizado.",
+            Ui.FB, Main.PendingUpdate != null && (Main.PendingUpdate.Fix || Main.PendingUpdate.Mandatory) ? Ui.Error : Ui.Navy, true));
         var notes = Main.PendingUpdate?.Notes;
         if (!string.IsNullOrEmpty(notes)) upc.Body.Controls.Add(Ui.Wrap(notes, inner));
-        var upd2 = Ui.Row();
-        upd2.Controls.Add(Ui.Btn("Procurar atualizações", false, (_, __) => Fire(async () =>
+        var upRow = Ui.Row();
+        upRow.Controls.Add(Ui.Btn("Procurar atualizações", false, (_, __) => Fire(async () =>
         {
             // The service is asked to check first, then Main.CheckUpdatesDirect runs; the toast
             // reads PendingUpdate only after both checks, Refresh and Reload have finished.
@@ -214,9 +214,9 @@ public sealed class SettingsPage : Page
         })));
         // The install button exists only when the node carries a "version" entry.
         if (upNode?["version"] != null)
-            upd2.Controls.Add(Ui.Btn("Atualizar agora", true, (_, __) => Fire(async () => await UpdateUi.Install(Main, upNode))));
-        upc.Body.Controls.Add(upd2);
-        upc.Body.Controls.Add(Ui.Wrap("DC2 Inventory Connector 1.1.18 · Orvalis Soluções Informáticas · suporte@orvalis.example · orvalis.example/app", inner, Ui.FS, Ui.Muted));
+            upRow.Controls.Add(Ui.Btn("Atualizar agora", true, (_, __) => Fire(async () => await UpdateUi.Install(Main, upNode))));
+        upc.Body.Controls.Add(upRow);
+        upc.Body.Controls.Add(Ui.Wrap($"DC2 Inventory Connector {ConnectorEngine.Version} · Orvalis Soluções Informáticas · suporte@orvalis.example · orvalis.example/app", inner, Ui.FS, Ui.Muted));
         Add(upc);
         ResumeLayout();
     }

@@ -40,9 +40,8 @@ public sealed class TerminalsPage : Page
         var arr = s?["terminals"] as JsonArray ?? [];
         if (arr.Count == 0)
             Add(Ui.L("Ainda nenhum terminal. Leia o QR acima com a app BRIROREL Inventory.", Ui.F, Ui.Muted));
-        foreach (var node in arr)
+        foreach (var t in arr)
         {
-            var t = node;
             var card = Ui.Card(W);
             var row = Ui.Row();
             row.WrapContents = false;
@@ -79,8 +78,8 @@ public sealed class TerminalsPage : Page
     {
         // The API repair is tried first. A null reply or any "ok" other than true falls through to
         // the elevated relaunch.
-        var done = await Api.Post("fix-firewall");
-        if (done?["ok"]?.GetValue<bool>() != true)
+        var res = await Api.Post("fix-firewall");
+        if (res?["ok"]?.GetValue<bool>() != true)
         {
             try
             {
@@ -105,7 +104,7 @@ public sealed class TerminalsPage : Page
         await Main.Refresh();
         var net = Main.Status?["network"];
         var ips = string.Join(", ", net?["ips"] as JsonArray ?? []);
-        var port = net?["port"]?.ToString() ?? "8765";
+        var port = net?["port"]?.ToString() ?? PortPicker.Default.ToString();
         var listen = net?["listenAddresses"]?.ToString() ?? "—";
         bool any = net?["listenAny"]?.GetValue<bool>() == true;
         var fw = net?["firewallDetail"]?.ToString() ?? "—";

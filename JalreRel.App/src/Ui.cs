@@ -20,7 +20,7 @@ namespace JalreRel.App;
 public static class Ui
 {
     /// <summary>
-    /// Pairs such as Ok/OkBg, Rise/RiseBg, Warn/WarnBg and Info/InfoBg give the text and fill
+    /// Pairs such as Ok/OkBg, Error/ErrorBg, Warn/WarnBg and Info/InfoBg give the text and fill
     /// colours for one state, as StateStyle and Box use them.
     /// </summary>
     public static readonly Color Navy = Color.FromArgb(13, 54, 106);          // navy BRIROREL
@@ -32,8 +32,8 @@ public static class Ui
     public static readonly Color Ink = Color.FromArgb(19, 35, 58);
     public static readonly Color Ok = Color.FromArgb(30, 142, 62);
     public static readonly Color OkBg = Color.FromArgb(230, 244, 234);
-    public static readonly Color Rise = Color.FromArgb(198, 40, 40);          // vermelho crítico
-    public static readonly Color RiseBg = Color.FromArgb(253, 236, 234);
+    public static readonly Color Error = Color.FromArgb(198, 40, 40);         // vermelho crítico
+    public static readonly Color ErrorBg = Color.FromArgb(253, 236, 234);
     public static readonly Color Warn = Color.FromArgb(178, 106, 0);
     public static readonly Color WarnBg = Color.FromArgb(255, 244, 224);
     public static readonly Color Info = Color.FromArgb(21, 101, 192);
@@ -115,7 +115,7 @@ public static class Ui
     public static (string icon, Color fg, Color bg) StateStyle(bool? ok) => ok switch
     {
         true => ("✓", Ok, OkBg),
-        false => ("✕", Rise, RiseBg),
+        false => ("✕", Error, ErrorBg),
         _ => ("!", Warn, WarnBg)
     };
 

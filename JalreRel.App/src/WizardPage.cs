@@ -161,7 +161,7 @@ public sealed class WizardPage : Page
             // closing.
             Program.HandleUiException("Assistente.Reload", exception, terminating: false);
             // The empty catch keeps a failure in showing the notice from escaping Reload.
-            try { Add(Ui.Box("Ocorreu um problema no assistente, mas a janela permanece aberta. Pode continuar a preencher os dados ou abrir Diagnóstico.", Ui.Rise, Ui.RiseBg, W, "✕")); }
+            try { Add(Ui.Box("Ocorreu um problema no assistente, mas a janela permanece aberta. Pode continuar a preencher os dados ou abrir Diagnóstico.", Ui.Error, Ui.ErrorBg, W, "✕")); }
             catch { }
         }
     }
